@@ -1,0 +1,7 @@
+namespace DockManger.Model
+{
+    interface IModelUIRefresh
+    {
+        void RefreshUI();
+    }
+}

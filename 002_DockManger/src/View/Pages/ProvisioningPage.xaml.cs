@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace DockManger.View.Pages
+{
+    /// <summary>
+    /// ProvisioningPage.xaml 的交互逻辑
+    /// </summary>
+    public partial class ProvisioningPage : Page
+    {
+        public ProvisioningPage()
+        {
+            InitializeComponent();
+        }
+        private void FrameworkElement_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            var fe = sender as FrameworkElement;
+            if (fe.Focusable)
+            {
+                fe.Focus();
+            }
+        }
+    }
+}

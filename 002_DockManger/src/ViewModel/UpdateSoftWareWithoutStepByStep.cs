@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using System.Windows;
+using DockManger.Data;
+
+namespace DockManger.ViewModel
+{
+    /// <summary>
+    /// 升级软件，静默升级
+    /// </summary>
+    internal class UpdateSoftWareWithoutStepByStep : UpdateSoftWareTypeBase
+    {
+        public override void UpdateSoftwareCancel()
+        {
+            this.IsCancel = true;
+            this.SoftWareUpdateStatus = SOFTWAREUPDATESTATUS.NONE;
+            return;
+        }
+
+        public  void Download_Click(object sender, string URl, RoutedEventArgs e)
+        {
+            string downloadUrl = URl;
+            string savePath = URl.Split('/').Last();
+
+
+            using (WebClient client = new WebClient())
+            {
+                client.DownloadProgressChanged += (s, args) =>
+                {
+
+                };
+                client.DownloadFileCompleted += (s, args) =>
+                {
+
+                    if (args.Error == null)
+                    {
+                        try
+                        {
+
+                            string dockMgrWithoutUi = GetDockManagerSetting();
+                            string arg = "";
+                            if (dockMgrWithoutUi == "YES")
+                            {
+
+                                arg = "/verysilent /noicons /noui";
+                            }
+                            else
+                            {
+                                arg = "/ui";
+                            }
+
+                            ProcessStartInfo startInfoNew = new ProcessStartInfo
+                            {
+                                FileName = savePath,
+                                    Arguments = arg, // 添加必要的参数
+                                UseShellExecute = false,
+                                RedirectStandardOutput = true,
+                                CreateNoWindow = true
+                            };
+
+                            using (Process processNew = new Process())
+                            {
+                                processNew.StartInfo = startInfoNew;
+                                processNew.EnableRaisingEvents = true;
+
+                                if (processNew.Start())
+                                {
+                                    processNew.WaitForExit();
+
+
+                                }
+
+
+                            }
+                        }
+                        catch (Exception)
+                        {
+
+                        }
+                    }
+                };
+                try
+                {
+                    client.DownloadFileAsync(new Uri(downloadUrl), savePath);
+                }
+
+                catch (Exception)
+                {
+                }
+            }
+
+        }
+
+        public override DealMsgUIShowEnum UpdateSoftwareEnd()
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public override  DealMsgUIShowEnum UpdateSoftwareing()
+        {
+            this.SoftWareUpdateStatus = SOFTWAREUPDATESTATUS.UPDATE_ING;
+
+            Task.Factory.StartNew(() =>
+            {
+                UpdateSoftWareWithoutStepByStep updateSoftWare = new UpdateSoftWareWithoutStepByStep();
+
+                updateSoftWare.Download_Click(AboutPageViewModel.downloadUrl);
+            });
+
+            return DealMsgUIShowEnum.Software_Update_Ongoing;
+        }
+
+        public override DealMsgUIShowEnum UpdateSoftwareStart()
+        {
+            this.IsCancel = false;
+            this.SoftWareUpdateStatus = SOFTWAREUPDATESTATUS.UPDATE_START;
+            return DealMsgUIShowEnum.Software_Update_Normal;
+        }
+
+
+
+
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.ComponentModel;
+using System.Net;
+
+namespace DockManager
+{
+    public static class CheckNetwork
+    {
+        /// <summary>
+        /// The request is only started, never waited on, so this always returns false.
+        /// </summary>
+        public static bool BrowseNetwork(string repoLoc)
+        {
+            bool isConnected = false;
+            try
+            {
+
+                using (var wc = new WebClientWithShortTimeout())
+                {
+                    wc.OpenReadCompleted += new OpenReadCompletedEventHandler(wc_OpenReadCompleted);
+
+                    wc.Headers.Add("User-Agent: BrowseAndDownload");
+                    // These settings are process-wide and apply to every later request.
+                    ServicePointManager.Expect100Continue = true;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                    // Disposing the client right after starting the async read may cancel it.
+                    wc.OpenReadAsync(new Uri(repoLoc));
+                }
+            }
+            catch
+            {
+                isConnected = false;
+            }
+
+            return isConnected;
+        }
+
+        public static void wc_OpenReadCompleted(object sender, AsyncCompletedEventArgs e)
+        {
+        }
+
+
+
+        public class WebClientWithShortTimeout : WebClient
+        {
+            protected override WebRequest GetWebRequest(Uri uri)
+            {
+                WebRequest w = base.GetWebRequest(uri);
+                // 500 ms timeout, applied to synchronous calls only.
+                w.Timeout = 500;
+                return w;
+            }
+        }
+
+
+    }
+}
