@@ -1,5 +1,5 @@
-using Lenovo.Udc.TelemetrySdk;
-using Lenovo.Udc.TelemetrySdk.datasets;
+using Evritra.Udc.TelemetrySdk;
+using Evritra.Udc.TelemetrySdk.datasets;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,7 +59,7 @@ namespace TelemetrySDKDLL
         {
             // Source and the three context ids are fresh GUIDs on every call, so no two events
             // share them; DatasetId and ItemId are fixed.
-            Lenovo.Udc.TelemetrySdk.datasets.ItemEvent itemEvent = new ItemEvent()
+            Evritra.Udc.TelemetrySdk.datasets.ItemEvent itemEvent = new ItemEvent()
             {
                 //公共字段
                 Source = Guid.NewGuid(),
