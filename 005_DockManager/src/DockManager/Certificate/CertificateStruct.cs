@@ -18,7 +18,7 @@ namespace DockManager.Certificate
                     string[] str = certXML.Split(',');
                     foreach (string s in str)
                     {
-                        if (s.Contains("CN=Lenovo"))
+                        if (s.Contains("CN=Evritra"))
                         {
                             isValid = true;
                             break;

@@ -1,6 +1,6 @@
 using DockManager.Certificate;
 using LogToolForDock_NoUI;
-using Lenovo.CertificateValidation;
+using Evritra.CertificateValidation;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -84,7 +84,7 @@ namespace DockManager.Firmware
             string installerName = string.Empty;
             try
             {
-                string sourcePath = "https://download.lenovo.com/catalog/" + machineType + "_" + os + ".xml";
+                string sourcePath = "https://download.evritra.com/catalog/" + machineType + "_" + os + ".xml";
                 string sourceFileName = sourcePath.Substring(sourcePath.LastIndexOf('/') + 1);
                 string localPackageDir = Path.Combine(targetDir, machineType);
                 local_path = Path.Combine(localPackageDir, sourceFileName);
@@ -159,7 +159,7 @@ namespace DockManager.Firmware
                         iResult = 4;
                         return new Tuple<int, string, string>(iResult, localFWURL, installerName);
                     }
-                    if (string.Compare(".exe", Path.GetExtension(localFile), true) == 0 && Lenovo.CertificateValidation.FileValidator.GetTrustStatus(localFile) != Lenovo.CertificateValidation.TrustStatus.Success)
+                    if (string.Compare(".exe", Path.GetExtension(localFile), true) == 0 && Evritra.CertificateValidation.FileValidator.GetTrustStatus(localFile) != Evritra.CertificateValidation.TrustStatus.Trusted)
                     {
                         File.Delete(localFile);
                         iResult = 5;
@@ -280,7 +280,7 @@ namespace DockManager.Firmware
             if (isLocal)
             {
                 fileLocation = Path.Combine(
-                    string.IsNullOrEmpty(packageDir) ? System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + @"\Lenovo\DockManager\Packages\" + machineType + @"\" : packageDir,
+                    string.IsNullOrEmpty(packageDir) ? System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + @"\Evritra\DockManager\Packages\" + machineType + @"\" : packageDir,
                     Path.GetFileNameWithoutExtension(fileLocation), Path.GetFileName(fileLocation)); 
             }
             return fileLocation;
@@ -290,7 +290,7 @@ namespace DockManager.Firmware
         {
             string fileLocation = "";
 
-            if (repo_path.Contains("download.lenovo.com"))
+            if (repo_path.Contains("download.evritra.com"))
             {
                 //Add tls1.2 enable for accessing web service
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -419,7 +419,7 @@ namespace DockManager.Firmware
                 {
                     string sFileName = System.IO.Path.GetFileNameWithoutExtension(FWExeDir) + ".tmp";
 
-                    if (Lenovo.CertificateValidation.FileValidator.GetTrustStatus(FWExeDir) != TrustStatus.Success)
+                    if (Evritra.CertificateValidation.FileValidator.GetTrustStatus(FWExeDir) != Evritra.CertificateValidation.TrustStatus.Trusted)
                     {
                         return;
                     }

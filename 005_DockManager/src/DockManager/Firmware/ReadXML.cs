@@ -1,4 +1,4 @@
-using Lenovo.CertificateValidation;
+using Evritra.CertificateValidation;
 using System;
 using System.Data;
 using System.IO;
