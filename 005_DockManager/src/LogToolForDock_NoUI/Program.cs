@@ -101,6 +101,7 @@ namespace LogToolForDock_NoUI
                     App.log.Error(ex.Message);
                 }
 
+                GetDumpFile(App.DockType, App.ExePath);
                 GetMonitorInfo();
 
                 CollectDeviceInfo();
@@ -359,7 +360,7 @@ namespace LogToolForDock_NoUI
 
                 try
                 {
-                    var dockLogPath = @"C:\ProgramData\Evritra\DockManager\Logs";
+                    var dockLogPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\DockManager\Logs");
                     if (Directory.Exists(dockLogPath))
                     {
                         var files = Directory.GetFiles(dockLogPath);
@@ -374,7 +375,7 @@ namespace LogToolForDock_NoUI
                         }
                     }
 
-                    var dockConfigPath = @"C:\ProgramData\Evritra\DockManager\Config";
+                    var dockConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\DockManager\Config");
                     if (Directory.Exists(dockConfigPath))
                     {
                         var files = Directory.GetFiles(dockConfigPath);
@@ -389,7 +390,7 @@ namespace LogToolForDock_NoUI
 
                     if (!string.IsNullOrWhiteSpace(App.DockType))
                     {
-                        var dockFWPath = Path.Combine(@"C:\ProgramData\Evritra\DockManager\Packages", App.DockType);
+                        var dockFWPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\DockManager\Packages", App.DockType);
                         if (Directory.Exists(dockFWPath))
                         {
                             var versionFWPaths = Directory.GetDirectories(dockFWPath);
@@ -425,6 +426,11 @@ namespace LogToolForDock_NoUI
                     App.log.Error(ex.Message);
                 }
                 #endregion
+
+                // Main deleted the output folder; the zip of the temp folder is written there.
+                Directory.CreateDirectory(App.OutputPath);
+                System.IO.Compression.ZipFile.CreateFromDirectory(App.TempPath, zipPath);
+                App.log.Info($"Logs are compressed into {zipPath}");
             }
             catch (Exception ex)
             {
@@ -476,6 +482,10 @@ namespace LogToolForDock_NoUI
                 if (!string.IsNullOrWhiteSpace(App.DockType))
                 {
                     var fwVersions = GetDockFWVersions(App.DockType, dockFWPath, App.TempPath);
+                }
+                else
+                {
+                    App.log.Info("No dock type given: dock firmware versions are not collected.");
                 }
             }
             catch (Exception ex)
