@@ -169,6 +169,28 @@ namespace DockManger.Data
         /// 让左侧菜单跳转到About的界面.
         /// </summary>
         UI_Navigate_To_Page_About = 62,
+
+        /// <summary>
+        /// Token: the page named by the UI_Navigate_To_Page_* message sent with it is shown.
+        /// </summary>
+        UI_Page_Navigate = 63,
+        #endregion
+
+        #region Tokens of the dock's messages.
+        /// <summary>
+        /// Token: the dock's details changed (null when no dock is attached).
+        /// </summary>
+        UI_DockInfo_WhenChanged = 70,
+
+        /// <summary>
+        /// Token: a firmware update message for the page of the connected dock.
+        /// </summary>
+        UI_Navigate_To_Page_Device_Connected = 71,
+
+        /// <summary>
+        /// Token: hide the firmware update button.
+        /// </summary>
+        UI_HIDE_SHOWBUTTON = 72,
         #endregion
     }
 

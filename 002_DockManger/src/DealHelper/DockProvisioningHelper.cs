@@ -119,14 +119,14 @@ namespace DockManger.DealHelper
         /// </summary>
         public static NetworkConfigModel IsRightDockProvisioning(string configfile)
         {
-            ProxyData.NetConfig config = null;
+            NetConfig config = null;
             NetworkConfigModel netConfigModel = null;
             if (File.Exists(configfile))
             {
                 string content = File.ReadAllText(configfile);
                 if (!string.IsNullOrEmpty(content))
                 {
-                    config = UtilHelper.DeserializeObject<ProxyData.NetConfig>(content);
+                    config = UtilHelper.DeserializeObject<NetConfig>(content);
                     if (config != null)
                     {
                         netConfigModel = new NetworkConfigModel();
@@ -142,7 +142,7 @@ namespace DockManger.DealHelper
         /// empty serializer output, leaving the file untouched. Write errors, such as a missing
         /// directory, throw instead of returning false.
         /// </summary>
-        public static bool GenerateConfigure(ProxyData.NetConfig netconfig, string configfile)
+        public static bool GenerateConfigure(NetConfig netconfig, string configfile)
         {
             if (netconfig == null)
                 return false;
@@ -152,7 +152,7 @@ namespace DockManger.DealHelper
             {
                 return false;
             }
-            var path = GlobalData.GetFileDataDir();
+            var path = GlobalData.GetFilePath();
             File.WriteAllText(configfile, configResult);
             return true;
         }

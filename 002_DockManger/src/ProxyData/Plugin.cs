@@ -37,7 +37,13 @@ namespace DockManger.ProxyData
         CANCEL_PROVISIONING_UI = 232,
         SLITENT_PROVISIONING_RETRY = 233,
         POOLING_START = 235,
-        POOLING_STOP = 236
+        POOLING_STOP = 236,
+        /// <summary>
+        /// Not sent to the service: tell UpdateFirmWareTypeBase.UpdateFirmwareSuc which report
+        /// ended the update (the service's message after a transfer, or its update status).
+        /// </summary>
+        TBTUPDATESTAUS,
+        FIRMWAREUPDATESATUS
     }
 
     /// <summary>

@@ -1,0 +1,111 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows.Input;
+using DockManger.Data;
+using DockManger.Model;
+using DockManger.Mvvmlight;
+
+namespace DockManger.ViewModel
+{
+    /// <summary>
+    /// What every page's view model has: its page, the dock's details, its message boxes (the one
+    /// shown is ShowMsgInfoModel; the main window shows it on SHOW_MSG_INFO) and their buttons.
+    /// LoadBaseData runs when the view model is made.
+    /// </summary>
+    internal abstract class PageBaseViewModel : INotifyPropertyChanged, IModelUIRefresh
+    {
+        protected PageBaseViewModel()
+        {
+            LoadBaseData();
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public abstract PageEnumStatus PageStatus { get; }
+
+        /// <summary>
+        /// The page's message boxes by message.
+        /// </summary>
+        protected Dictionary<DealMsgUIShowEnum, MsgInfoModel> DealShowMsgInfo1ModelList = new Dictionary<DealMsgUIShowEnum, MsgInfoModel>();
+
+        private DealMsgUIShowEnum dealMsg;
+        public DealMsgUIShowEnum DealMsg
+        {
+            get { return dealMsg; }
+            set { dealMsg = value; OnPropertyChanged(nameof(DealMsg)); }
+        }
+
+        private MsgInfoModel showMsgInfoModel;
+        public MsgInfoModel ShowMsgInfoModel
+        {
+            get { return showMsgInfoModel; }
+            set { showMsgInfoModel = value; OnPropertyChanged(nameof(ShowMsgInfoModel)); }
+        }
+
+        private DockInfoModel dockInfoModel = new DockInfoModel();
+        public DockInfoModel DockInfoModel
+        {
+            get { return dockInfoModel; }
+            set { dockInfoModel = value; OnPropertyChanged(nameof(DockInfoModel)); }
+        }
+
+        /// <summary>
+        /// The dock the service reported, or null when none is attached.
+        /// </summary>
+        public virtual void RefreshOldData(DockDeviceInDockDetection message)
+        {
+            DockInfoModel = message == null ? new DockInfoModel() : DockInfoModel.TransfromToDockInfo(message);
+        }
+
+        protected virtual void LoadBaseData()
+        {
+        }
+
+        /// <summary>
+        /// The message box's Cancel button: closes it.
+        /// </summary>
+        protected virtual void Deal_CancelClick(object parameter)
+        {
+            Messenger.Default.Send(DealMsgUIShowEnum.None, MessengerKeyEnum.SHOW_MSG_INFO);
+        }
+
+        /// <summary>
+        /// The message box's OK button: closes it.
+        /// </summary>
+        protected virtual void Deal_SureClick(object parameter)
+        {
+            Messenger.Default.Send(DealMsgUIShowEnum.None, MessengerKeyEnum.SHOW_MSG_INFO);
+        }
+
+        private ICommand cancelCommand;
+        public ICommand CancelCommand => cancelCommand ?? (cancelCommand = new RelayCommand(Deal_CancelClick));
+
+        private ICommand sureCommand;
+        public ICommand SureCommand => sureCommand ?? (sureCommand = new RelayCommand(Deal_SureClick));
+
+        public virtual void RefreshUI()
+        {
+            ShowMsgInfoModel?.RefreshUI();
+            DockInfoModel?.RefreshUI();
+            OnPropertyChanged(string.Empty);
+        }
+
+        /// <summary>
+        /// Shows the page's message box for msg, when the page has one.
+        /// </summary>
+        protected void ShowMessage(DealMsgUIShowEnum msg)
+        {
+            DealMsg = msg;
+            if (DealShowMsgInfo1ModelList.TryGetValue(msg, out var value))
+            {
+                ShowMsgInfoModel = value;
+                Messenger.Default.Send(value.MsgKey, MessengerKeyEnum.SHOW_MSG_INFO);
+            }
+        }
+    }
+}
