@@ -12,11 +12,16 @@ namespace DockManagerProvider
 
         /// <summary>
         /// Both JSON files sit under the machine-wide application-data folder, so every user and
-        /// service on the machine reads and writes the same records. The Config folder is never
-        /// created here and must already exist.
+        /// service on the machine reads and writes the same records. The Config folder is created
+        /// on first use.
         /// </summary>
         public static string DOCKINFO_PATH { get; } = string.Concat(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "\\Evritra\\DockManager\\Config\\DockInfo.json");
         public static string DOCKMANAGER_PATH { get; } = string.Concat(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "\\Evritra\\DockManager\\Config\\DockManager.json");
+
+        static Constants()
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(DOCKINFO_PATH));
+        }
 
     }
 }

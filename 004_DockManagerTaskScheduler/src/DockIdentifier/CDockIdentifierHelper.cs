@@ -36,7 +36,7 @@ namespace DockManager___Task_Scheduler.DockIdentifier
         /// Loads the history once, on first use of the class. An empty file gives an empty
         /// catalogue. Duplicate or null DockIdentifier values make ToDictionary throw, which
         /// surfaces as TypeInitializationException and leaves the class unusable in this process.
-        /// File.Create throws if the Config folder does not exist.
+        /// A missing Config folder is created with the file.
         /// </summary>
         static CDockIdentifierHelper()
         {
@@ -56,6 +56,7 @@ namespace DockManager___Task_Scheduler.DockIdentifier
             }
             else
             {
+                Directory.CreateDirectory(FILE_PATH);
                 using (File.Create(FULL_PATH))
                 {
                     //Self Disposing
