@@ -250,7 +250,9 @@ namespace System.Management
         }
 
         public ManagementObjectCollection GetInstances() =>
-            new ManagementObjectCollection(Repository.Read(root => Repository.Instances(root, Namespace, ClassName)));
+            new ManagementObjectCollection(Repository.Read(root => Repository.Exists(root, Namespace)
+                ? Repository.Instances(root, Namespace, ClassName)
+                : throw new ManagementException("Invalid namespace " + Namespace)));
     }
 
     public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable

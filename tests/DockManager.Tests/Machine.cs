@@ -16,14 +16,14 @@ namespace DockManager.Tests
         public static string ConfigFolder { get; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "DockManager", "Config");
 
-        /// <summary>Copies the sample machine (one 40B0 dock attached) to a fresh repository file; unplug drops the dock's devices.</summary>
+        /// <summary>Copies the sample machine (one 40B0 dock attached) to a fresh repository file; unplugged, without the dock's devices.</summary>
         public static string Use(bool dockPlugged = true)
         {
             var json = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-machine.json")));
             if (!dockPlugged)
             {
                 foreach (var device in json.SelectTokens("$..instances[*]").OfType<JObject>()
-                             .Where(d => d.Properties().Any(p => p.Value.ToString().Contains("VID_17EF"))).ToList())
+                             .Where(d => d.Properties().Any(p => p.Value.ToString().Contains("VID_17EF") || p.Value.ToString().Contains("VID_0BDA"))).ToList())
                     device.Remove();
             }
             var file = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".json");
