@@ -32,7 +32,8 @@ namespace System.ServiceProcess
         internal static void MarkStopped(string serviceName) => File.Delete(ProcessFile(serviceName));
 
         /// <summary>Running only while the recorded process is alive: a record left by a dead
-        /// process (or a reused id with another start time) does not count.</summary>
+        /// process (or a reused id with another start time) does not count. Mono derives a
+        /// process's start time from the boot time, which differs slightly between readers.</summary>
         internal static bool IsRunning(string serviceName)
         {
             string[] record;
@@ -41,7 +42,7 @@ namespace System.ServiceProcess
             try
             {
                 using (var process = Process.GetProcessById(int.Parse(record[0])))
-                    return !process.HasExited && process.StartTime.Ticks == long.Parse(record[1]);
+                    return !process.HasExited && Math.Abs(process.StartTime.Ticks - long.Parse(record[1])) < TimeSpan.TicksPerSecond;
             }
             catch (ArgumentException) { return false; }
         }
