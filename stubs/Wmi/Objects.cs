@@ -233,6 +233,15 @@ namespace System.Management
                         return p;
                     }).ToArray();
                     return 0u;
+                case "Enable":
+                case "Disable":
+                    // Win32_NetworkAdapter.Enable()/Disable(): a disabled device reports error 22 and no connection.
+                    bool enable = methodName == "Enable";
+                    this["NetEnabled"] = enable;
+                    this["ConfigManagerErrorCode"] = enable ? 0u : 22u;
+                    this["NetConnectionStatus"] = (ushort)(enable ? 2 : 0);
+                    Put();
+                    return 0u;
                 default:
                     throw new ManagementException("Method " + methodName + " not found on " + ClassName);
             }
