@@ -172,18 +172,17 @@ namespace System.Management
 
         public override string ToString() => PathText();
 
-        /// <summary>Writes the changed properties back over the stored instance.</summary>
+        /// <summary>Writes this object's properties over the stored instance's.</summary>
         public void Put()
         {
             var json = ToJson();
-            Repository.Update(root =>
+            Stored = Repository.Update(root =>
             {
                 var stored = Repository.FindStored(root, Namespace, ClassName, Stored);
                 if (stored == null) throw new ManagementException("Not found");
-                stored.Replace(json);
-                return json;
+                foreach (var p in json.Properties()) stored[p.Name] = p.Value;
+                return (JObject)stored.DeepClone();
             });
-            Stored = json;
         }
 
         /// <summary>Reads the stored instance again.</summary>
