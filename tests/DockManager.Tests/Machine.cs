@@ -16,6 +16,8 @@ namespace DockManager.Tests
         public static string ConfigFolder { get; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "DockManager", "Config");
 
+        private static string last;
+
         /// <summary>Copies the sample machine (one 40B0 dock attached) to a fresh repository file; unplugged, without the dock's devices.</summary>
         public static string Use(bool dockPlugged = true)
         {
@@ -26,7 +28,8 @@ namespace DockManager.Tests
                              .Where(d => d.Properties().Any(p => p.Value.ToString().Contains("VID_17EF") || p.Value.ToString().Contains("VID_0BDA"))).ToList())
                     device.Remove();
             }
-            var file = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".json");
+            if (last != null) File.Delete(last);
+            var file = last = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(file, json.ToString());
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", file);
             return file;
