@@ -24,7 +24,7 @@ namespace LogTool.Tests
             using (var archive = ZipFile.OpenRead(zip))
             {
                 var names = archive.Entries.Select(e => e.FullName).ToList();
-                foreach (var name in new[] { "40B0_dumpFile.txt", "40B0_dumpFile2.txt", "MonitorInfo.txt", "DxDiag.txt", "systemInfo.txt" })
+                foreach (var name in new[] { "40B0_dumpFile.txt", "40B0_dumpFile2.txt", "MonitorInfo.txt", "DxDiag.txt", "systemInfo.txt", "usb_hub_firmware.log" })
                     Assert.Contains(name, names);
                 using (var reader = new StreamReader(archive.GetEntry("MonitorInfo.txt").Open()))
                     Assert.Contains("\"SerialNumber\":\"V90A1234\"", reader.ReadToEnd());
