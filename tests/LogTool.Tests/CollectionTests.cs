@@ -12,7 +12,7 @@ namespace LogTool.Tests
         public void Main_leaves_a_zip_of_the_dumps_monitor_details_and_reports()
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "LogToolHosts", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "LogToolHosts", "System32") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             var wmi = Path.Combine(LogTool.FreshDir(), "repository.json");
             File.Copy(Path.Combine(root, "stubs", "Wmi", "sample-machine.json"), wmi);
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", wmi);
