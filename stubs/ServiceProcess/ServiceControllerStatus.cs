@@ -1,14 +1,9 @@
-// Stand-in for System.ServiceProcess.ServiceControllerStatus (values as on Windows).
+// Stand-in for System.ServiceProcess.ServiceControllerStatus (the two states the stand-in reports, values as on Windows).
 namespace System.ServiceProcess
 {
     public enum ServiceControllerStatus
     {
         Stopped = 1,
-        StartPending = 2,
-        StopPending = 3,
         Running = 4,
-        ContinuePending = 5,
-        PausePending = 6,
-        Paused = 7,
     }
 }
