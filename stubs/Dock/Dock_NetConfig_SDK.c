@@ -1,5 +1,5 @@
 /* Stand-in for the dock's Dock_NetConfig_SDK.dll: provisions the attached dock described in the device file (DOCK_DEVICE_FILE). */
-/* A dock is attached while its billboard device is in the machine file (WMI_REPOSITORY). The dock keeps its provisioned state
+/* A dock is attached while the machine file (WMI_REPOSITORY) holds its billboard device (DeviceID = its "Billboard"). The dock keeps its provisioned state
    in <device file>.provisioned; the cloud report goes to <device file>.cloud-report. Progress steps last DOCK_PROVISION_STEP_MS. */
 #define _GNU_SOURCE
 #include <stdio.h>
@@ -145,18 +145,28 @@ static int each(const char *p, int (*fn)(const char *item, void *ctx), void *ctx
     return 0;
 }
 
-/* True when the billboard device id is in the machine file, where JSON doubles each backslash. */
+/* True when the machine file holds a device whose "DeviceID" is the billboard id (JSON doubles each backslash). */
 static int attached(const char *machine, const char *billboard)
 {
     char esc[512];
     size_t n = 0;
     if (!machine || !*billboard) return 0;
-    for (const char *s = billboard; *s && n + 2 < sizeof esc; s++) {
+    esc[n++] = '"';
+    for (const char *s = billboard; *s && n + 3 < sizeof esc; s++) {
         if (*s == '\\') esc[n++] = '\\';
         esc[n++] = *s;
     }
+    esc[n++] = '"';
     esc[n] = 0;
-    return strcasestr(machine, esc) != NULL;
+    for (const char *hit = strcasestr(machine, esc); hit; hit = strcasestr(hit + 1, esc)) {
+        const char *q = hit - 1;
+        while (q > machine && isspace((unsigned char)*q)) q--;
+        if (*q != ':') continue;
+        q--;
+        while (q > machine && isspace((unsigned char)*q)) q--;
+        if (q - machine >= 9 && strncasecmp(q - 9, "\"DeviceID\"", 10) == 0) return 1;
+    }
+    return 0;
 }
 
 /* ---- the attached dock ---- */
