@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 static class DockFirmwareTool
@@ -13,7 +14,7 @@ static class DockFirmwareTool
 
     static int Main(string[] args)
     {
-        // The firmware image sits beside the tool: "machine_type=40AY" and "version=1.0.22" lines.
+        // The firmware image sits beside the tool: "machine_type=40B0" and "version=1.0.22" lines.
         string dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         string imagePath = Path.Combine(dir, "firmware.img");
         if (!File.Exists(imagePath))
@@ -37,15 +38,16 @@ static class DockFirmwareTool
         var devices = File.Exists(deviceFile) ? json.DeserializeObject(File.ReadAllText(deviceFile)) as Dictionary<string, object> : null;
         string machine = File.Exists(machineFile) ? File.ReadAllText(machineFile) : "";
 
-        // The dock this firmware is for: its machine type matches and its billboard device is in the machine
-        // file (where JSON doubles each backslash).
+        // The dock this firmware is for: its machine type matches and the machine file holds its billboard
+        // device (a device whose DeviceID is the dock's Billboard id).
         Dictionary<string, object> dock = null;
         if (devices != null && devices.ContainsKey("docks"))
             foreach (object o in (IEnumerable)devices["docks"])
             {
                 var d = o as Dictionary<string, object>;
                 if (d != null && string.Equals(MachineTypeKey(Text(d, "MachineType")), image["machine_type"], StringComparison.OrdinalIgnoreCase)
-                    && Text(d, "Billboard") != "" && machine.IndexOf(Text(d, "Billboard").Replace("\\", "\\\\"), StringComparison.OrdinalIgnoreCase) >= 0)
+                    && Text(d, "Billboard") != ""
+                    && Regex.IsMatch(machine, "\"DeviceID\"\\s*:\\s*" + Regex.Escape("\"" + Text(d, "Billboard").Replace("\\", "\\\\") + "\""), RegexOptions.IgnoreCase))
                 {
                     dock = d;
                     break;
