@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace DockManager.Dock
 {
-    internal static class GlobalData
+    internal static partial class GlobalData
     {
         public static volatile bool IsHasDock = false;
         public static readonly object Locker = new object();
