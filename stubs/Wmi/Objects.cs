@@ -64,7 +64,7 @@ namespace System.Management
         public WqlEventQuery(string query) : base(query) { }
     }
 
-    public enum InvokeMethodOptions { }
+    public class InvokeMethodOptions { }
 
     public class PropertyData
     {

@@ -95,7 +95,7 @@ namespace DockManager
         /// FILEPACKAGE_PATH has no trailing backslash and needs a separator added.
         /// </summary>
         public const string FILEWATCHER_PATH = @"\Lenovo\DockManager\Config\";
-        public const string FILELOGS_PATH = @"\Lenovo\DockManager\Logs\";
+        public const string FILELOGS_PATH = @"\Evritra\DockManager\Logs\";
         public const string FILEPACKAGE_PATH = @"\Lenovo\DockManager\Packages";
         public const string FILEWATCHER_HWFILENAME = "HWINFO.txt";
         public const string FILEWATCHER_FWFILENAME = "FWINFO.txt";

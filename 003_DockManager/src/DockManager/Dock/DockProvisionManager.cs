@@ -66,4 +66,45 @@ namespace DockManager.Dock
     
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void funcConfigureNetStatus(ref Dock_Register_Provision_State status);
+
+    /// <summary>
+    /// A progress event of the dock's provisioning, as the native library passes it to the callback.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Dock_Register_Provision_State
+    {
+        public byte State_Code;
+        public byte State_Param1;
+        public byte State_Param2;
+        public byte State_Param3;
+    }
+
+    /// <summary>
+    /// The dock's provisioning state as GetProvisionState fills it.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ProvisionStatus
+    {
+        public int Provision_Status;
+        public int Internet_Status;
+        public int Cloud_Register_State;
+        public int errCode;
+    }
+
+    /// <summary>
+    /// The network settings handed to the native library by value; the strings go as UTF-16.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct NetworkConfigStruct
+    {
+        public int _type;
+        public string _ssid;
+        public string _password;
+        public string _dbUserName;
+        public string _dbPassword;
+        public string _rootCa;
+        public string _clientCa;
+        public string _clientCaKey;
+        public string _clientCaKeyPassword;
+    }
 }

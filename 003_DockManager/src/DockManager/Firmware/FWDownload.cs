@@ -2,7 +2,7 @@ using DockManager;
 using DockManager.Dock;
 using DockManager.FileHandlerRegistry;
 using DockManager.Firmware;
-using Lenovo.CertificateValidation;
+using Evritra.CertificateValidation;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -233,10 +233,10 @@ namespace DockManager.Firmware
 
                             TrustStatus status = FileValidator.GetTrustStatus(localPath);
 
-                            // Any trust status other than SignedByTrustedPublisher stops the
+                            // Any trust status other than Trusted stops the
                             // update before the updater is launched, and result "7" is sent to the
                             // interface.
-                            if (status != TrustStatus.SignedByTrustedPublisher)
+                            if (status != TrustStatus.Trusted)
                             {
                                 MemoryMappedFileHelper.Instance.SendData((int)MemoryMappedFileHelper.DataType.FW_UPDATE_RESULT, "7".Length, "7");
                                 return updateStatus;

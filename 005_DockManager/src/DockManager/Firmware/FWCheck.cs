@@ -1,5 +1,4 @@
 using DockManager.Certificate;
-using LogToolForDock_NoUI;
 using System;
 using System.Data;
 using System.Diagnostics;
@@ -10,7 +9,7 @@ using System.Security.Cryptography;
 
 namespace DockManager.Firmware
 {
-    public class FWCheck
+    public partial class FWCheck
     {
         public static int CompareFWVersion(string FWVersion, string newVersion)
         {

@@ -8,7 +8,7 @@ using DockManager.Certificate;
 namespace DockManager.Firmware
     
 {
-    public class ReadXML
+    public partial class ReadXML
     {
         static XmlNode NodePoint;
         public static DataTable DBFile()
