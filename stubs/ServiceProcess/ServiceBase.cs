@@ -1,7 +1,6 @@
-// Stand-in for System.ServiceProcess.ServiceBase: Run starts the services in this console, records
-// them as running and serves the Stop and custom commands that ServiceController sends from other
-// processes (their mailbox folders), until every service has stopped. Ctrl+C in the console stops
-// them too.
+// Stand-in for System.ServiceProcess.ServiceBase: Run starts the service in this console, records
+// it as running and serves the Stop and custom commands that ServiceController sends from other
+// processes (its mailbox folder), until it has stopped. Ctrl+C in the console stops it too.
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -16,35 +15,26 @@ namespace System.ServiceProcess
 
         public string ServiceName { get; set; }
         public bool CanStop { get; set; } = true;
-        public bool CanShutdown { get; set; }
-        public bool CanPauseAndContinue { get; set; }
-        public bool AutoLog { get; set; } = true;
-        public int ExitCode { get; set; }
 
         protected virtual void OnStart(string[] args) { }
         protected virtual void OnStop() { }
-        protected virtual void OnShutdown() { }
-        protected virtual void OnPause() { }
-        protected virtual void OnContinue() { }
         protected virtual void OnCustomCommand(int command) { }
 
-        public static void Run(ServiceBase service) => Run(new[] { service });
-
-        /// <summary>Starts each service and blocks until all of them have stopped.</summary>
-        public static void Run(ServiceBase[] services)
+        /// <summary>Starts the service and blocks until it has stopped.</summary>
+        public static void Run(ServiceBase service)
         {
             ConsoleCancelEventHandler onCancel = (sender, e) =>
             {
                 e.Cancel = true;
-                foreach (var service in services) ThreadPool.QueueUserWorkItem(_ => service.Stop());
+                ThreadPool.QueueUserWorkItem(_ => service.Stop());
             };
             Console.CancelKeyPress += onCancel;
             try
             {
-                foreach (var service in services) service.Start();
-                while (services.Any(s => s.running))
+                service.Start();
+                while (service.running)
                 {
-                    foreach (var service in services.Where(s => s.running)) service.ServeMailbox();
+                    service.ServeMailbox();
                     Thread.Sleep(100);
                 }
             }
