@@ -161,17 +161,12 @@ public class MemoryMappedFileHelper
     }
 
     /// <summary>
-    /// Receives the service's messages until the process ends: waits for the channel file, then
-    /// raises ServiceMessageArrivedEvent for each new message, and ServiceStartEvent when a
-    /// service start is seen.
+    /// Receives the service's messages until the process ends: raises ServiceMessageArrivedEvent
+    /// for each message sent after it began (the channel file is made if the service has not
+    /// made it yet), and ServiceStartEvent when a service start is seen.
     /// </summary>
     public void StartReceivingData()
     {
-        while (!File.Exists(filePath))
-        {
-            Thread.Sleep(POLL_MS);
-        }
-
         MemoryMappedViewAccessor v;
         lock (send_lock)
         {

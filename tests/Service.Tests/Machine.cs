@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+
+namespace Service.Tests
+{
+    /// <summary>
+    /// What the service runs on in these tests: a machine without a dock (an empty WMI
+    /// repository), its own service-control folder and registry, all in a temporary folder.
+    /// </summary>
+    internal static class Machine
+    {
+        internal static readonly string Dir = Path.Combine(Path.GetTempPath(), "service-tests-" + Guid.NewGuid().ToString("N"));
+
+        static Machine()
+        {
+            Directory.CreateDirectory(Dir);
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Dir, "machine.json"));
+            Environment.SetEnvironmentVariable("SERVICE_CONTROL_DIR", Path.Combine(Dir, "services"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dir, "registry"));
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Dir, true); } catch (IOException) { } };
+        }
+
+        internal static void Init() { }
+
+        /// <summary>The service's log file; tests read what was written after a given length.</summary>
+        internal static string LogFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "DockManager", "Logs", "dockmgr.svc.log");
+
+        internal static long LogLength() => File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+
+        internal static string LogSince(long offset)
+        {
+            if (!File.Exists(LogFile)) return "";
+            using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Seek(offset, SeekOrigin.Begin);
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        internal static void WaitUntil(Func<bool> condition, int timeoutMs = 30000)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in time");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>Receives the messages of a channel file on a background thread.</summary>
+        internal static ConcurrentQueue<MemoryMappedFileHelper.ServiceCommandEventArgs> Receive(MemoryMappedFileHelper channel, ConcurrentQueue<string> starts = null)
+        {
+            var received = new ConcurrentQueue<MemoryMappedFileHelper.ServiceCommandEventArgs>();
+            channel.ServiceMessageArrivedEvent += (s, e) => received.Enqueue(e);
+            channel.ServiceStartEvent = (s, e) => starts?.Enqueue("start");
+            new Thread(channel.StartReceivingData) { IsBackground = true }.Start();
+            return received;
+        }
+
+        /// <summary>The channel file the service writes (MemoryMappedFileHelper.Instance).</summary>
+        internal static string ServiceChannelFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "DockManager", "dockmgr.channel");
+    }
+}
