@@ -11,6 +11,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using DockManager.Dock;
 using DockManager.Utils;
+using Utils;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 
 namespace DockManager
@@ -141,6 +143,33 @@ namespace DockManager
                 Logger.ErrorLogs(Constants.OnStart, ex.Message);
             }
 
+            try
+            {
+                // The dock's provisioning progress comes back through this callback; the static field keeps
+                // the delegate alive while the native library holds it.
+                Provisioning.ConfigureNetStatusCallback = Provisioning.ConfigureNetStatusHandler;
+                Dock_NetConfig_SDKAPI.RegisterEvent(Provisioning.ConfigureNetStatusCallback);
+                Dock_NetConfig_SDKAPI.InitProvisionData(Provisioning.ConfigureNetStatusCallback);
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorLogs(Constants.OnStart, ex.Message);
+            }
+
+            // RefreshActiveDock starts the monitor when a dock is found; a firmware check that found no
+            // network runs again when the network is back.
+            _networkMonitor = new NetworkMonitor(TimeSpan.FromSeconds(5));
+            _networkMonitor.NetworkStatusChanged += NetworkMonitor_NetworkStatusChanged;
+
+            try
+            {
+                PowerSuspendResumeHelper.WatcherPowerStatusChange(PowerEnteringSuspend, PowerResuming);
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorLogs(Constants.OnStart, ex.Message);
+            }
+
             Logger.ProcessLogs(Constants.OnStart, Constants.MessageIdSuccess0x0015);
             Task.Run(() => DockDetection.DetectDock());
         }
@@ -163,6 +192,44 @@ namespace DockManager
 
             cancelTokenSource.Cancel();
             _networkMonitor?.StopMonitoring();
+
+            // The MAC address clone is undone as the dock's media disconnect undoes it: from the settings
+            // file's adapters for the dock that has it (also when uninstalling has removed the policy),
+            // otherwise by uninstall.bat when there is one.
+            try
+            {
+                DockDetection.WatchMediaConnect = false;
+                if (DockDetection.ActiveDockDevice != null
+                    && string.Compare("40AF", DockDetection.ActiveDockDevice.dockDevice.MachineType, StringComparison.OrdinalIgnoreCase) == 0)
+                {
+                    Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                    if (configuration.AppSettings.Settings.AllKeys.Contains("Source") && configuration.AppSettings.Settings.AllKeys.Contains("Target"))
+                    {
+                        Adapter source = new Adapter(configuration.AppSettings.Settings["Source"].Value, "");
+                        Adapter target = new Adapter(configuration.AppSettings.Settings["Target"].Value, dicSupportedDocks["40AF"].dock_identifier);
+                        bool ret = DockDetection.DisableMacAddressClone(source, target);
+                        Logger.ProcessLogs(Constants.OnStop, $"DockDetection.DisableMacAddressClone(source, target) returned status: {ret}");
+                    }
+                }
+                else if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uninstall.bat")))
+                {
+                    bool ret = DockDetection.DisableMacAddressClone();
+                    Logger.ProcessLogs(Constants.OnStop, $"DockDetection.DisableMacAddressClone() returned status: {ret}");
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorLogs(Constants.OnStop, ex.Message);
+            }
+
+            try
+            {
+                Dock_NetConfig_SDKAPI.FreeProvisionData();
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorLogs(Constants.OnStop, ex.Message);
+            }
 
             try
             {
@@ -216,7 +283,8 @@ namespace DockManager
                         break;
                     case 231: // PROVISION_CODE_UI
                         cancelTokenSource = new CancellationTokenSource();
-                        taskProvisioning = Task.Run(() => Provisioning.Provision(DockDetection.ActiveDockDevice, "", false), cancelTokenSource.Token);
+                        string strParameters = TakeProvisionParameters();
+                        taskProvisioning = Task.Run(() => Provisioning.Provision(DockDetection.ActiveDockDevice, strParameters, false), cancelTokenSource.Token);
                         break;
                     case (int)Provisioning.ClearDockNetconfigDataReasonEnum.CANCEL_UI: // 232, CANCEL_PROVISIONING_UI
                         Provisioning.ClearDockNetconfigDataReason = Provisioning.ClearDockNetconfigDataReasonEnum.CANCEL_UI;
@@ -231,6 +299,43 @@ namespace DockManager
             {
                 Logger.ErrorLogs(Constants.OnCustomCommand, ex.Message);
             }
+        }
+
+        /// <summary>Registry value (under Constants.ApplicationRegistry) where the window leaves its provisioning settings, in the "-Key value" form Provision parses, before it sends 231.</summary>
+        public const string PROVISION_PARAMETERS = "ProvisionParameters";
+
+        /// <summary>The window's provisioning settings, taken from the registry so that they (passwords too) do not stay there; "" when none were left.</summary>
+        private static string TakeProvisionParameters()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Constants.ApplicationRegistry, true))
+            {
+                string parameters = key?.GetValue(PROVISION_PARAMETERS) as string;
+                key?.DeleteValue(PROVISION_PARAMETERS, false);
+                return parameters ?? "";
+            }
+        }
+
+        /// <summary>The network is back: the firmware check runs (it found no network while the monitor waited).</summary>
+        private static void NetworkMonitor_NetworkStatusChanged(object sender, bool isConnected)
+        {
+            Logger.InfoLogs(nameof(NetworkMonitor_NetworkStatusChanged), "Network connected: " + isConnected);
+            if (isConnected)
+            {
+                DockDetection.FirmwareUpdateCheck();
+            }
+        }
+
+        /// <summary>The machine is suspending (PowerSuspendResumeHelper).</summary>
+        private static void PowerEnteringSuspend()
+        {
+            Logger.InfoLogs(nameof(PowerEnteringSuspend), "System is suspending; active dock: " + DockDetection.ActiveDockDevice?.dockDevice.DockId);
+        }
+
+        /// <summary>The machine resumed: a dock attached or removed while it slept is found or reported gone.</summary>
+        private static void PowerResuming()
+        {
+            Logger.InfoLogs(nameof(PowerResuming), "System resumed; detecting the dock.");
+            Task.Run(() => DockDetection.DetectDock());
         }
 
         /// <summary>"VID_xxxx&amp;PID_yyyy" (upper-case) of a device id, or "" when it has none.</summary>
