@@ -254,6 +254,8 @@ namespace DockManager.Dock
                             connectWatcher.EventArrived -= new System.Management.EventArrivedEventHandler(ConnectWatcher_EventArrived);
                         }
                     }
+
+                    _WatchMediaConnect = value;
                 }
             }
         }

@@ -75,10 +75,26 @@ namespace DockManager.Utils
             }
         }
 
-        /// <summary>The running interface of this adapter; null while it is disabled or absent.</summary>
+        /// <summary>The running interface of this adapter (the machine's adapters are the WMI ones); null while it is disabled or absent.</summary>
         public NetworkInterface ManagedAdapter
         {
-            get { return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(ni => ni.Description == (description ?? adaptername)); }
+            get { return adapter != null && Convert.ToBoolean(adapter["NetEnabled"]) ? new RunningInterface(adapter) : null; }
+        }
+
+        /// <summary>An enabled Win32_NetworkAdapter as its running interface: description, name and MAC address.</summary>
+        private class RunningInterface : NetworkInterface
+        {
+            private readonly ManagementObject adapter;
+
+            internal RunningInterface(ManagementObject adapter)
+            {
+                this.adapter = adapter;
+            }
+
+            public override string Description => Convert.ToString(adapter["Description"]);
+            public override string Name => Convert.ToString(adapter["NetConnectionID"]);
+            public override OperationalStatus OperationalStatus => Convert.ToUInt16(adapter["NetConnectionStatus"]) == 2 ? OperationalStatus.Up : OperationalStatus.Down;
+            public override PhysicalAddress GetPhysicalAddress() => PhysicalAddress.Parse(Convert.ToString(adapter["MACAddress"]).Replace(":", "").Replace("-", ""));
         }
 
         /// <summary>Sets (or, with "", removes) the NetworkAddress override and restarts the adapter so that it takes effect.</summary>
