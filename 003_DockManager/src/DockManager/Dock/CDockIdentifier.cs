@@ -33,7 +33,7 @@ namespace DockManager.Dock
         /// <summary>
         /// Every history read and write goes to this one file.
         /// </summary>
-        public static string FULL_PATH { get; } = Logger.GetFilePath() + @"\Lenovo\DockManager\Config\dm-dockattach-history.json";
+        public static string FULL_PATH { get; } = Logger.GetFilePath() + @"\Evritra\DockManager\Config\dm-dockattach-history.json";
         private static Dictionary<string, CDockIdentifier> dockCatalogue { get; set; } = new Dictionary<string, CDockIdentifier>();
 
         static CDockIdentifierHelper()
