@@ -8,6 +8,8 @@
 #   good/ badsha/ unsigned/ untrusted/   online catalogs  <folder>/download.evritra.com/catalog/<machinetype>_<Win10|Win11>.xml
 #   custom/                              custom repository  database.xml (read as a folder, as the service reads one)
 # Serve with: python3 -m http.server $FW_REPO_PORT --bind 127.0.0.1 --directory $FW_REPO_DIR
+# The extract folder is single-quoted in ExtractCommand: Mono splits a process's arguments as a shell does, where
+# a backslash (the code ends the folder with one) escapes the next character.
 # --trust puts the test root into Mono's machine Trust store (removing test roots of earlier runs).
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -76,7 +78,7 @@ EOF
       <_ExternalDetection rc="0">%PACKAGEPATH%\\$id\\dockfwu.exe /ShowVer</_ExternalDetection>
     </And>
   </Dependencies>
-  <ExtractCommand>$id.exe /VERYSILENT /SUPPRESSMSGBOXES /DIR=%PACKAGEPATH%</ExtractCommand>
+  <ExtractCommand>$id.exe /VERYSILENT /SUPPRESSMSGBOXES /DIR='%PACKAGEPATH%'</ExtractCommand>
   <Install rc="0" type="cmd" default="YES">
     <Cmdline>%PACKAGEPATH%\\dockfwu.exe /Update</Cmdline>
   </Install>

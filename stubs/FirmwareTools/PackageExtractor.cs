@@ -10,7 +10,7 @@ static class PackageExtractor
         string target = null;
         foreach (string arg in args)
             if (arg.StartsWith("/DIR=", StringComparison.OrdinalIgnoreCase))
-                target = arg.Substring("/DIR=".Length).Trim('"');
+                target = arg.Substring("/DIR=".Length).Trim('"', '\'');
         if (string.IsNullOrEmpty(target))
         {
             Console.WriteLine("Usage: /VERYSILENT /DIR=<folder>");

@@ -462,7 +462,7 @@ namespace DockManager.Firmware
                 local_path = GetLocalDatabaseFilePath(machineType, ref repo_path);
                 // The reachability check is done only for the online catalog. A custom repository
                 // is tried directly.
-                if (repo_path.Contains("downloads.vendorco.example") && !BrowseNetwork(repo_path))
+                if (repo_path.Contains("download.evritra.com") && !BrowseNetwork(repo_path))
                 {
                     Logger.ErrorLogs("DownloadFWAsync()", "Network not found. Please check your internet connection.");
                     return false;
@@ -475,7 +475,7 @@ namespace DockManager.Firmware
                      
                 string serverFWURL = string.Empty;
                 string localFWURL = string.Empty;
-                if (repo_path.Contains("downloads.vendorco.example"))
+                if (repo_path.Contains("download.evritra.com"))
                 {
                     int packagesCount = 0;
                     serverFWURL = FWDownload.GetFWXMLPath(local_path, false, ref packagesCount);
@@ -658,8 +658,8 @@ namespace DockManager.Firmware
                 }
 
                 string database_path = string.Empty;
-                string combineFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Vendorco\\DockManager\\Packages\\" + machineType + "\\";
-                if (repo_path.Contains("downloads.vendorco.example"))
+                string combineFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Evritra\\DockManager\\Packages\\" + machineType + "\\";
+                if (repo_path.Contains("download.evritra.com"))
                 {
                     // The online catalog is per dock and OS, for example "<mt>_Win10.xml". A
                     // custom repository always uses database.xml.
@@ -719,7 +719,7 @@ namespace DockManager.Firmware
 
             if (!string.IsNullOrEmpty(local_path))
             {
-                if (repo_path.Contains("downloads.vendorco.example"))
+                if (repo_path.Contains("download.evritra.com"))
                 {
                     int packagesCount = 0;
                     fwXML = FWDownload.GetFWXMLPath(local_path, true, ref packagesCount, machineType);
@@ -887,7 +887,7 @@ namespace DockManager.Firmware
         {
             string result = "";
 
-            if (repo_path.Contains("downloads.vendorco.example"))
+            if (repo_path.Contains("download.evritra.com"))
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             }
@@ -934,7 +934,7 @@ namespace DockManager.Firmware
 
             if (isLocal)
             {
-                result = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Vendorco\\DockManager\\Packages\\" + machineType + "\\",
+                result = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Evritra\\DockManager\\Packages\\" + machineType + "\\",
                         Path.GetFileNameWithoutExtension(result), Path.GetFileName(result));
             }
 
@@ -1053,7 +1053,7 @@ namespace DockManager.Firmware
 
             if (isLocal)
             {
-                string combineFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Vendorco\\DockManager\\Packages\\" + machineType + "\\";
+                string combineFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString() + "\\Evritra\\DockManager\\Packages\\" + machineType + "\\";
                 string fileName = latestfwPkg.ParentNode.ParentNode.SelectSingleNode("./FileName").InnerText;
                 result = Path.Combine(combineFolderPath, Path.GetFileNameWithoutExtension(fileName), fileName);
             }
@@ -1074,7 +1074,7 @@ namespace DockManager.Firmware
         {
             string fwxml_path = string.Empty;
             // Get filepath for fwxml file
-            if (repo_path.Contains("downloads.vendorco.example"))
+            if (repo_path.Contains("download.evritra.com"))
             {
                 int packagesCount = 0;
                 if (isLocal)
@@ -1127,7 +1127,7 @@ namespace DockManager.Firmware
                 return "";
             }
 
-            if (!repo_path.Contains("downloads.vendorco.example") && !File.Exists(fwxml_path))
+            if (!repo_path.Contains("download.evritra.com") && !File.Exists(fwxml_path))
             {
                 Logger.ErrorLogs("GetFWPackageVersion()", "FW xml does not exist!");
                 return "";
@@ -1176,16 +1176,16 @@ namespace DockManager.Firmware
                 iniPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, iniFile);
             }
             else if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString()
-                , "Vendorco\\DockManager\\Config\\", iniFile)))
+                , "Evritra\\DockManager\\Config\\", iniFile)))
             {
                 iniPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString()
-                    , "Vendorco\\DockManager\\Config\\", iniFile);
+                    , "Evritra\\DockManager\\Config\\", iniFile);
             }
             else if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
-                , "Vendorco\\DockManager\\Config\\", iniFile)))
+                , "Evritra\\DockManager\\Config\\", iniFile)))
             {
                 iniPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
-                    , "Vendorco\\DockManager\\Config\\", iniFile);
+                    , "Evritra\\DockManager\\Config\\", iniFile);
             }
             if (!string.IsNullOrEmpty(iniPath))
             {

@@ -1,32 +1,167 @@
+using DockManager.Dock;
+using Evritra.CertificateValidation;
 using System;
 using System.Data;
+using System.IO;
+using System.Xml;
 
 namespace DockManager.Firmware
 {
     // The parts of the log tool's ReadXML and FWCheck that only the service calls (FWUpdate).
-    // Their package reading and version check belong to the firmware job and are not written yet.
 
     public partial class ReadXML
     {
-        /// <summary>The packages of machineType in an online catalog (&lt;machinetype&gt;_&lt;os&gt;.xml), as DBFile rows.</summary>
+        /// <summary>
+        /// Reads an online catalog (&lt;machinetype&gt;_&lt;OS&gt;.xml in the dock's Packages folder) into a DBFile table: one
+        /// row for the newest firmware package (category Product or Advanced Firmware) whose package XML has been
+        /// downloaded beside the catalog, in &lt;package name&gt;\&lt;package name&gt;.xml.
+        /// </summary>
         public static DataSet GetMachineXMLDATA(string catalogPath, string machineType)
         {
-            throw new NotImplementedException(nameof(GetMachineXMLDATA));
+            var dsMachine = new DataSet();
+            DataTable dtMachine = DBFile();
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.Load(catalogPath);
+            string latestVersion = string.Empty;
+            foreach (XmlNode package in xmlDocument.SelectNodes("/packages/package[category='Product Firmware' or category='Advanced Firmware']"))
+            {
+                string location = package.SelectSingleNode("location").InnerText;
+                string fileName = location.Substring(location.LastIndexOfAny(new char[] { '/', '\\' }) + 1);
+                string localPath = Path.Combine(Path.GetDirectoryName(catalogPath), Path.GetFileNameWithoutExtension(fileName), fileName);
+                string version = GetFWVersion(localPath);
+                if (string.IsNullOrEmpty(version) || (latestVersion != string.Empty && FWCheck.CompareFWVersion(latestVersion, version) != -1))
+                {
+                    continue;
+                }
+                latestVersion = version;
+                dtMachine.Rows.Clear();
+                dtMachine.Rows.Add(location, fileName, localPath, package.SelectSingleNode("category").InnerText);
+            }
+            dsMachine.Tables.Add(dtMachine);
+            return dsMachine;
         }
 
-        /// <summary>The packages of machineType in a custom repository's database.xml, as DBFile rows.</summary>
+        /// <summary>
+        /// Reads a custom repository's database.xml (in the dock's Packages folder) into a DBFile table: one row for
+        /// the newest firmware package (description with " Firmware " or " FW ") listed for the machine type and
+        /// this OS; LocalPath is where its package XML is downloaded, &lt;package name&gt;\&lt;FileName&gt; beside database.xml.
+        /// </summary>
         public static DataSet GetDatabaseXMLData(string databasePath, string machineType)
         {
-            throw new NotImplementedException(nameof(GetDatabaseXMLData));
+            var dsDatabase = new DataSet();
+            DataTable dtDatabase = DBFile();
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.Load(databasePath);
+            string os = FWDownload.OperatingSystem == "Win11" ? "Windows 11" : FWDownload.OperatingSystem == "Win10" ? "Windows 10" : string.Empty;
+            string latestVersion = string.Empty;
+            foreach (XmlNode system in xmlDocument.SelectNodes("/Database/Package/SystemCompatibility/System[@mtm='" + machineType + "' and @os='" + os + "']"))
+            {
+                XmlNode package = system.ParentNode.ParentNode;
+                string description = package.Attributes["description"].Value;
+                string version = package.SelectSingleNode("Version").InnerText;
+                if ((!description.ToUpper().Contains(" FIRMWARE ") && !description.ToUpper().Contains(" FW "))
+                    || (latestVersion != string.Empty && FWCheck.CompareFWVersion(latestVersion, version) != -1))
+                {
+                    continue;
+                }
+                latestVersion = version;
+                string fileName = package.SelectSingleNode("FileName").InnerText;
+                dtDatabase.Rows.Clear();
+                dtDatabase.Rows.Add(package.SelectSingleNode("LocalPath").InnerText, fileName,
+                    Path.Combine(Path.GetDirectoryName(databasePath), Path.GetFileNameWithoutExtension(fileName), fileName), description);
+            }
+            dsDatabase.Tables.Add(dtDatabase);
+            return dsDatabase;
         }
     }
 
     public partial class FWCheck
     {
-        /// <summary>Runs the package's version tool and answers "...|update", "...|noupdate" or "nofwuinstaller".</summary>
+        /// <summary>
+        /// Checks a downloaded package against the attached dock. The package XML must be signed by a trusted
+        /// publisher and its installer must match the SHA-256 in its CRC (an installer that does not is deleted);
+        /// the package's detection command (_ExternalDetection, the firmware tool) must be trusted and end with the
+        /// return code the package lists. The dock's version (read with the tool's /ShowVer when the dock is not read
+        /// through its billboard, or when it is unknown) is then compared with the package version.
+        /// Returns "&lt;package version&gt;|update" or "&lt;package version&gt;|noupdate", "nofwuinstaller" when the tool is
+        /// missing, and an empty string when no check was done.
+        /// </summary>
         public static string ExecuteFirmwareVersionTool(DataSet firmwareData, string machineType, string localPath, int query_way, string FWversion, bool noShow)
         {
-            throw new NotImplementedException(nameof(ExecuteFirmwareVersionTool));
+            string result = string.Empty;
+            try
+            {
+                TrustStatus xmlStatus = new XMLFileValidator().GetTrustStatus(localPath);
+                if (xmlStatus != TrustStatus.Trusted)
+                {
+                    Logger.ErrorLogs(Constants.ExecuteFirmwareVersionTool, localPath + ": " + xmlStatus);
+                    return result;
+                }
+
+                if (!CalculateHashAndCompareCRC(firmwareData, machineType, localPath, Constants.Installer))
+                {
+                    foreach (DataRow row in firmwareData.Tables[0].Select(Constants.FileType + " = '" + Constants.Installer + "'"))
+                    {
+                        string fileName = row[Constants.NAME].ToString();
+                        string filePath = GetDirectoryName(localPath) + "\\" + fileName;
+                        if (File.Exists(filePath) && !CheckSumValue(localPath, fileName, row[Constants.CRC].ToString()))
+                        {
+                            File.Delete(filePath);
+                        }
+                    }
+                    Logger.ErrorLogs(Constants.ExecuteFirmwareVersionTool, localPath + ": the installer does not match the SHA-256 in the package; deleted.");
+                    return result;
+                }
+
+                // "command;rc;arguments"
+                string[] detection = ReadXML.GetExternalDetectionCMD(localPath, machineType).Split(';');
+                if (detection.Length < 3 || !File.Exists(detection[0]))
+                {
+                    Logger.ErrorLogs(Constants.ExecuteFirmwareVersionTool, "Firmware tool not found.");
+                    return Constants.NoFWUInstaller;
+                }
+                TrustStatus toolStatus = FileValidator.GetTrustStatus(detection[0]);
+                if (toolStatus != TrustStatus.Trusted)
+                {
+                    Logger.ErrorLogs(Constants.ExecuteFirmwareVersionTool, detection[0] + ": " + toolStatus);
+                    return result;
+                }
+
+                string packageVersion = ReadXML.GetFWVersion(localPath);
+                string detectionCode = GetProcessInfo.ProccessFirmware(detection[0], detection[2], Constants.WaitingTime1Minute, Constants.ExecuteFirmwareVersionTool);
+                if (detectionCode != detection[1])
+                {
+                    Logger.ErrorLogs(Constants.ExecuteFirmwareVersionTool, "Detection returned " + detectionCode + " instead of " + detection[1] + ": the package does not apply to the attached dock.");
+                    return packageVersion + Constants.NoUpdate;
+                }
+
+                if (query_way != 1 || string.IsNullOrEmpty(FWversion))
+                {
+                    if (!noShow)
+                    {
+                        MemoryMappedFileHelper.Instance.SendData((int)MemoryMappedFileHelper.COMMAND_CODE.CMD_CallingShowVer, 0, string.Empty);
+                    }
+                    string output = GetProcessInfo.ProccessFirmware(detection[0], Constants.SHOW_VER, Constants.WaitingTime1Minute, Constants.GenerateDockDevice);
+                    string toolVersion = ReadFWInfo(output, Constants.DOCK_VERSION).Trim();
+                    if (string.IsNullOrEmpty(toolVersion))
+                    {
+                        toolVersion = ReadFWInfo(output, Constants.DOCK_FW_VERSION).Trim();
+                    }
+                    if (!string.IsNullOrEmpty(toolVersion))
+                    {
+                        FWversion = toolVersion;
+                    }
+                }
+
+                result = packageVersion + (CompareFWVersion(FWversion, packageVersion) == -1 ? Constants.Update : Constants.NoUpdate);
+                Logger.ProcessLogs(Constants.ExecuteFirmwareVersionTool, "Dock version: " + FWversion + ", package version: " + packageVersion + ", " + result);
+            }
+            catch (Exception ex)
+            {
+                Logger.ErrorLogs(Constants.ExecuteFirmwareVersionTool, ex.ToString());
+                result = string.Empty;
+            }
+            return result;
         }
     }
 }
