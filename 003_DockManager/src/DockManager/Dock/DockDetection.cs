@@ -377,6 +377,8 @@ namespace DockManager.Dock
                     {
                         if (value == true && _MacAddressCloneEnabled == false)
                         {
+                            // EnableMacAddressClone reads MacAddressCloneEnabled: it sees the new value.
+                            _MacAddressCloneEnabled = value;
                             string modifiedMac = "";
                             EnableMacAddressClone(ref modifiedMac, 3);
 
@@ -392,6 +394,10 @@ namespace DockManager.Dock
                             }
                         }
                     }
+
+                    // Read again: the clone above saved its Source/Target/Original, which saving the copy
+                    // read before it would drop.
+                    configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
                     // The indexer assumes "EnableMacAddressClone" already exists in appSettings;
                     // if it is missing, this line throws after the clone has already been changed.
