@@ -36,7 +36,27 @@ static long file_size(const char *path)
     return n;
 }
 
-/* Polls the event file and delivers each new line to the registered callback. */
+typedef struct {
+    DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS recipient;
+    int resume;
+} Event;
+
+/* One event on a thread of its own that ends after it, as Windows calls back on a system thread
+   (a runtime that attached the thread to call managed code sees it leave). */
+static void *deliver(void *arg)
+{
+    Event *e = arg;
+    if (e->resume) {
+        e->recipient.Callback(e->recipient.Context, PBT_APMRESUMEAUTOMATIC, NULL);
+        e->recipient.Callback(e->recipient.Context, PBT_APMRESUMESUSPEND, NULL);
+    } else {
+        e->recipient.Callback(e->recipient.Context, PBT_APMSUSPEND, NULL);
+    }
+    free(e);
+    return NULL;
+}
+
+/* Polls the event file and delivers each new line to the registered callback, in order. */
 static void *watch(void *arg)
 {
     Registration *r = arg;
@@ -49,12 +69,15 @@ static void *watch(void *arg)
             while (fgets(line, sizeof line, f) && strchr(line, '\n')) {
                 r->offset = ftell(f);
                 line[strcspn(line, "\r\n")] = 0;
-                if (strcmp(line, "suspend") == 0) {
-                    r->recipient.Callback(r->recipient.Context, PBT_APMSUSPEND, NULL);
-                } else if (strcmp(line, "resume") == 0) {
-                    r->recipient.Callback(r->recipient.Context, PBT_APMRESUMEAUTOMATIC, NULL);
-                    r->recipient.Callback(r->recipient.Context, PBT_APMRESUMESUSPEND, NULL);
-                }
+                int resume = strcmp(line, "resume") == 0;
+                if (!resume && strcmp(line, "suspend") != 0) continue;
+                Event *e = malloc(sizeof *e);
+                if (!e) continue;
+                e->recipient = r->recipient;
+                e->resume = resume;
+                pthread_t thread;
+                if (pthread_create(&thread, NULL, deliver, e) != 0) { free(e); continue; }
+                pthread_join(thread, NULL);
             }
         }
         fclose(f);
