@@ -316,13 +316,13 @@ again.", Cancel = "Cancel",
         {
             string[] lines = content.Split(new string[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries); // 分割文本按行
 
-            if (lines.Length >= 1)
+            if (lines.Length >= 3)
             {
                 // 获取最新信息
                 softwareVersionModel.NewestVersion = String.IsNullOrEmpty(lines[0]) ? "--" : lines[0];
                 softwareVersionModel.DownloadUrl = lines[1];
                 downloadUrl = lines[1];
-                softwareVersionModel.ReleaseDate = lines[2] != "--" ? "--" : lines[2];
+                softwareVersionModel.ReleaseDate = lines[2] == "--" ? "--" : lines[2];
                 // 获取当前版本号
                 string version = System.Configuration.ConfigurationManager.AppSettings["Version"];
                 softwareVersionModel.CurrentVersion = String.IsNullOrEmpty(version) ? "--" : version;

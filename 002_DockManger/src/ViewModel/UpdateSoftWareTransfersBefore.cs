@@ -15,7 +15,7 @@ namespace DockManger.ViewModel
 
         public override DealMsgUIShowEnum UpdateSoftwareEnd()
         {
-            throw new NotImplementedException();
+            return SoftWareUpdateStatus == SOFTWAREUPDATESTATUS.UPDATE_SUCESS ? DealMsgUIShowEnum.Software_Update_Successfully : DealMsgUIShowEnum.Software_Update_Failed;
         }
 
         public override DealMsgUIShowEnum UpdateSoftwareing()
