@@ -420,6 +420,8 @@ int ProvisionFromString_Struct(const char *token, int length, NetworkConfigStruc
 {
     char cfg[1024];
     utf8(configfile, cfg, sizeof cfg);
-    if (!token || (int)strlen(token) != length) return TOKEN_INFO_ERR;
+    int chars = 0;   /* the length comes as a count of UTF-16 characters */
+    for (const unsigned char *u = (const unsigned char *)token; u && *u; u++) chars += ((*u & 0xC0) != 0x80) + (*u >= 0xF0);
+    if (!token || chars != length) return TOKEN_INFO_ERR;
     return provision(token, &config, bSave, cfg);
 }
