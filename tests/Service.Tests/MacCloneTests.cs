@@ -95,6 +95,7 @@ namespace Service.Tests
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DockKey))
                 key.SetValue("DeviceInstanceID", @"USB\VID_17EF&PID_A354\301A40AF5C21");
             long log = Machine.LogLength();
+            Machine.WaitUntil(() => !DockDetection.isDetecting);
             DockDetection.DetectDock();
             Assert.Equal("607D09AF5C21", DockDetection.ActiveDockDevice.dockDevice.DockId);
             // RefreshActiveDock has read the clone setting (off by the settings file).

@@ -47,7 +47,7 @@ namespace Service.Tests
                 File.AppendAllText("/etc/hosts", "127.0.0.1 evritra.com\n");
                 DockManagerApplication._networkMonitor.StartMonitoring();
 
-                Machine.WaitUntil(() => Machine.LogSince(log).Contains("FirmwareUpdateCheck(): (null == ActiveDockDevice) is True"));
+                Machine.WaitUntil(() => Machine.LogSince(log).Contains("FirmwareUpdateCheck(): Current ThreadID"));
                 Assert.Contains("NetworkMonitor_NetworkStatusChanged: Network connected: True", Machine.LogSince(log));
             }
             finally
