@@ -1,4 +1,4 @@
-// Stand-in for the dock's firmware tool (run from an extracted package): /ShowVer answers from the dock device file, /Update writes the package's firmware version there.
+// Stand-in for the dock's firmware tool (run from an extracted package): /ShowVer answers from the dock device file, /v writes it to a version file, /Update writes the package's firmware version there.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -66,6 +66,13 @@ static class DockFirmwareTool
             Console.WriteLine("SN = " + Text(dock, "SerialNumber"));
             return Success;
         }
+        if (command == "/v")
+        {
+            // The version file the log tool collects from the package folder.
+            File.WriteAllText(Path.Combine(dir, image["machine_type"] + "_VERSION.log"),
+                "Dock FW version: " + Text(dock, "FWVersion") + Environment.NewLine + "Package version: " + image["version"] + Environment.NewLine);
+            return Success;
+        }
         if (command == "/update")
         {
             dock["FWVersion"] = image["version"];
@@ -81,7 +88,7 @@ static class DockFirmwareTool
             Console.WriteLine("Dock firmware updated to " + image["version"] + (Array.IndexOf(args, "/r") > 0 ? " (no reconnect)" : "") + ".");
             return Success;
         }
-        Console.WriteLine("Usage: /ShowVer | /Update [/r]");
+        Console.WriteLine("Usage: /ShowVer | /v | /Update [/r]");
         return BadArguments;
     }
 
