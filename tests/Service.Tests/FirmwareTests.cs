@@ -109,6 +109,8 @@ namespace Service.Tests
             var update = JArray.Parse(File.ReadAllText(DockManagerProvider.DockManager.FULL_PATH)).Last;
             Assert.Equal(new[] { DockId, "1.0.15", "1.0.22", "Pass", "0 (Firmware update successful)" },
                 new[] { "DockId", "OldVersion", "NewVersion", "UpdateStatus", "ErrorCode" }.Select(p => (string)update[p]));
+            var info = JArray.Parse(File.ReadAllText(DockManagerProvider.DockInfo.FULL_PATH)).Single(d => (string)d["DockId"] == DockId);
+            Assert.Equal((string)update["FWUpdateDate"], (string)info["LastUpdateOn"]);
             var history = JArray.Parse(File.ReadAllText(CDockIdentifierHelper.FULL_PATH)).Single(d => (string)d["DockIdentifier"] == DockId);
             Assert.Equal("1.0.22", (string)history["FirmwareVersion"]);
         }
