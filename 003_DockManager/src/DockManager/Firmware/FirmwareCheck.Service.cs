@@ -1,4 +1,3 @@
-using DockManager.Dock;
 using Evritra.CertificateValidation;
 using System;
 using System.Data;
