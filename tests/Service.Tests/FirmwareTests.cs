@@ -115,6 +115,29 @@ namespace Service.Tests
             Assert.Equal("1.0.22", (string)history["FirmwareVersion"]);
         }
 
+        [Fact]
+        public void WindowCheckTellsTheWindowWithoutUpdating()
+        {
+            var channel = Machine.Receive(new MemoryMappedFileHelper(Machine.ServiceChannelFile));
+            Attach();
+
+            DockDetection.OnlyFirmwareCheck();
+
+            Machine.WaitUntil(() => channel.Any(m => m.code == (int)MemoryMappedFileHelper.COMMAND_CODE.CMD_FirmwareState && m.message == "0"));
+            Assert.Equal("1.0.15", DockVersion());
+        }
+
+        [Fact]
+        public void WindowUpdateUpdatesTheDock()
+        {
+            Settings("good", "YES");
+            Attach();
+
+            DockDetection.FirmwareUpdate();
+
+            Assert.Equal("1.0.22", DockVersion());
+        }
+
         /// <summary>Download (DownloadFWAsync) and check (ExecuteFWUpdateTool) for each repository form.</summary>
         [Theory]
         [InlineData("custom", true, "1.0.22|update", true)]
