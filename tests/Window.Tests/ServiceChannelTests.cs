@@ -53,6 +53,7 @@ namespace Window.Tests
 
             Assert.True(heard.TryTake(out var message, 5000));
             Assert.Equal(DealMsgUIShowEnum.Firmware_No_Need_Update, message);
+            File.Delete(file);
         }
 
         // ProcessFirmwareUpdateStatus: what the firmware page hears for each status of the service,

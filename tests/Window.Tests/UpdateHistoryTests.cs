@@ -18,7 +18,8 @@ namespace Window.Tests
         public void History_IsReadFromTheProviderRecordsOfTheReportedDock()
         {
             WpfStandIn.Use();
-            Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".json"));
+            string repository = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".json");
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", repository);
             Instrumentation.Publish(new History("2026-12-01 10:00:00", "1.0.10", "1.0.12", "Success", "US2M0A1B2C", "40B0", "SN40B0", "9C:EB:E8:5A:01:23", "0"));
             Instrumentation.Publish(new History("2026-12-02 10:00:00", "1.0.12", "1.0.22", "Failed", "", "40B0", "SN40B0", "", "5"));
             Instrumentation.Publish(new History("2026-12-03 10:00:00", "1.0.1", "1.0.2", "Success", "OTHERDOCK", "40AF", "SNOTHER", "00:11:22:33:44:55", "0"));
@@ -31,6 +32,7 @@ namespace Window.Tests
             Assert.Equal(new[] { "1.0.12", "Failed", "40B0", "5", "2026-12-02 10:00:00", "SN40B0" },
                 new[] { first.OldVersion, first.Status, first.DeviceModel, first.ErrorCode, first.DateUpdated, first.SerialNumber });
             Assert.True(UpdatesHistoryPageController.CheckIfUpdatesHistoryNotEmpty());
+            File.Delete(repository);
         }
     }
 }
