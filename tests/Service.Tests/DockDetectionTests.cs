@@ -19,8 +19,8 @@ namespace Service.Tests
     {
         private const string DockId = "US2M0A1B2C";
         private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        private readonly string machine = Path.Combine(Machine.Dir, "dock-machine.json");
-        private readonly string devices = Path.Combine(Machine.Dir, "dock-devices.json");
+        private readonly string machine = Path.Combine(Machine.Dir, "detection-machine.json");
+        private readonly string devices = Path.Combine(Machine.Dir, "detection-dock-devices.json");
 
         public DockDetectionTests()
         {
