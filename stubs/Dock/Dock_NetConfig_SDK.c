@@ -191,7 +191,7 @@ static int match_dock(const char *dock, void *ctx)
 /* Finds an attached dock (pid/vid -1 = any, sn NULL = any); the caller frees l->devices. */
 static const char *lookup(Lookup *l)
 {
-    char *machine = read_file(env_or("WMI_REPOSITORY", "/usr/share/Evritra/WmiStandIn/repository.json"));
+    char *machine = read_file(env_or("WMI_REPOSITORY", "/usr/share/wmi-repository/repository.json"));
     l->devices = read_file(device_file());
     l->machine = machine;
     l->found = NULL;
