@@ -31,14 +31,15 @@ namespace DockManger.DealHelper
             return _isProvisioning;
         }
         /// <summary>
-        /// Matching is exact and case-sensitive. "None", "NOTINIT", null and any unknown string all
+        /// Matching is exact and case-sensitive; the names are the service's ProvisioningStatus as it
+        /// reports the dock's provisioningStatus. "NONE", "NOTINIT", null and any unknown string all
         /// give NOT_PROVISIONED. "CONNECTED" maps to REGISTERED_SUCCESS, not to PROVISIONED.
         /// </summary>
         public static PROVISIONINGSTATUS GetPageEnumStatus(string message)
         {
             switch (message)
             {
-                case "None":
+                case "NONE":
                     return PROVISIONINGSTATUS.NOT_PROVISIONED;
                 case "NOTINIT":
                     return PROVISIONINGSTATUS.NOT_PROVISIONED;
@@ -83,6 +84,60 @@ namespace DockManger.DealHelper
             {
                 RegistryController.NotifyRegistry(DockCmdEnum.PROVISION_CODE_UI);
             });
+        }
+
+        /// <summary>
+        /// Leaves the settings for the next DockProvisioning in the registry value the service takes
+        /// on 231 (DockManagerApplication.PROVISION_PARAMETERS under the Application key).
+        /// </summary>
+        public static void SetProvisionParameters(NetConfig config)
+        {
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(DockManager.Constants.ApplicationRegistry))
+            {
+                key.SetValue(DockManager.DockManagerApplication.PROVISION_PARAMETERS, GetProvisionParameters(config));
+            }
+        }
+
+        /// <summary>
+        /// The settings in the "-Key value" form the service's Provision parses: the token file, the
+        /// network type and the settings that type needs (the same keys Provision reads for it).
+        /// Values are quoted so that they may hold spaces.
+        /// </summary>
+        public static string GetProvisionParameters(NetConfig config)
+        {
+            var parameters = new System.Text.StringBuilder();
+            Action<string, string> add = (key, value) => parameters.AppendFormat("-{0} \"{1}\" ", key, value ?? "");
+            add("ProvisionToken", config.tokenFile);
+            add("NetworkType", config.type.ToString());
+            switch ((INTERNET_CONNECT_TYPE)config.type)
+            {
+                case INTERNET_CONNECT_TYPE.LAN:
+                    break;
+                case INTERNET_CONNECT_TYPE.WPA2_OPEN:
+                    add("ssid", config.ssid);
+                    break;
+                case INTERNET_CONNECT_TYPE.WPA2_PERSONAL:
+                case INTERNET_CONNECT_TYPE.WPA3_PERSONAL:
+                case INTERNET_CONNECT_TYPE.WPA2_3_MIXED_MODE:
+                    add("ssid", config.ssid);
+                    add("password", config.password);
+                    break;
+                case INTERNET_CONNECT_TYPE.WPA2_ENTERPRISE_EAP_TLS:
+                case INTERNET_CONNECT_TYPE.WPA3_ENTERPRISE_ONLY_TLS:
+                case INTERNET_CONNECT_TYPE.WPA3_ENTERPRISE_192BIT_MODE_TLS:
+                    add("ssid", config.ssid);
+                    add("RootCA", config.rootCa);
+                    add("ClientCA", config.clientCa);
+                    add("ClientKey", config.clientCaKey);
+                    add("ClientKeyPassword", config.clientCaKeyPassword);
+                    break;
+                default: // PEAP and TTLS
+                    add("ssid", config.ssid);
+                    add("EAPUserIdentity", config.userName);
+                    add("EAPUserPassword", config.userPassword);
+                    break;
+            }
+            return parameters.ToString().TrimEnd();
         }
 
         /// <summary>
