@@ -12,6 +12,9 @@ namespace System.Windows
         /// <summary>The application object of this process, null until one is made.</summary>
         public static Application Current { get; private set; }
 
+        /// <summary>The application's resources (the window's "Language" texts).</summary>
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
+
         public void Shutdown()
         {
             Environment.Exit(0);
