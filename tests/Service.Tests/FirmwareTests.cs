@@ -55,6 +55,8 @@ namespace Service.Tests
             File.Copy(Path.Combine(Root, "stubs", "Dock", "sample-dock.json"), devices, true);
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
             Environment.SetEnvironmentVariable("DOCK_DEVICE_FILE", devices);
+            // The OS (Win11 in the sample machine) is read once; a test on a machine file without one may have read it.
+            typeof(FWDownload).GetField("OS_int", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
             Settings("good", "NO");
             // A network monitor left by an earlier start would run a firmware check of its own.
             DockManagerApplication._networkMonitor?.StopMonitoring();
