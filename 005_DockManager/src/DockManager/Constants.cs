@@ -96,7 +96,7 @@ namespace DockManager
         /// </summary>
         public const string FILEWATCHER_PATH = @"\Lenovo\DockManager\Config\";
         public const string FILELOGS_PATH = @"\Evritra\DockManager\Logs\";
-        public const string FILEPACKAGE_PATH = @"\Lenovo\DockManager\Packages";
+        public const string FILEPACKAGE_PATH = @"\Evritra\DockManager\Packages";
         public const string FILEWATCHER_HWFILENAME = "HWINFO.txt";
         public const string FILEWATCHER_FWFILENAME = "FWINFO.txt";
 
