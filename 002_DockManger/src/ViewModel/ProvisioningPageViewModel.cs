@@ -145,13 +145,17 @@ namespace DockManger.ViewModel
         private string reportedStatus;
 
         /// <summary>
-        /// The dock's provisioning state as the service reports it with the dock.
+        /// The dock's provisioning state as the service reports it with the dock; while this
+        /// window's attempt runs (GetProvisioningState) the page keeps the attempt's state.
         /// </summary>
         public override void RefreshOldData(DockDeviceInDockDetection message)
         {
             base.RefreshOldData(message);
             reportedStatus = message?.provisioningStatus;
-            ProvisioningStatus = DockProvisioningHelper.GetPageEnumStatus(reportedStatus);
+            if (!DockProvisioningHelper.GetProvisioningState())
+            {
+                ProvisioningStatus = DockProvisioningHelper.GetPageEnumStatus(reportedStatus);
+            }
         }
 
         private void RestoreHistoryProvisionState()
