@@ -10,6 +10,7 @@
 #include <ctype.h>
 #include <time.h>
 #include <unistd.h>
+#include "devicefile.h"
 
 /* The records as 003 declares them (Dock_Register_Provision_State, ProvisionStatus, NetworkConfigStruct). */
 typedef struct { uint8_t State_Code, State_Param1, State_Param2, State_Param3; } ProvisionState;
@@ -32,28 +33,6 @@ static int initialized, encryption;
 static volatile int busy, aborted;
 static char current_sn[64];   /* the dock FindDockDevice found */
 
-static char *read_file(const char *path)
-{
-    FILE *f = path ? fopen(path, "rb") : NULL;
-    if (!f) return NULL;
-    fseek(f, 0, SEEK_END);
-    long n = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    char *buf = malloc(n + 1);
-    if (buf && fread(buf, 1, n, f) != (size_t)n) { free(buf); buf = NULL; }
-    if (buf) buf[n] = 0;
-    fclose(f);
-    return buf;
-}
-
-static const char *env_or(const char *name, const char *fallback)
-{
-    const char *v = getenv(name);
-    return (v && *v) ? v : fallback;
-}
-
-static const char *device_file(void) { return env_or("DOCK_DEVICE_FILE", "/usr/share/Evritra/DockStandIn/dock-devices.json"); }
-
 static void side_file(char *out, size_t cap, const char *suffix) { snprintf(out, cap, "%s%s", device_file(), suffix); }
 
 /* UTF-16 (as Mono marshals CharSet.Unicode) to UTF-8; NULL gives "". */
@@ -71,66 +50,6 @@ static void utf8(const uint16_t *s, char *out, size_t cap)
     out[n] = 0;
 }
 
-/* ---- a small JSON reader for the device file ---- */
-static const char *ws(const char *p) { while (p && *p && isspace((unsigned char)*p)) p++; return p; }
-
-static const char *read_string(const char *p, char *out, size_t cap)
-{
-    size_t n = 0;
-    if (!p || *p != '"') return NULL;
-    for (p++; *p && *p != '"'; p++) {
-        char c = *p;
-        if (c == '\\') { p++; if (!*p) return NULL; c = *p == 'n' ? '\n' : *p == 't' ? '\t' : *p; }
-        if (out && n + 1 < cap) out[n++] = c;
-    }
-    if (out && cap) out[n] = 0;
-    return *p == '"' ? p + 1 : NULL;
-}
-
-static const char *skip_value(const char *p)
-{
-    p = ws(p);
-    if (!p || !*p) return NULL;
-    if (*p == '"') return read_string(p, NULL, 0);
-    if (*p == '{' || *p == '[') {
-        int depth = 0;
-        for (; *p; p++) {
-            if (*p == '"') { p = read_string(p, NULL, 0); if (!p) return NULL; p--; }
-            else if (*p == '{' || *p == '[') depth++;
-            else if ((*p == '}' || *p == ']') && --depth == 0) return p + 1;
-        }
-        return NULL;
-    }
-    while (*p && !strchr(",}] \t\r\n", *p)) p++;
-    return p;
-}
-
-/* The value of key in the object at p (on '{'), or NULL. */
-static const char *find_key(const char *p, const char *key)
-{
-    char name[64];
-    p = ws(p);
-    if (!p || *p != '{') return NULL;
-    p = ws(p + 1);
-    while (p && *p == '"') {
-        p = read_string(p, name, sizeof name);
-        p = ws(p);
-        if (!p || *p != ':') return NULL;
-        p = ws(p + 1);
-        if (strcmp(name, key) == 0) return p;
-        p = ws(skip_value(p));
-        if (p && *p == ',') p = ws(p + 1);
-    }
-    return NULL;
-}
-
-static void get_string(const char *obj, const char *key, char *out, size_t cap)
-{
-    const char *v = find_key(obj, key);
-    out[0] = 0;
-    if (v && *v == '"') read_string(v, out, cap);
-}
-
 /* Calls fn on each element of the array at p (on '['); stops when fn returns nonzero and returns that. */
 static int each(const char *p, int (*fn)(const char *item, void *ctx), void *ctx)
 {
@@ -141,30 +60,6 @@ static int each(const char *p, int (*fn)(const char *item, void *ctx), void *ctx
         if (r) return r;
         p = ws(skip_value(p));
         if (p && *p == ',') p = ws(p + 1);
-    }
-    return 0;
-}
-
-/* True when the machine file holds a device whose "DeviceID" is the billboard id (JSON doubles each backslash). */
-static int attached(const char *machine, const char *billboard)
-{
-    char esc[512];
-    size_t n = 0;
-    if (!machine || !*billboard) return 0;
-    esc[n++] = '"';
-    for (const char *s = billboard; *s && n + 3 < sizeof esc; s++) {
-        if (*s == '\\') esc[n++] = '\\';
-        esc[n++] = *s;
-    }
-    esc[n++] = '"';
-    esc[n] = 0;
-    for (const char *hit = strcasestr(machine, esc); hit; hit = strcasestr(hit + 1, esc)) {
-        const char *q = hit - 1;
-        while (q > machine && isspace((unsigned char)*q)) q--;
-        if (*q != ':') continue;
-        q--;
-        while (q > machine && isspace((unsigned char)*q)) q--;
-        if (q - machine >= 9 && strncasecmp(q - 9, "\"DeviceID\"", 10) == 0) return 1;
     }
     return 0;
 }
@@ -191,7 +86,7 @@ static int match_dock(const char *dock, void *ctx)
 /* Finds an attached dock (pid/vid -1 = any, sn NULL = any); the caller frees l->devices. */
 static const char *lookup(Lookup *l)
 {
-    char *machine = read_file(env_or("WMI_REPOSITORY", "/usr/share/wmi-repository/repository.json"));
+    char *machine = read_file(machine_file());
     l->devices = read_file(device_file());
     l->machine = machine;
     l->found = NULL;
