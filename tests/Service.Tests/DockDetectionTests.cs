@@ -18,17 +18,12 @@ namespace Service.Tests
     public class DockDetectionTests : IDisposable
     {
         private const string DockId = "US2M0A1B2C";
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
         private readonly string machine = Path.Combine(Machine.Dir, "detection-machine.json");
         private readonly string devices = Path.Combine(Machine.Dir, "detection-dock-devices.json");
 
         public DockDetectionTests()
         {
-            Machine.Init();
-            File.Copy(Path.Combine(Root, "stubs", "Wmi", "sample-machine.json"), machine, true);
-            File.Copy(Path.Combine(Root, "stubs", "Dock", "sample-dock.json"), devices, true);
-            Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
-            Environment.SetEnvironmentVariable("DOCK_DEVICE_FILE", devices);
+            Machine.UseSamples(machine, devices);
             // The firmware lookup on attach goes to this machine, never to the online repository.
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Constants.GeneralUserRegistry))
                 key.SetValue(Constants.RepositoryLocation, "http://127.0.0.1:9/");

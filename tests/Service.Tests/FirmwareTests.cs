@@ -32,7 +32,7 @@ namespace Service.Tests
                 Machine.Init();
                 // .ci/run makes the packages and their test certificates fresh; a first run without them makes them.
                 if (!Directory.Exists(Www))
-                    Process.Start("bash", Path.Combine(Root, "stubs", "FirmwareRepository", "make-repository.sh") + " --trust").WaitForExit();
+                    Process.Start("bash", Path.Combine(Machine.Root, "stubs", "FirmwareRepository", "make-repository.sh") + " --trust").WaitForExit();
                 server = Process.Start(new ProcessStartInfo("python3", $"-m http.server {new Uri(string.Format(Online, "")).Port} --bind 127.0.0.1 --directory \"{Www}\"") { UseShellExecute = false, RedirectStandardError = true });
                 Machine.WaitUntil(() => FWDownload.BrowseNetwork(string.Format(Online, "good") + Type + "_Win11.xml"));
             }
@@ -41,8 +41,7 @@ namespace Service.Tests
         }
 
         private const string Type = "40B0", DockId = "US2M0A1B2C";
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        private static readonly string Www = Path.Combine(Root, "stubs", "FirmwareRepository", "bin", "www");
+        private static readonly string Www = Path.Combine(Machine.Root, "stubs", "FirmwareRepository", "bin", "www");
         private static readonly string Online = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("FW_REPO_PORT") ?? "8707") + "/{0}/download.evritra.com/catalog/";
         private static readonly string Packages = Path.Combine(Logger.GetFilePath(), "Evritra", "DockManager", "Packages", Type);
         private readonly string machine = Path.Combine(Machine.Dir, "fw-machine.json");
@@ -50,11 +49,7 @@ namespace Service.Tests
 
         public FirmwareTests()
         {
-            Machine.Init();
-            File.Copy(Path.Combine(Root, "stubs", "Wmi", "sample-machine.json"), machine, true);
-            File.Copy(Path.Combine(Root, "stubs", "Dock", "sample-dock.json"), devices, true);
-            Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
-            Environment.SetEnvironmentVariable("DOCK_DEVICE_FILE", devices);
+            Machine.UseSamples(machine, devices);
             // The OS (Win11 in the sample machine) is read once; a test on a machine file without one may have read it.
             typeof(FWDownload).GetField("OS_int", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
             Settings("good", "NO");

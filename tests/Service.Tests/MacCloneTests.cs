@@ -18,7 +18,6 @@ namespace Service.Tests
     /// </summary>
     public class MacCloneTests : IDisposable
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
         private const string PolicyKey = @"SOFTWARE\Policies\Evritra\Dock Manager\User Settings\General";
         private const string DockKey = @"SYSTEM\CurrentControlSet\Control\Class\{4D36E972-E325-11CE-BFC1-08002BE10318}\0014";
         private readonly string machine = Path.Combine(Machine.Dir, "machine-40af.json");
@@ -32,7 +31,7 @@ namespace Service.Tests
         public MacCloneTests()
         {
             Machine.Init();
-            File.Copy(Path.Combine(Root, "stubs", "Wmi", "sample-machine-40af.json"), machine, true);
+            File.Copy(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine-40af.json"), machine, true);
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Constants.GeneralUserRegistry))
                 key.SetValue(Constants.RepositoryLocation, "http://127.0.0.1:9/");

@@ -24,6 +24,19 @@ namespace Service.Tests
 
         internal static void Init() { }
 
+        /// <summary>The repository's root folder (the stand-ins' sample files are under stubs/).</summary>
+        internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+
+        /// <summary>Copies the sample machine file and the dock's device file, and points the service at the copies.</summary>
+        internal static void UseSamples(string machine, string devices)
+        {
+            Init();
+            File.Copy(Path.Combine(Root, "stubs", "Wmi", "sample-machine.json"), machine, true);
+            File.Copy(Path.Combine(Root, "stubs", "Dock", "sample-dock.json"), devices, true);
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
+            Environment.SetEnvironmentVariable("DOCK_DEVICE_FILE", devices);
+        }
+
         /// <summary>The service's log file; tests read what was written after a given length.</summary>
         internal static string LogFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "DockManager", "Logs", "dockmgr.svc.log");
 

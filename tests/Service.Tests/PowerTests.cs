@@ -30,7 +30,6 @@ namespace Service.Tests
     /// </summary>
     public class PowerTests : IClassFixture<StartedService>
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
 
         public PowerTests(StartedService service)
         {
@@ -74,7 +73,7 @@ namespace Service.Tests
         private static string PowerMachine()
         {
             string machine = Path.Combine(Machine.Dir, "power-machine.json");
-            JObject root = JObject.Parse(File.ReadAllText(Path.Combine(Root, "stubs", "Wmi", "sample-machine.json")));
+            JObject root = JObject.Parse(File.ReadAllText(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine.json")));
             JArray power = (JArray)root["root\\wmi"]["MSPower_DeviceEnable"]["instances"];
             power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_3110\1S40BA000US4BA0D0CK_0", ["Active"] = true, ["Enable"] = true });
             power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_A354\301A40AF5C21_0", ["Active"] = true, ["Enable"] = true });
