@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Reflection;
 using DockManager;
 using DockManager.Dock;
 using Newtonsoft.Json.Linq;
@@ -81,28 +82,37 @@ namespace Service.Tests
             return machine;
         }
 
+        /// <summary>
+        /// DetectDock's lock: held while a test points the service at the power machine, so that a detection
+        /// the started service runs in the background (start, resume) does not toggle the same devices meanwhile.
+        /// </summary>
+        private static readonly object Detection = typeof(DockDetection).GetField("detect_lock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
         private static bool[] Enabled() =>
             new ManagementObjectSearcher(@"root\wmi", "SELECT * FROM MSPower_DeviceEnable").Get().Cast<ManagementBaseObject>().Select(o => (bool)o["Enable"]).ToArray();
 
         [Fact]
         public void FindDevicesTurnsTheDocksPowerManagementOffAndBackOn()
         {
-            Environment.SetEnvironmentVariable("WMI_REPOSITORY", PowerMachine());
-            try
+            lock (Detection)
             {
-                long log = Machine.LogLength();
+                Environment.SetEnvironmentVariable("WMI_REPOSITORY", PowerMachine());
+                try
+                {
+                    long log = Machine.LogLength();
 
-                DockDetection.FindDevicesFromDll("", "");
+                    DockDetection.FindDevicesFromDll("", "");
 
-                string text = Machine.LogSince(log);
-                int off = text.IndexOf(@"Changed power management for USB\VID_17EF&PID_310D\1S40B0000US2M0A1B2C_0 to False");
-                Assert.True(off >= 0);
-                Assert.True(text.IndexOf(@"Changed power management for USB\VID_17EF&PID_310D\1S40B0000US2M0A1B2C_0 to True") > off);
-                Assert.All(Enabled(), Assert.True);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
+                    string text = Machine.LogSince(log);
+                    int off = text.IndexOf(@"Changed power management for USB\VID_17EF&PID_310D\1S40B0000US2M0A1B2C_0 to False");
+                    Assert.True(off >= 0);
+                    Assert.True(text.IndexOf(@"Changed power management for USB\VID_17EF&PID_310D\1S40B0000US2M0A1B2C_0 to True") > off);
+                    Assert.All(Enabled(), Assert.True);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
+                }
             }
         }
 
@@ -113,22 +123,25 @@ namespace Service.Tests
         [InlineData("VID_17EF&PID_A354", 2)]
         public void PowerToggleCountsTheDocksDevices(string filter, int count)
         {
-            Environment.SetEnvironmentVariable("WMI_REPOSITORY", PowerMachine());
-            try
+            lock (Detection)
             {
-                Assert.True(DockDetection.ChangePowerManagement(filter, false, out int changed));
-                Assert.Equal(count, changed);
-                Assert.Equal(count, Enabled().Count(e => !e));
+                Environment.SetEnvironmentVariable("WMI_REPOSITORY", PowerMachine());
+                try
+                {
+                    Assert.True(DockDetection.ChangePowerManagement(filter, false, out int changed));
+                    Assert.Equal(count, changed);
+                    Assert.Equal(count, Enabled().Count(e => !e));
 
-                Assert.False(DockDetection.ChangePowerManagement(filter, false, out int again));
-                Assert.Equal(count, again);
+                    Assert.False(DockDetection.ChangePowerManagement(filter, false, out int again));
+                    Assert.Equal(count, again);
 
-                Assert.True(DockDetection.ChangePowerManagement(filter, true, out _));
-                Assert.All(Enabled(), Assert.True);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
+                    Assert.True(DockDetection.ChangePowerManagement(filter, true, out _));
+                    Assert.All(Enabled(), Assert.True);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
+                }
             }
         }
     }
