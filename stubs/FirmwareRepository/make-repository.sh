@@ -12,6 +12,7 @@
 # a backslash (the code ends the folder with one) escapes the next character.
 # --trust puts the test root into Mono's machine Trust store (removing test roots of earlier runs).
 set -euo pipefail
+shopt -s inherit_errexit
 here="$(cd "$(dirname "$0")" && pwd)"
 tools="$here/../FirmwareTools"
 out="${FW_REPO_DIR:-$here/bin/www}"
@@ -31,11 +32,10 @@ for chain in trusted untrusted; do
   q makecert -r -n "CN=$name Root" -sv $chain-root.pvk $chain-root.cer
   q makecert -n "CN=$name Signer" -iv $chain-root.pvk -ic $chain-root.cer -sv $chain.pvk -sky signature -eku 1.3.6.1.5.5.7.3.3 $chain.cer
   q cert2spc $chain.cer $chain-root.cer $chain.spc
-  q makecert -n "CN=$name Signer" -iv $chain-root.pvk -ic $chain-root.cer -sky signature -p12 $chain.p12 test
 done
 cp trusted-root.cer "$here/bin/root.cer"
 
-q mcs -out:signxml.exe -r:System.Security.dll "$tools/SignPackageXml.cs"
+q mcs -out:signxml.exe -r:System.Security.dll -r:Mono.Security.dll "$tools/SignPackageXml.cs"
 q mcs -out:dockfwu.exe -r:System.Web.Extensions.dll "$tools/DockFirmwareTool.cs"
 sign_exe() { if [ "$1" != unsigned ]; then q signcode -spc "$1.spc" -v "$1.pvk" "$2"; rm -f "$2.bak"; fi; }
 date_of() { [ "$1" = "$old" ] && echo 2026-03-01 || echo 2026-06-01; }
@@ -89,7 +89,7 @@ EOF
 </Package>
 EOF
   if [ "$signer" = unsigned ]; then cp "$work/$id.xml" "$pkg/$id.xml"
-  else q mono signxml.exe "$work/$id.xml" "$pkg/$id.xml" "$signer.p12" test; fi
+  else q mono signxml.exe "$work/$id.xml" "$pkg/$id.xml" "$signer.cer" "$signer.pvk"; fi
   echo "$id"
 }
 

@@ -1,5 +1,7 @@
 // Helper of the firmware repository stand-in (not a stand-in itself): signs a package XML the way the repository does,
-// an enveloped XML signature whose KeyInfo carries the signer's certificate. Usage: in.xml out.xml signer.p12 password
+// an enveloped XML signature whose KeyInfo carries the signer's certificate. Usage: in.xml out.xml signer.cer signer.pvk
+// The key is read from the .pvk, whose fields have fixed lengths; Mono drops a PKCS#12 key with a shorter field.
+using Mono.Security.Authenticode;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -10,8 +12,8 @@ static class SignPackageXml
     {
         var doc = new XmlDocument { PreserveWhitespace = true };
         doc.Load(args[0]);
-        var cert = new X509Certificate2(args[2], args[3], X509KeyStorageFlags.Exportable);
-        var signed = new SignedXml(doc) { SigningKey = cert.PrivateKey };
+        var cert = new X509Certificate2(args[2]);
+        var signed = new SignedXml(doc) { SigningKey = PrivateKey.CreateFromFile(args[3]).RSA };
         var reference = new Reference("");
         reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
         signed.AddReference(reference);
