@@ -57,12 +57,15 @@ namespace Service.Tests
         /// <summary>Edits the machine file: removes the instances matching a device, adds others to Win32_PnPEntity.</summary>
         private void EditMachine(Func<JObject, bool> remove, params JObject[] add)
         {
-            var json = JObject.Parse(File.ReadAllText(machine));
-            foreach (var device in json.SelectTokens("$..instances[*]").OfType<JObject>().Where(remove).ToList())
-                device.Remove();
-            foreach (var device in add)
-                ((JArray)json["root\\cimv2"]["Win32_PnPEntity"]["instances"]).Add(device);
-            File.WriteAllText(machine, json.ToString());
+            Machine.EditFile(machine, text =>
+            {
+                var json = JObject.Parse(text);
+                foreach (var device in json.SelectTokens("$..instances[*]").OfType<JObject>().Where(remove).ToList())
+                    device.Remove();
+                foreach (var device in add)
+                    ((JArray)json["root\\cimv2"]["Win32_PnPEntity"]["instances"]).Add(device);
+                return json.ToString();
+            });
         }
 
         private static bool Of40B0Dock(JObject device) =>

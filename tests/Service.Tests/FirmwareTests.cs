@@ -165,7 +165,7 @@ namespace Service.Tests
             if (dockVersion == null)
                 Directory.Delete(Path.Combine(Packages, "40B0_fw_1022", "40B0_fw_1022"), true);
             if (!attached)
-                File.WriteAllText(machine, File.ReadAllText(machine).Replace(@"PID_310D\\1S40B0000US2M0A1B2C", "PID_310D\\\\gone"));
+                Machine.EditFile(machine, text => text.Replace(@"PID_310D\\1S40B0000US2M0A1B2C", "PID_310D\\\\gone"));
 
             Assert.Equal(expected, FWCheck.ExecuteFirmwareVersionTool(ReadXML.GetFirmwareXMLData(xml, Type), Type, xml, 1, dockVersion ?? "1.0.15", true));
         }

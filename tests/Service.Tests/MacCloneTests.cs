@@ -31,7 +31,7 @@ namespace Service.Tests
         public MacCloneTests()
         {
             Machine.Init();
-            File.Copy(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine-40af.json"), machine, true);
+            Machine.EditFile(machine, _ => File.ReadAllText(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine-40af.json")));
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Constants.GeneralUserRegistry))
                 key.SetValue(Constants.RepositoryLocation, "http://127.0.0.1:9/");
@@ -81,11 +81,14 @@ namespace Service.Tests
 
         private void Add(string cls, string instanceName)
         {
-            JObject root = JObject.Parse(File.ReadAllText(machine));
-            JObject ns = (JObject)root["root\\wmi"];
-            if (ns[cls] == null) ns[cls] = new JObject { ["instances"] = new JArray() };
-            ((JArray)ns[cls]["instances"]).Add(new JObject { ["InstanceName"] = instanceName, ["Active"] = true });
-            File.WriteAllText(machine, root.ToString());
+            Machine.EditFile(machine, text =>
+            {
+                JObject root = JObject.Parse(text);
+                JObject ns = (JObject)root["root\\wmi"];
+                if (ns[cls] == null) ns[cls] = new JObject { ["instances"] = new JArray() };
+                ((JArray)ns[cls]["instances"]).Add(new JObject { ["InstanceName"] = instanceName, ["Active"] = true });
+                return root.ToString();
+            });
         }
 
         [Fact]
@@ -139,16 +142,19 @@ namespace Service.Tests
         [InlineData("bluetooth-only", "F4B3010203BB")]
         public void CloneTakesTheMacOfTheChosenBuiltInAdapter(string variant, string mac)
         {
-            JObject root = JObject.Parse(File.ReadAllText(machine));
-            JArray adapters = (JArray)root["root\\cimv2"]["Win32_NetworkAdapter"]["instances"];
-            JObject wired = (JObject)adapters[1];
-            if (variant == "faster-wired")
-                adapters.Add(new JObject(wired.Properties()) { ["Name"] = "Realtek PCIe GbE Family Controller", ["Index"] = 5, ["MACAddress"] = "00:11:22:33:44:AA", ["Speed"] = 2500000000, ["PNPDeviceID"] = @"PCI\VEN_10EC&DEV_8125\01" });
-            if (variant == "wifi-only" || variant == "bluetooth-only")
-                wired.Remove();
-            if (variant == "bluetooth-only")
-                adapters[1].Replace(new JObject(wired.Properties()) { ["Name"] = "Bluetooth Device (Personal Area Network)", ["Index"] = 6, ["MACAddress"] = "F4:B3:01:02:03:BB", ["PNPDeviceID"] = @"BTH\MS_BTHPAN\7&1" });
-            File.WriteAllText(machine, root.ToString());
+            Machine.EditFile(machine, text =>
+            {
+                JObject root = JObject.Parse(text);
+                JArray adapters = (JArray)root["root\\cimv2"]["Win32_NetworkAdapter"]["instances"];
+                JObject wired = (JObject)adapters[1];
+                if (variant == "faster-wired")
+                    adapters.Add(new JObject(wired.Properties()) { ["Name"] = "Realtek PCIe GbE Family Controller", ["Index"] = 5, ["MACAddress"] = "00:11:22:33:44:AA", ["Speed"] = 2500000000, ["PNPDeviceID"] = @"PCI\VEN_10EC&DEV_8125\01" });
+                if (variant == "wifi-only" || variant == "bluetooth-only")
+                    wired.Remove();
+                if (variant == "bluetooth-only")
+                    adapters[1].Replace(new JObject(wired.Properties()) { ["Name"] = "Bluetooth Device (Personal Area Network)", ["Index"] = 6, ["MACAddress"] = "F4:B3:01:02:03:BB", ["PNPDeviceID"] = @"BTH\MS_BTHPAN\7&1" });
+                return root.ToString();
+            });
             Policy("YES");
             DockDetection.ActiveDockDevice = new DockDetection.DockDeviceInDockDetection { dockDevice = new DockManager.WMI.WMIProvider.DockDevice { MachineType = "40AF", DockId = "607D09AF5C21" } };
 

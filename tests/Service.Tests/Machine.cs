@@ -31,10 +31,26 @@ namespace Service.Tests
         internal static void UseSamples(string machine, string devices)
         {
             Init();
-            File.Copy(Path.Combine(Root, "stubs", "Wmi", "sample-machine.json"), machine, true);
+            EditFile(machine, _ => File.ReadAllText(Path.Combine(Root, "stubs", "Wmi", "sample-machine.json")));
             File.Copy(Path.Combine(Root, "stubs", "Dock", "sample-dock.json"), devices, true);
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
             Environment.SetEnvironmentVariable("DOCK_DEVICE_FILE", devices);
+        }
+
+        /// <summary>
+        /// Changes a machine file under the WMI stand-in's lock file (its path + ".lock"), so that a service thread still at
+        /// work from an earlier test neither overwrites the change nor reads it half written.
+        /// </summary>
+        internal static void EditFile(string path, Func<string, string> change)
+        {
+            FileStream held = null;
+            while (held == null)
+            {
+                try { held = new FileStream(path + ".lock", FileMode.CreateNew, FileAccess.Write, FileShare.None); }
+                catch (IOException) { Thread.Sleep(10); }
+            }
+            try { File.WriteAllText(path, change(File.Exists(path) ? File.ReadAllText(path) : "")); }
+            finally { held.Dispose(); File.Delete(path + ".lock"); }
         }
 
         /// <summary>The service's log file; tests read what was written after a given length.</summary>

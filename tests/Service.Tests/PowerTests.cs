@@ -74,11 +74,14 @@ namespace Service.Tests
         private static string PowerMachine()
         {
             string machine = Path.Combine(Machine.Dir, "power-machine.json");
-            JObject root = JObject.Parse(File.ReadAllText(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine.json")));
-            JArray power = (JArray)root["root\\wmi"]["MSPower_DeviceEnable"]["instances"];
-            power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_3110\1S40BA000US4BA0D0CK_0", ["Active"] = true, ["Enable"] = true });
-            power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_A354\301A40AF5C21_0", ["Active"] = true, ["Enable"] = true });
-            File.WriteAllText(machine, root.ToString());
+            Machine.EditFile(machine, _ =>
+            {
+                JObject root = JObject.Parse(File.ReadAllText(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine.json")));
+                JArray power = (JArray)root["root\\wmi"]["MSPower_DeviceEnable"]["instances"];
+                power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_3110\1S40BA000US4BA0D0CK_0", ["Active"] = true, ["Enable"] = true });
+                power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_A354\301A40AF5C21_0", ["Active"] = true, ["Enable"] = true });
+                return root.ToString();
+            });
             return machine;
         }
 
