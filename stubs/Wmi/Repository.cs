@@ -42,15 +42,20 @@ namespace System.Management
             return path.Trim('\\');
         }
 
-        public static T Read<T>(Func<JObject, T> read) => Locked(() => read(Load()));
+        // The file is named once per operation: WMI_REPOSITORY may change meanwhile.
+        public static T Read<T>(Func<JObject, T> read)
+        {
+            var path = FilePath;
+            return Locked(path, () => read(Load(path)));
+        }
 
         public static T Update<T>(Func<JObject, T> change)
         {
-            return Locked(() =>
+            var path = FilePath;
+            return Locked(path, () =>
             {
-                var root = Load();
+                var root = Load(path);
                 var result = change(root);
-                var path = FilePath;
                 var dir = Path.GetDirectoryName(Path.GetFullPath(path));
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 File.WriteAllText(path, root.ToString(Formatting.Indented));
@@ -58,9 +63,8 @@ namespace System.Management
             });
         }
 
-        private static JObject Load()
+        private static JObject Load(string path)
         {
-            var path = FilePath;
             if (!File.Exists(path)) return new JObject();
             var text = File.ReadAllText(path);
             if (string.IsNullOrWhiteSpace(text)) return new JObject();
@@ -87,9 +91,9 @@ namespace System.Management
         }
 
         /// <summary>Cross-process lock: a lock file created exclusively beside the repository.</summary>
-        private static T Locked<T>(Func<T> action)
+        private static T Locked<T>(string path, Func<T> action)
         {
-            var lockPath = FilePath + ".lock";
+            var lockPath = path + ".lock";
             var dir = Path.GetDirectoryName(Path.GetFullPath(lockPath));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             var started = DateTime.UtcNow;
