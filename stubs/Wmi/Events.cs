@@ -58,7 +58,7 @@ namespace System.Management
                     var events = new List<ManagementBaseObject>();
                     if (!deletion)
                         events.AddRange(now.Where(p => !seen.ContainsKey(p.Key)).Select(p => Wrap(creation ? "__InstanceCreationEvent" : null, p.Value)));
-                    if (deletion)
+                    else
                         events.AddRange(seen.Where(p => !now.ContainsKey(p.Key)).Select(p => Wrap("__InstanceDeletionEvent", p.Value)));
                     seen = now;
                     foreach (var e in events.Where(wql.Where))

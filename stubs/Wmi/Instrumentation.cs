@@ -87,23 +87,33 @@ namespace System.Management.Instrumentation
         /// <summary>True when every published class of the assembly is defined in its namespace.</summary>
         public static bool IsAssemblyRegistered(Assembly assemblyToRegister)
         {
-            var ns = NamespaceOf(assemblyToRegister);
-            return Repository.Read(root => Classes(assemblyToRegister).All(t => Repository.Class(root, ns, t.Name) != null));
+            return Repository.Read(root => Registered(root, assemblyToRegister));
         }
 
         /// <summary>Defines the assembly's classes (with their property types) in its namespace.</summary>
         public static void RegisterAssembly(Assembly assemblyToRegister)
         {
-            var ns = NamespaceOf(assemblyToRegister);
             Repository.Update(root =>
             {
-                foreach (var type in Classes(assemblyToRegister))
-                {
-                    var cls = Repository.Class(root, ns, type.Name, create: true);
-                    cls["types"] = new JObject(Members(type).Select(m => new JProperty(m.Name, CimType(TypeOf(m)))));
-                }
+                Define(root, assemblyToRegister);
                 return 0;
             });
+        }
+
+        private static bool Registered(JObject root, Assembly assembly)
+        {
+            var ns = NamespaceOf(assembly);
+            return Classes(assembly).All(t => Repository.Class(root, ns, t.Name) != null);
+        }
+
+        private static void Define(JObject root, Assembly assembly)
+        {
+            var ns = NamespaceOf(assembly);
+            foreach (var type in Classes(assembly))
+            {
+                var cls = Repository.Class(root, ns, type.Name, create: true);
+                cls["types"] = new JObject(Members(type).Select(m => new JProperty(m.Name, CimType(TypeOf(m)))));
+            }
         }
 
         internal static JObject ToJson(object instance, string id)
@@ -124,12 +134,12 @@ namespace System.Management.Instrumentation
         public static void Publish(object instanceData)
         {
             var assembly = instanceData.GetType().Assembly;
-            if (!IsAssemblyRegistered(assembly)) RegisterAssembly(assembly);
             var id = ids.GetValue(instanceData, _ => Guid.NewGuid().ToString());
             var json = ToJson(instanceData, id);
             var ns = NamespaceOf(assembly);
             Repository.Update(root =>
             {
+                if (!Registered(root, assembly)) Define(root, assembly);
                 var list = (JArray)Repository.Class(root, ns, instanceData.GetType().Name, create: true)["instances"];
                 var old = list.OfType<JObject>().FirstOrDefault(i => i["__InstanceId"]?.ToString() == id);
                 if (old != null) old.Replace(json); else list.Add(json);

@@ -36,8 +36,7 @@ namespace System.Management
         /// <summary>Fails like WMI's "Invalid namespace" when the repository does not hold the namespace.</summary>
         public void Connect()
         {
-            if (!Repository.Read(root => Repository.Exists(root, Path)))
-                throw new ManagementException("Invalid namespace " + Path);
+            Repository.Read(root => { Repository.RequireNamespace(root, Path); return 0; });
             IsConnected = true;
         }
     }
@@ -258,9 +257,11 @@ namespace System.Management
         }
 
         public ManagementObjectCollection GetInstances() =>
-            new ManagementObjectCollection(Repository.Read(root => Repository.Exists(root, Namespace)
-                ? Repository.Instances(root, Namespace, ClassName)
-                : throw new ManagementException("Invalid namespace " + Namespace)));
+            new ManagementObjectCollection(Repository.Read(root =>
+            {
+                Repository.RequireNamespace(root, Namespace);
+                return Repository.Instances(root, Namespace, ClassName);
+            }));
     }
 
     public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
@@ -292,7 +293,7 @@ namespace System.Management
             var wql = Wql.Parse(Query.QueryString);
             return new ManagementObjectCollection(Repository.Read(root =>
             {
-                if (!Repository.Exists(root, Scope.Path)) throw new ManagementException("Invalid namespace " + Scope.Path);
+                Repository.RequireNamespace(root, Scope.Path);
                 return wql.Run(root, Scope.Path);
             }));
         }

@@ -56,8 +56,7 @@ namespace System.Management
             {
                 var root = Load(path);
                 var result = change(root);
-                var dir = Path.GetDirectoryName(Path.GetFullPath(path));
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                // Locked has made the folder for the lock file beside this one.
                 File.WriteAllText(path, root.ToString(Formatting.Indented));
                 return result;
             });
@@ -128,6 +127,12 @@ namespace System.Management
 
         public static JProperty Find(JObject parent, string name) =>
             parent.Properties().FirstOrDefault(p => string.Equals(NormalizeNamespace(p.Name), NormalizeNamespace(name), StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>Fails like WMI's "Invalid namespace" when the repository does not hold the namespace.</summary>
+        public static void RequireNamespace(JObject root, string ns)
+        {
+            if (!Exists(root, ns)) throw new ManagementException("Invalid namespace " + ns);
+        }
 
         /// <summary>root\cimv2 and root\wmi exist on every machine; other namespaces once something created them.</summary>
         public static bool Exists(JObject root, string ns) =>
