@@ -46,9 +46,9 @@ package() {
   local dir="$1" mt="$2" ver="$3" signer="$4" id="${2}_fw_${3//./}"
   local pkg="$dir/$id" stage="$work/$signer-$id"
   mkdir -p "$pkg" "$stage"
-  cp dockfwu.exe "$stage/"; sign_exe "$signer" "$stage/dockfwu.exe"
-  printf 'machine_type=%s\nversion=%s\n' "$mt" "$ver" > "$stage/firmware.img"
   if [ ! -f "$stage/$id.exe" ]; then
+    cp dockfwu.exe "$stage/"; sign_exe "$signer" "$stage/dockfwu.exe"
+    printf 'machine_type=%s\nversion=%s\n' "$mt" "$ver" > "$stage/firmware.img"
     (cd "$stage" && q mcs -out:"$id.exe" -resource:dockfwu.exe -resource:firmware.img "$tools/PackageExtractor.cs")
     sign_exe "$signer" "$stage/$id.exe"
   fi
@@ -93,6 +93,7 @@ EOF
   echo "$id"
 }
 
+db=""
 for mt in $types; do
   for form in good badsha unsigned untrusted; do
     base="$out/$form/download.evritra.com"
@@ -109,7 +110,6 @@ for mt in $types; do
     for os in Win10 Win11; do printf '<?xml version="1.0" encoding="UTF-8"?>\n<packages>\n%s</packages>\n' "$entries" > "$base/catalog/${mt}_$os.xml"; done
   done
 
-  db=""
   for ver in $old $new; do
     id=$(package "$out/custom" "$mt" "$ver" trusted)
     db+="  <Package id=\"$id\" name=\"$id\" description=\"Evritra $mt Dock Firmware for Windows\">
@@ -123,11 +123,9 @@ for mt in $types; do
     </SystemCompatibility>
   </Package>"$'\n'
   done
-  printf '<?xml version="1.0" encoding="UTF-8"?>\n<Database version="1">\n%s</Database>\n' "$db" > "$out/custom/database.xml.$mt"
 done
 # one database.xml for every machine type
-{ printf '<?xml version="1.0" encoding="UTF-8"?>\n<Database version="1">\n'; for f in "$out"/custom/database.xml.*; do sed '1,2d;$d' "$f"; done; printf '</Database>\n'; } > "$out/custom/database.xml"
-rm -f "$out"/custom/database.xml.*
+printf '<?xml version="1.0" encoding="UTF-8"?>\n<Database version="1">\n%s</Database>\n' "$db" > "$out/custom/database.xml"
 
 if [ "${1:-}" = --trust ]; then
   for hash in $(certmgr -list -c -m Trust </dev/null | awk '/Subject Name:/ {s=$0} /Unique Hash:/ && s ~ /CN=Evritra Dock Test Root/ {print $3}'); do
