@@ -33,7 +33,7 @@ static class DockFirmwareTool
         }
 
         string deviceFile = Env("DOCK_DEVICE_FILE", "/usr/share/Evritra/DockStandIn/dock-devices.json");
-        string machineFile = Env("WMI_REPOSITORY", "/usr/share/Evritra/WmiStandIn/repository.json");
+        string machineFile = Env("WMI_REPOSITORY", "/usr/share/wmi-repository/repository.json");
         var json = new JavaScriptSerializer();
         var devices = File.Exists(deviceFile) ? json.DeserializeObject(File.ReadAllText(deviceFile)) as Dictionary<string, object> : null;
         string machine = File.Exists(machineFile) ? File.ReadAllText(machineFile) : "";
