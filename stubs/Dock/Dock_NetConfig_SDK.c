@@ -50,20 +50,6 @@ static void utf8(const uint16_t *s, char *out, size_t cap)
     out[n] = 0;
 }
 
-/* Calls fn on each element of the array at p (on '['); stops when fn returns nonzero and returns that. */
-static int each(const char *p, int (*fn)(const char *item, void *ctx), void *ctx)
-{
-    p = ws(p);
-    if (!p || *p != '[') return 0;
-    for (p = ws(p + 1); p && *p && *p != ']'; ) {
-        int r = fn(p, ctx);
-        if (r) return r;
-        p = ws(skip_value(p));
-        if (p && *p == ',') p = ws(p + 1);
-    }
-    return 0;
-}
-
 /* ---- the attached dock ---- */
 typedef struct { const char *machine; int pid, vid; const char *sn; char *devices; const char *found; } Lookup;
 

@@ -67,42 +67,39 @@ static int32_t fw_word(const char *version)
     return (int32_t)strtol(hex, NULL, 16);
 }
 
+typedef struct { const char *filter; char *machine; DockDeviceInDLL *out; int found; } Listing;
+
+/* Adds the dock to the listing when its machine type passes the filter and it is attached; stops at MAX_DOCKS. */
+static int list_dock(const char *p, void *ctx)
+{
+    Listing *l = ctx;
+    char machineType[128], key[5], billboard[256], text[128];
+    get_string(p, "MachineType", machineType, sizeof machineType);
+    get_string(p, "Billboard", billboard, sizeof billboard);
+    machine_type_key(machineType, key);
+    if (in_filter(l->filter, key) && attached(l->machine, billboard)) {
+        DockDeviceInDLL *d = &l->out[l->found++];
+        put_utf16(d->MachineType, 100, machineType);
+        get_string(p, "SerialNumber", text, sizeof text); put_utf16(d->SerialNumber, 25, text);
+        get_string(p, "FWVersion", text, sizeof text); d->FWVersion = fw_word(text);
+        get_string(p, "idVendor", text, sizeof text); d->idVendor = (int32_t)strtol(text, NULL, 16);
+        get_string(p, "idProduct", text, sizeof text); d->idProduct = (int32_t)strtol(text, NULL, 16);
+        get_string(p, "ContainerID", text, sizeof text); put_utf16(d->ContainerID, 40, text);
+        get_string(p, "LANFriendlyName", text, sizeof text); put_utf16(d->LANFriendlyName, 50, text);
+        get_string(p, "DockId", text, sizeof text); put_utf16(d->DockId, 25, text);
+    }
+    return l->found == MAX_DOCKS;
+}
+
 int FindDevices(const char *filter, DockDeviceInDLL *pDockDevice, int *count)
 {
     char *devices = read_file(device_file());
-    char *machine = read_file(machine_file());
-    int found = 0;
-    const char *p = devices ? find_key(devices, "docks") : NULL;
-
-    if (p && *p == '[') {
-        p = ws(p + 1);
-        while (*p == '{' && found < MAX_DOCKS) {
-            char machineType[128], key[5], billboard[256], text[128];
-            get_string(p, "MachineType", machineType, sizeof machineType);
-            get_string(p, "Billboard", billboard, sizeof billboard);
-            machine_type_key(machineType, key);
-            if (in_filter(filter, key) && attached(machine, billboard)) {
-                DockDeviceInDLL *d = &pDockDevice[found++];
-                put_utf16(d->MachineType, 100, machineType);
-                get_string(p, "SerialNumber", text, sizeof text); put_utf16(d->SerialNumber, 25, text);
-                get_string(p, "FWVersion", text, sizeof text); d->FWVersion = fw_word(text);
-                get_string(p, "idVendor", text, sizeof text); d->idVendor = (int32_t)strtol(text, NULL, 16);
-                get_string(p, "idProduct", text, sizeof text); d->idProduct = (int32_t)strtol(text, NULL, 16);
-                get_string(p, "ContainerID", text, sizeof text); put_utf16(d->ContainerID, 40, text);
-                get_string(p, "LANFriendlyName", text, sizeof text); put_utf16(d->LANFriendlyName, 50, text);
-                get_string(p, "DockId", text, sizeof text); put_utf16(d->DockId, 25, text);
-            }
-            p = skip_value(p);
-            if (!p) break;
-            p = ws(p);
-            if (*p == ',') p = ws(p + 1);
-        }
-    }
-
-    *count = found;
+    Listing l = { filter, read_file(machine_file()), pDockDevice, 0 };
+    if (devices) each(find_key(devices, "docks"), list_dock, &l);
+    *count = l.found;
     free(devices);
-    free(machine);
-    return found > 0;
+    free(l.machine);
+    return l.found > 0;
 }
 
 /* The records live in the caller's buffer, which the caller frees: nothing is held here. */

@@ -121,6 +121,20 @@ static const char *find_key(const char *p, const char *key)
     return NULL;
 }
 
+/* Calls fn on each element of the array at p (on '['); stops when fn returns nonzero and returns that. */
+static int each(const char *p, int (*fn)(const char *item, void *ctx), void *ctx)
+{
+    p = ws(p);
+    if (!p || *p != '[') return 0;
+    for (p = ws(p + 1); p && *p && *p != ']'; ) {
+        int r = fn(p, ctx);
+        if (r) return r;
+        p = ws(skip_value(p));
+        if (p && *p == ',') p = ws(p + 1);
+    }
+    return 0;
+}
+
 static void get_string(const char *obj, const char *key, char *out, size_t cap)
 {
     const char *v = find_key(obj, key);
