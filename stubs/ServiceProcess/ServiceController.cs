@@ -23,8 +23,7 @@ namespace System.ServiceProcess
             {
                 if (status == null)
                 {
-                    if (!ServiceRecord.Installed(ServiceName))
-                        throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
+                    EnsureInstalled();
                     status = ServiceRecord.IsRunning(ServiceName) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
                 }
                 return status.Value;
@@ -37,10 +36,15 @@ namespace System.ServiceProcess
 
         public void Stop() => Control(ServiceRecord.StopRequest);
 
-        private void Control(string request)
+        private void EnsureInstalled()
         {
             if (!ServiceRecord.Installed(ServiceName))
                 throw new InvalidOperationException($"Service {ServiceName} was not found on computer '.'.");
+        }
+
+        private void Control(string request)
+        {
+            EnsureInstalled();
             if (!ServiceRecord.IsRunning(ServiceName))
                 throw new InvalidOperationException($"Cannot control {ServiceName} service on computer '.'.");
             ServiceRecord.Send(ServiceName, request);
