@@ -9,11 +9,9 @@ namespace Evritra_DockManager.Controllers
     /// </summary>
     internal static class RegistryController
     {
-        private const string SERVICE_NAME = "dockmgr.svc.exe";
-
         public static void NotifyRegistry(DockCmdEnum command)
         {
-            using (var serviceController = new ServiceController(SERVICE_NAME))
+            using (var serviceController = new ServiceController(DockManager.DockManagerApplication.SERVICE_NAME))
             {
                 serviceController.ExecuteCommand((int)command);
             }

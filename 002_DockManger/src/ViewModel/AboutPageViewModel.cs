@@ -15,7 +15,6 @@ using DockManger.DealHelper;
 using DockManger.Model;
 using DockManger.Mvvmlight;
 using DockManger.ProxyData;
-using DockManger.ProxyDll;
 using DrawingColor = System.Drawing.Color;
 using DrawingBrush = System.Windows.Media.Brush;
 

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using DockManger.Data;
@@ -12,7 +11,7 @@ namespace DockManger.ViewModel
     /// The main window: the left menu, the message box of the page shown, and the messages that
     /// move the frame or bring the window to the front.
     /// </summary>
-    internal class MainWindowViewModel : INotifyPropertyChanged, IModelUIRefresh
+    internal class MainWindowViewModel : ModelBase
     {
         private bool dockAttached;
 
@@ -38,13 +37,6 @@ namespace DockManger.ViewModel
                 Action = msg => ShowWindow(),
                 ActionObj = this
             }, DealMsgShowWindowHandleEnum.SHOWNORMAL);
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        private void OnPropertyChanged(string propertyName)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         private PageBaseViewModel msgPageViewModel;
@@ -106,11 +98,6 @@ namespace DockManger.ViewModel
                 }
                 window.Activate();
             }));
-        }
-
-        public void RefreshUI()
-        {
-            OnPropertyChanged(string.Empty);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Windows.Input;
 using DockManger.Data;
 using DockManger.Model;
@@ -12,18 +11,11 @@ namespace DockManger.ViewModel
     /// shown is ShowMsgInfoModel; the main window shows it on SHOW_MSG_INFO) and their buttons.
     /// LoadBaseData runs when the view model is made.
     /// </summary>
-    internal abstract class PageBaseViewModel : INotifyPropertyChanged, IModelUIRefresh
+    internal abstract class PageBaseViewModel : ModelBase
     {
         protected PageBaseViewModel()
         {
             LoadBaseData();
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected void OnPropertyChanged(string propertyName)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         public abstract PageEnumStatus PageStatus { get; }
@@ -88,11 +80,11 @@ namespace DockManger.ViewModel
         private ICommand sureCommand;
         public ICommand SureCommand => sureCommand ?? (sureCommand = new RelayCommand(Deal_SureClick));
 
-        public virtual void RefreshUI()
+        public override void RefreshUI()
         {
             ShowMsgInfoModel?.RefreshUI();
             DockInfoModel?.RefreshUI();
-            OnPropertyChanged(string.Empty);
+            base.RefreshUI();
         }
 
         /// <summary>

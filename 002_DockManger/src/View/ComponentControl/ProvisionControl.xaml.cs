@@ -1,9 +1,5 @@
 using DockManger.Data;
 using DockManger.Model;
-using DockManger.Mvvm;
-using DockManger.Mvvm.Message;
-using DockManger.Utilitys;
-using DockManger.Utility;
 using DockManger.ViewModel;
 using Microsoft.VisualBasic;
 using System.Security.Policy;
@@ -17,7 +13,6 @@ using System.Windows.Threading;
 using System.Windows.Media.Media3D;
 using System.Windows.Media.Animation;
 
-using DockManger.Mvvm.ViewModel;
 using System.Media;
 namespace DockManger.View.ComponentControl
 {
@@ -60,9 +55,10 @@ namespace DockManger.View.ComponentControl
             tbfocus.Focus();//获取焦点的控件
             if (cb_type.SelectedValue is INTERNET_CONNECT_TYPE type)
             {
+                System.Type[] shown = FormsOf(type);
                 foreach (UIElement form in forms.Children)
                 {
-                    form.Visibility = System.Array.IndexOf(FormsOf(type), form.GetType()) >= 0 ? Visibility.Visible : Visibility.Collapsed;
+                    form.Visibility = System.Array.IndexOf(shown, form.GetType()) >= 0 ? Visibility.Visible : Visibility.Collapsed;
                 }
             }
         }

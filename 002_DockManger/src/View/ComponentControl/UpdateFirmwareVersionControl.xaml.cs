@@ -1,12 +1,8 @@
-using DockManger.Mvvm;
-using DockManger.Mvvm.ViewModel;
-using StatusAPI;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Controls;
-using static DockManger.Model.DataSave;
 
 namespace DockManger.View.ComponentControl
 {

@@ -1,6 +1,3 @@
-using DockManger.Mvvm;
-using DockManger.Mvvm.ViewModel;
-using StatusAPI;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
