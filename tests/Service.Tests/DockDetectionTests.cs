@@ -25,8 +25,7 @@ namespace Service.Tests
         {
             Machine.UseSamples(machine, devices);
             // The firmware lookup on attach goes to this machine, never to the online repository.
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Constants.GeneralUserRegistry))
-                key.SetValue(Constants.RepositoryLocation, "http://127.0.0.1:9/");
+            Machine.SetRegistry(Constants.GeneralUserRegistry, Constants.RepositoryLocation, "http://127.0.0.1:9/");
             DockDetection.ActiveDockDevice = null;
             DockDetection.dicVID_PID.Clear();
             // RefreshActiveDock's second MAC lookup runs at once, within the test, not seconds later.

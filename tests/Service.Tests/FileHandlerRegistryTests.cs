@@ -16,14 +16,6 @@ namespace Service.Tests
             Registry.LocalMachine.DeleteSubKeyTree(Constants.GeneralUserRegistry, false);
         }
 
-        private static void Set(string keyPath, string name, string value)
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
-            {
-                key.SetValue(name, value);
-            }
-        }
-
         [Fact]
         public void WithoutSettingsTheOnlineRepositoryIsUsedAndTheUserIsAsked()
         {
@@ -40,8 +32,8 @@ namespace Service.Tests
         [InlineData(" ", "http://127.0.0.1:8000/custom/", "http://127.0.0.1:8000/custom/")]
         public void PolicyValueWinsOverUserValue(string policy, string user, string expected)
         {
-            if (policy != null) Set(Constants.GeneralGroupRegistry, Constants.RepositoryLocation, policy);
-            if (user != null) Set(Constants.GeneralUserRegistry, Constants.RepositoryLocation, user);
+            if (policy != null) Machine.SetRegistry(Constants.GeneralGroupRegistry, Constants.RepositoryLocation, policy);
+            if (user != null) Machine.SetRegistry(Constants.GeneralUserRegistry, Constants.RepositoryLocation, user);
 
             Assert.Equal(expected, Settings.GetRepositoryLocation());
         }
@@ -52,7 +44,7 @@ namespace Service.Tests
         [InlineData("40AF,40B1", "40B0", false)]
         public void UpdateWithoutDisconnectListsMachineTypes(string value, string machineType, bool expected)
         {
-            Set(Constants.GeneralUserRegistry, Settings.UpdateWithoutDisconnect, value);
+            Machine.SetRegistry(Constants.GeneralUserRegistry, Settings.UpdateWithoutDisconnect, value);
 
             Assert.Equal(expected, Settings.IsUpdateWithoutDisconnect(machineType));
         }
@@ -64,10 +56,10 @@ namespace Service.Tests
         [InlineData("127.0.0.1", null, null, null, false, "")]
         public void ProxySettingsNeedServerPortAndAPasswordForAUser(string server, string port, string user, string password, bool expected, string expectedSettings)
         {
-            if (server != null) Set(Constants.GeneralUserRegistry, Constants.ProxyAddress, server);
-            if (port != null) Set(Constants.GeneralGroupRegistry, Constants.ProxyPort, port);
-            if (user != null) Set(Constants.GeneralUserRegistry, Constants.ProxyUser, user);
-            if (password != null) Set(Constants.GeneralUserRegistry, Constants.ProxyPassword, password);
+            if (server != null) Machine.SetRegistry(Constants.GeneralUserRegistry, Constants.ProxyAddress, server);
+            if (port != null) Machine.SetRegistry(Constants.GeneralGroupRegistry, Constants.ProxyPort, port);
+            if (user != null) Machine.SetRegistry(Constants.GeneralUserRegistry, Constants.ProxyUser, user);
+            if (password != null) Machine.SetRegistry(Constants.GeneralUserRegistry, Constants.ProxyPassword, password);
 
             Assert.Equal(expected, Settings.GetProxySettings(out string settings, out SecureString secret));
             Assert.Equal(expectedSettings, settings);

@@ -68,7 +68,7 @@ namespace Service.Tests
             DockDetection.dicVID_PID.Clear();
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
             Registry.LocalMachine.DeleteSubKeyTree(Constants.GeneralUserRegistry, false);
-            Registry.LocalMachine.DeleteSubKeyTree(WhitelistKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(Machine.PolicyKey, false);
         }
 
         /// <summary>The repository form (a folder of the stand-in, or a location as given) and whether to update without asking.</summary>
@@ -247,7 +247,6 @@ namespace Service.Tests
             Assert.Equal(new[] { "\\p1.0.20\\p1.0.20.xml", "p1.0.20.xml", Path.Combine(dir, "p1.0.20", "p1.0.20.xml"), "Dock FW update" }, row.ItemArray);
         }
 
-        private const string WhitelistKey = @"SOFTWARE\Policies\Evritra\Dock Manager\User Settings\General";
 
         [Theory]
         [InlineData(null, true)]                     // no policy: every version
@@ -258,10 +257,9 @@ namespace Service.Tests
         [InlineData("40AF:1.0.00", true)]            // another type only
         public void FirmwareWhitelistPolicy(string policy, bool allowed)
         {
-            Registry.LocalMachine.DeleteSubKeyTree(WhitelistKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(Machine.PolicyKey, false);
             if (policy != null)
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(WhitelistKey))
-                    key.SetValue("FWWhitelist", policy);
+                Machine.SetRegistry(Machine.PolicyKey, "FWWhitelist", policy);
 
             var inWhitelist = typeof(DockDetection).GetMethod("InFWWhitelist", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.Equal(allowed, inWhitelist.Invoke(null, new object[] { Type, "1.0.22" }));

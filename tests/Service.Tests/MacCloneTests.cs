@@ -18,24 +18,17 @@ namespace Service.Tests
     /// </summary>
     public class MacCloneTests : IDisposable
     {
-        private const string PolicyKey = @"SOFTWARE\Policies\Evritra\Dock Manager\User Settings\General";
         private const string DockKey = @"SYSTEM\CurrentControlSet\Control\Class\{4D36E972-E325-11CE-BFC1-08002BE10318}\0014";
         private readonly string machine = Path.Combine(Machine.Dir, "machine-40af.json");
         private static string Bat => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uninstall.bat");
-
-        private class Service : DockManagerApplication
-        {
-            public void Command(int command) => OnCustomCommand(command);
-        }
 
         public MacCloneTests()
         {
             Machine.Init();
             Machine.EditFile(machine, _ => File.ReadAllText(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine-40af.json")));
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Constants.GeneralUserRegistry))
-                key.SetValue(Constants.RepositoryLocation, "http://127.0.0.1:9/");
-            Registry.LocalMachine.DeleteSubKeyTree(PolicyKey, false);
+            Machine.SetRegistry(Constants.GeneralUserRegistry, Constants.RepositoryLocation, "http://127.0.0.1:9/");
+            Registry.LocalMachine.DeleteSubKeyTree(Machine.PolicyKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(DockKey, false);
             File.Delete(Bat);
             Setting("False");
@@ -50,7 +43,7 @@ namespace Service.Tests
             DockDetection.dicVID_PID.Clear();
             DockManagerApplication._networkMonitor?.StopMonitoring();
             File.Delete(Bat);
-            Registry.LocalMachine.DeleteSubKeyTree(PolicyKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(Machine.PolicyKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(Constants.GeneralUserRegistry, false);
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
         }
@@ -70,8 +63,7 @@ namespace Service.Tests
 
         private static void Policy(string value)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PolicyKey))
-                key.SetValue("MacAddressCloneEnabled", value);
+            Machine.SetRegistry(Machine.PolicyKey, "MacAddressCloneEnabled", value);
         }
 
         private static string NetworkAddress() => Convert.ToString(Registry.LocalMachine.OpenSubKey(DockKey)?.GetValue("NetworkAddress"));
@@ -94,8 +86,7 @@ namespace Service.Tests
         [Fact]
         public void CommandClonesTheBuiltInMacAndTheDockMediaDisconnectUndoesIt()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DockKey))
-                key.SetValue("DeviceInstanceID", @"USB\VID_17EF&PID_A354\301A40AF5C21");
+            Machine.SetRegistry(DockKey, "DeviceInstanceID", @"USB\VID_17EF&PID_A354\301A40AF5C21");
             long log = Machine.LogLength();
             Machine.WaitUntil(() => !DockDetection.isDetecting);
             DockDetection.DetectDock();
@@ -104,7 +95,7 @@ namespace Service.Tests
             Machine.WaitUntil(() => Machine.LogSince(log).Contains("RefreshActiveDock(): 40AF dock serial number is empty"));
             Assert.Equal("", NetworkAddress());
 
-            new Service().Command(211);
+            new TestService().Command(211);
 
             Assert.Equal("5405DBA01122", NetworkAddress());
             Assert.False(NetEnabled("Intel(R) Ethernet Connection I219-LM"));

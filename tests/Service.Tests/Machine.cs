@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
+using DockManager;
+using Microsoft.Win32;
 
 namespace Service.Tests
 {
@@ -53,6 +55,17 @@ namespace Service.Tests
             finally { held.Dispose(); File.Delete(path + ".lock"); }
         }
 
+        /// <summary>The policy key of the MAC address clone and the firmware whitelist (as DockDetection reads it).</summary>
+        internal const string PolicyKey = @"SOFTWARE\Policies\Evritra\Dock Manager\User Settings\General";
+
+        internal static void SetRegistry(string keyPath, string name, object value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyPath))
+            {
+                key.SetValue(name, value);
+            }
+        }
+
         /// <summary>The service's log file; tests read what was written after a given length.</summary>
         internal static string LogFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "DockManager", "Logs", "dockmgr.svc.log");
 
@@ -90,5 +103,13 @@ namespace Service.Tests
 
         /// <summary>The channel file the service writes (MemoryMappedFileHelper.Instance).</summary>
         internal static string ServiceChannelFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "DockManager", "dockmgr.channel");
+    }
+
+    /// <summary>Gives the tests the service's start, stop and command entry points.</summary>
+    internal class TestService : DockManagerApplication
+    {
+        public void Start() => OnStart(null);
+        public void Stop() => OnStop();
+        public void Command(int command) => OnCustomCommand(command);
     }
 }

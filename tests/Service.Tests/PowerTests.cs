@@ -31,11 +31,6 @@ namespace Service.Tests
     /// </summary>
     public class PowerTests : IClassFixture<StartedService>
     {
-
-        public PowerTests(StartedService service)
-        {
-        }
-
         [Fact]
         public void NetworkBackRunsTheFirmwareCheck()
         {
@@ -70,26 +65,37 @@ namespace Service.Tests
             Machine.WaitUntil(() => Machine.LogSince(log).Substring(text.IndexOf("PowerResuming")).Contains("DetectDock()"));
         }
 
-        /// <summary>A machine with power settings for the 40B0 billboard, a 40BA billboard and the 40AF's network adapter.</summary>
-        private static string PowerMachine()
-        {
-            string machine = Path.Combine(Machine.Dir, "power-machine.json");
-            Machine.EditFile(machine, _ =>
-            {
-                JObject root = JObject.Parse(File.ReadAllText(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine.json")));
-                JArray power = (JArray)root["root\\wmi"]["MSPower_DeviceEnable"]["instances"];
-                power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_3110\1S40BA000US4BA0D0CK_0", ["Active"] = true, ["Enable"] = true });
-                power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_A354\301A40AF5C21_0", ["Active"] = true, ["Enable"] = true });
-                return root.ToString();
-            });
-            return machine;
-        }
-
         /// <summary>
         /// DetectDock's lock: held while a test points the service at the power machine, so that a detection
         /// the started service runs in the background (start, resume) does not toggle the same devices meanwhile.
         /// </summary>
         private static readonly object Detection = typeof(DockDetection).GetField("detect_lock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        /// <summary>Runs the test on a machine with power settings for the 40B0 billboard, a 40BA billboard and the 40AF's network adapter.</summary>
+        private static void OnPowerMachine(Action test)
+        {
+            lock (Detection)
+            {
+                string machine = Path.Combine(Machine.Dir, "power-machine.json");
+                Machine.EditFile(machine, _ =>
+                {
+                    JObject root = JObject.Parse(File.ReadAllText(Path.Combine(Machine.Root, "stubs", "Wmi", "sample-machine.json")));
+                    JArray power = (JArray)root["root\\wmi"]["MSPower_DeviceEnable"]["instances"];
+                    power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_3110\1S40BA000US4BA0D0CK_0", ["Active"] = true, ["Enable"] = true });
+                    power.Add(new JObject { ["InstanceName"] = @"USB\VID_17EF&PID_A354\301A40AF5C21_0", ["Active"] = true, ["Enable"] = true });
+                    return root.ToString();
+                });
+                Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
+                try
+                {
+                    test();
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
+                }
+            }
+        }
 
         private static bool[] Enabled() =>
             new ManagementObjectSearcher(@"root\wmi", "SELECT * FROM MSPower_DeviceEnable").Get().Cast<ManagementBaseObject>().Select(o => (bool)o["Enable"]).ToArray();
@@ -97,26 +103,18 @@ namespace Service.Tests
         [Fact]
         public void FindDevicesTurnsTheDocksPowerManagementOffAndBackOn()
         {
-            lock (Detection)
+            OnPowerMachine(() =>
             {
-                Environment.SetEnvironmentVariable("WMI_REPOSITORY", PowerMachine());
-                try
-                {
-                    long log = Machine.LogLength();
+                long log = Machine.LogLength();
 
-                    DockDetection.FindDevicesFromDll("", "");
+                DockDetection.FindDevicesFromDll("", "");
 
-                    string text = Machine.LogSince(log);
-                    int off = text.IndexOf(@"Changed power management for USB\VID_17EF&PID_310D\1S40B0000US2M0A1B2C_0 to False");
-                    Assert.True(off >= 0);
-                    Assert.True(text.IndexOf(@"Changed power management for USB\VID_17EF&PID_310D\1S40B0000US2M0A1B2C_0 to True") > off);
-                    Assert.All(Enabled(), Assert.True);
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
-                }
-            }
+                string text = Machine.LogSince(log);
+                int off = text.IndexOf(@"Changed power management for USB\VID_17EF&PID_310D\1S40B0000US2M0A1B2C_0 to False");
+                Assert.True(off >= 0);
+                Assert.True(text.IndexOf(@"Changed power management for USB\VID_17EF&PID_310D\1S40B0000US2M0A1B2C_0 to True") > off);
+                Assert.All(Enabled(), Assert.True);
+            });
         }
 
         /// <summary>A filter naming one listed dock narrows the toggle to it; anything else toggles every listed dock (not the 40AF).</summary>
@@ -126,26 +124,18 @@ namespace Service.Tests
         [InlineData("VID_17EF&PID_A354", 2)]
         public void PowerToggleCountsTheDocksDevices(string filter, int count)
         {
-            lock (Detection)
+            OnPowerMachine(() =>
             {
-                Environment.SetEnvironmentVariable("WMI_REPOSITORY", PowerMachine());
-                try
-                {
-                    Assert.True(DockDetection.ChangePowerManagement(filter, false, out int changed));
-                    Assert.Equal(count, changed);
-                    Assert.Equal(count, Enabled().Count(e => !e));
+                Assert.True(DockDetection.ChangePowerManagement(filter, false, out int changed));
+                Assert.Equal(count, changed);
+                Assert.Equal(count, Enabled().Count(e => !e));
 
-                    Assert.False(DockDetection.ChangePowerManagement(filter, false, out int again));
-                    Assert.Equal(count, again);
+                Assert.False(DockDetection.ChangePowerManagement(filter, false, out int again));
+                Assert.Equal(count, again);
 
-                    Assert.True(DockDetection.ChangePowerManagement(filter, true, out _));
-                    Assert.All(Enabled(), Assert.True);
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(Machine.Dir, "machine.json"));
-                }
-            }
+                Assert.True(DockDetection.ChangePowerManagement(filter, true, out _));
+                Assert.All(Enabled(), Assert.True);
+            });
         }
     }
 }

@@ -16,12 +16,6 @@ namespace Service.Tests
             Machine.Init();
         }
 
-        /// <summary>Gives the tests the service's command entry point.</summary>
-        private class Service : DockManagerApplication
-        {
-            public void Command(int command) => OnCustomCommand(command);
-        }
-
         [Fact]
         public void StartsWithoutDockAnswersTheSchedulerAndStops()
         {
@@ -59,7 +53,7 @@ namespace Service.Tests
             var channel = Machine.Receive(new MemoryMappedFileHelper(Machine.ServiceChannelFile));
             Thread.Sleep(300);
 
-            new Service().Command(208);
+            new TestService().Command(208);
 
             Machine.WaitUntil(() => channel.Any(m => m.code == (int)MemoryMappedFileHelper.ServiceCommand.DOCK_NOT_FOUND));
             Assert.Equal(208, DockManagerApplication.iLastCommandFromClient);
@@ -70,7 +64,7 @@ namespace Service.Tests
         {
             DockManagerApplication.cancelTokenSource = new CancellationTokenSource();
 
-            new Service().Command(232);
+            new TestService().Command(232);
 
             Assert.True(DockManagerApplication.cancelTokenSource.IsCancellationRequested);
         }
@@ -80,7 +74,7 @@ namespace Service.Tests
         {
             long log = Machine.LogLength();
 
-            new Service().Command(199);
+            new TestService().Command(199);
 
             Assert.Contains("Unknown command: 199", Machine.LogSince(log));
         }
