@@ -163,7 +163,8 @@ public class MemoryMappedFileHelper
     /// <summary>
     /// Receives the service's messages until the process ends: raises ServiceMessageArrivedEvent
     /// for each message sent after it began (the channel file is made if the service has not
-    /// made it yet), and ServiceStartEvent when a service start is seen.
+    /// made it yet), and ServiceStartEvent, on a pool thread that does not hold up the messages,
+    /// when a service start is seen.
     /// </summary>
     public void StartReceivingData()
     {
@@ -181,7 +182,7 @@ public class MemoryMappedFileHelper
             if (currentSession != 0 && session != currentSession)
             {
                 session = currentSession;
-                ServiceStartEvent?.Invoke(this, new ServiceCommandEventArgs { code = 0, message = string.Empty });
+                ThreadPool.QueueUserWorkItem(state => ServiceStartEvent?.Invoke(this, new ServiceCommandEventArgs { code = 0, message = string.Empty }));
             }
 
             long last = v.ReadInt64(8);

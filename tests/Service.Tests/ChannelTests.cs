@@ -32,7 +32,7 @@ namespace Service.Tests
             service.SendData(code, message.Length, message);
             service.SendData(105, 1, "6");
 
-            Machine.WaitUntil(() => received.Count == 2);
+            Machine.WaitUntil(() => received.Count == 2 && !starts.IsEmpty);
             Assert.Equal(new[] { code, 105 }, received.Select(m => m.code));
             Assert.Equal(new[] { message, "6" }, received.Select(m => m.message));
             Assert.Single(starts);

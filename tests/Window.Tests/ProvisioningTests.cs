@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using DockManger.Data;
 using DockManger.DealHelper;
+using DockManger.Mvvmlight;
 using DockManger.ViewModel;
 using Xunit;
 
@@ -130,6 +131,13 @@ namespace Window.Tests
                 Thread.Sleep(100);
             }
             Assert.Equal(expected, seen());
+            if (shown == "Box")
+            {
+                // The main window shows this page's box, though the firmware page holds one of its own.
+                var firmware = new FirmwareUpdatePageViewModel();
+                Messenger.Default.Send(DealMsgUIShowEnum.Firmware_Update_Failed, DealMsgUIShowEnum.UI_Navigate_To_Page_Device_Connected);
+                Assert.Same(page, PageBaseViewModel.WithMessage(new PageBaseViewModel[] { firmware, page }, (DealMsgUIShowEnum)expected));
+            }
             File.Delete(file);
         }
 

@@ -23,7 +23,7 @@ namespace Window.Tests
             WpfStandIn.Use();
         }
 
-        private BlockingCollection<DealMsgUIShowEnum> Listen(DealMsgUIShowEnum token)
+        private BlockingCollection<DealMsgUIShowEnum> Listen(object token)
         {
             var heard = new BlockingCollection<DealMsgUIShowEnum>();
             Messenger.Default.Register(new MessageAction<DealMsgUIShowEnum> { Action = heard.Add, ActionObj = this }, token);
@@ -32,15 +32,16 @@ namespace Window.Tests
 
         // The service's "no newer firmware" (CMD_FirmwareState "1", as DockDetection sends it) goes
         // through the channel file to a second MemoryMappedFileHelper, the window's handler and the
-        // firmware page's token. Both ends open the file as two processes do (a private file, not
-        // the machine's channel, so a running service is not heard).
+        // firmware page, which shows its box. Both ends open the file as two processes do (a private
+        // file, not the machine's channel, so a running service is not heard).
         [Fact]
         public void ServiceFirmwareState_CrossesTheChannelToTheFirmwarePage()
         {
             string file = Path.Combine(Path.GetTempPath(), "dockmgr-" + Guid.NewGuid().ToString("N") + ".channel");
             var service = new MemoryMappedFileHelper(file);
             var window = new MemoryMappedFileHelper(file);
-            var heard = Listen(DealMsgUIShowEnum.UI_Navigate_To_Page_Device_Connected);
+            new FirmwareUpdatePageViewModel();
+            var boxes = Listen(MessengerKeyEnum.SHOW_MSG_INFO);
             var started = new ManualResetEventSlim();
             window.ServiceMessageArrivedEvent += (MemoryMappedFileHelper.ServiceCommandEventHandler)Delegate.CreateDelegate(
                 typeof(MemoryMappedFileHelper.ServiceCommandEventHandler), typeof(DockUpdateHelper).GetMethod("ServiceCommandHandler", Private));
@@ -51,8 +52,12 @@ namespace Window.Tests
             Assert.True(started.Wait(5000));
             service.SendData((int)MemoryMappedFileHelper.COMMAND_CODE.CMD_FirmwareState, 1, "1");
 
-            Assert.True(heard.TryTake(out var message, 5000));
-            Assert.Equal(DealMsgUIShowEnum.Firmware_No_Need_Update, message);
+            DealMsgUIShowEnum box;
+            while (boxes.TryTake(out box, 5000) && box != DealMsgUIShowEnum.Firmware_No_Need_Update)
+            {
+                // another page's box, from a test running beside this one
+            }
+            Assert.Equal(DealMsgUIShowEnum.Firmware_No_Need_Update, box);
             File.Delete(file);
         }
 

@@ -279,6 +279,7 @@ namespace DockManger.DealHelper
                                 string errMsg = string.Format("{0} error code:{1}", LanguageHelper.GetLanguage().Lb_Provisioning_Failed, e.message);
                                 Messenger.Default.Send(errMsg, MsgToken.SHOW_NET_MSG_TOKEN);
                             }));
+                            CancelDockProvisioningWithOutCommand();
                             Messenger.Default.Send("RestoreHistoryProvisionState", MsgToken.PROVISIONING_STATUS_TOKEN);
                             return;
                         }
@@ -576,8 +577,8 @@ namespace DockManger.DealHelper
                                 string errMsg = string.Format("{0} error code:{1}", LanguageHelper.GetLanguage().Lb_Provisioning_Failed, e.message);
                                 Messenger.Default.Send(errMsg, MsgToken.SHOW_NET_MSG_TOKEN);
                             }));
-                            // Here the flag is cleared before the restore message is sent. The
-                            // error text is still on its own task and may arrive after both.
+                            // As in the 115 flow, the flag is cleared before the restore message
+                            // is sent. The error text is still on its own task and may arrive after both.
                             CancelDockProvisioningWithOutCommand();
                             Messenger.Default.Send("RestoreHistoryProvisionState", MsgToken.PROVISIONING_STATUS_TOKEN);
                             return;

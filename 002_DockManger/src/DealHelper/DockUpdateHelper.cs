@@ -166,7 +166,7 @@ namespace DockManger.DealHelper
                     break;
                 case MemoryMappedFileHelper.ServiceCommand.SERVICE_STOP:
                     Mvvmlight.Messenger.Default.Send<DockDeviceInDockDetection>(null, DealMsgUIShowEnum.UI_DockInfo_WhenChanged);
-                    Application.Current.Shutdown();
+                    Application.Current.Dispatcher.BeginInvoke(new Action(Application.Current.Shutdown));
                     break;
                 case MemoryMappedFileHelper.ServiceCommand.UPDATE_SOFTWARE:
                     Task.Run(() =>

@@ -34,6 +34,38 @@ namespace DockManger.ViewModel
 
         public override PageEnumStatus PageStatus => PageEnumStatus.Firmware_Update;
 
+        protected override void LoadBaseData()
+        {
+            var available = Box(DealMsgUIShowEnum.Firmware_Update_Available, "MsgInfoIcon", "MsgInfoBrush", "Firmware Update Available",
+                "A new firmware version is available for the dock. Would you like to update now?");
+            available.MsgInfo.OK = "Yes";
+            available.MsgInfo.Cancel = "Cancel";
+            available.MsgInfo.CancelVisibility = Visibility.Visible;
+            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Update_Available, available);
+            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_No_Need_Update, Box(DealMsgUIShowEnum.Firmware_No_Need_Update,
+                "MsgInfoIcon", "MsgInfoBrush", "No Firmware Update Needed", "The dock's firmware is up to date."));
+            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Update_Failed, Box(DealMsgUIShowEnum.Firmware_Update_Failed,
+                "MsgErrIcon", "MsgErrBrush", "Firmware Update Failed", "The firmware update has failed. Please retry later or contact the support team."));
+            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Update_Failed_Battery_Less, Box(DealMsgUIShowEnum.Firmware_Update_Failed_Battery_Less,
+                "MsgErrIcon", "MsgErrBrush", "Firmware Update Failed", "The battery level is too low to update the firmware. Please charge and retry."));
+            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Updated_Successfully, Box(DealMsgUIShowEnum.Firmware_Updated_Successfully,
+                "MsgOKIcon", "MsgOKBrush", "Firmware Updated Successfully", "The firmware update has been completed."));
+            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Updated_Successfully_Reboot, Box(DealMsgUIShowEnum.Firmware_Updated_Successfully_Reboot,
+                "MsgOKIcon", "MsgOKBrush", "Firmware Updated Successfully", "The firmware update has been completed. Please reboot the dock."));
+        }
+
+        /// <summary>
+        /// OK of Firmware_Update_Available starts the update as the Update button does; any other OK closes the box.
+        /// </summary>
+        protected override void Deal_SureClick(object parameter)
+        {
+            base.Deal_SureClick(parameter);
+            if (DealMsg == DealMsgUIShowEnum.Firmware_Update_Available)
+            {
+                UpdateCommand.Execute(parameter);
+            }
+        }
+
         private UpdateHistoryListModel updateHistoryListModel = new UpdateHistoryListModel();
         public UpdateHistoryListModel UpdateHistoryListModel
         {
@@ -51,6 +83,7 @@ namespace DockManger.ViewModel
         public override void RefreshOldData(DockDeviceInDockDetection message)
         {
             base.RefreshOldData(message);
+            UpdateVisibility = Visibility.Visible;
             UpdateHistoryListModel = message == null ? new UpdateHistoryListModel() : DockUpdateHelper.GetUpdateHistoryListModelFromXml();
         }
 

@@ -124,6 +124,7 @@ namespace DockManger.ViewModel
         }
         // 设置到某个页面
         public PageBaseViewModel GetCurrentPageViewModel() => viewModels[(int)_pageName];
+        public IEnumerable<PageBaseViewModel> PageViewModels => viewModels.Values;
         public void NavigateTo(PageEnumStatus pageName)
         {
             int index = (int)pageName;

@@ -8,7 +8,7 @@ using DockManger.Mvvmlight;
 namespace DockManger.ViewModel
 {
     /// <summary>
-    /// The main window: the left menu, the message box of the page shown, and the messages that
+    /// The main window: the left menu, the message box of the page that asked for it, and the messages that
     /// move the frame or bring the window to the front.
     /// </summary>
     internal class MainWindowViewModel : ModelBase
@@ -68,7 +68,8 @@ namespace DockManger.ViewModel
 
         private void ShowMsgInfo(DealMsgUIShowEnum msgKey)
         {
-            MsgPageViewModel = MainNavigateController.Instance.GetCurrentPageViewModel();
+            MsgPageViewModel = PageBaseViewModel.WithMessage(MainNavigateController.Instance.PageViewModels, msgKey)
+                ?? MainNavigateController.Instance.GetCurrentPageViewModel();
             MsgVisibility = msgKey == DealMsgUIShowEnum.None ? Visibility.Collapsed : Visibility.Visible;
         }
 

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
 using System.Windows.Input;
 using DockManger.Data;
 using DockManger.Model;
@@ -24,6 +26,14 @@ namespace DockManger.ViewModel
         /// The page's message boxes by message.
         /// </summary>
         protected Dictionary<DealMsgUIShowEnum, MsgInfoModel> DealShowMsgInfo1ModelList = new Dictionary<DealMsgUIShowEnum, MsgInfoModel>();
+
+        /// <summary>
+        /// A message box with its OK button.
+        /// </summary>
+        protected static MsgInfoModel Box(DealMsgUIShowEnum key, string icon, string brush, string title, string content)
+        {
+            return new MsgInfoModel(key, icon, brush, new MsgInfoBase { Title = title, Content = content, OK = "OK", OKVisibility = Visibility.Visible }, 200);
+        }
 
         private DealMsgUIShowEnum dealMsg;
         public DealMsgUIShowEnum DealMsg
@@ -85,6 +95,14 @@ namespace DockManger.ViewModel
             ShowMsgInfoModel?.RefreshUI();
             DockInfoModel?.RefreshUI();
             base.RefreshUI();
+        }
+
+        /// <summary>
+        /// Of pages, the one whose message box is msgKey (the page that sent it on SHOW_MSG_INFO), or null.
+        /// </summary>
+        public static PageBaseViewModel WithMessage(IEnumerable<PageBaseViewModel> pages, DealMsgUIShowEnum msgKey)
+        {
+            return pages.FirstOrDefault(page => page.ShowMsgInfoModel?.MsgKey == msgKey);
         }
 
         /// <summary>

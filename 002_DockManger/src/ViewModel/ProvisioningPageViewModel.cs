@@ -74,11 +74,6 @@ namespace DockManger.ViewModel
                 "MsgErrIcon", "MsgErrBrush", "Network Configuration Failed", "The dock's automatic provisioning failed."));
         }
 
-        private static MsgInfoModel Box(DealMsgUIShowEnum key, string icon, string brush, string title, string content)
-        {
-            return new MsgInfoModel(key, icon, brush, new MsgInfoBase { Title = title, Content = content, OK = "OK", OKVisibility = Visibility.Visible }, 200);
-        }
-
         /// <summary>
         /// The network types the dock takes, by their descriptions.
         /// </summary>
