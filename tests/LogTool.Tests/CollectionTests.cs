@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -29,6 +30,23 @@ namespace LogTool.Tests
                 using (var reader = new StreamReader(archive.GetEntry("MonitorInfo.txt").Open()))
                     Assert.Contains("\"SerialNumber\":\"V90A1234\"", reader.ReadToEnd());
             }
+        }
+
+        // A dock read through its hub (40AV, no local package): the hub's revision from WMI and its audio
+        // codec's version from GetUSBAudioFWVersion.exe, which the tool runs from its working folder.
+        [Fact]
+        public void GetDockFWVersions_reads_the_hub_and_audio_versions_of_a_hub_dock()
+        {
+            var wmi = Path.Combine(LogTool.FreshDir(), "repository.json");
+            File.WriteAllText(wmi, "{ \"root\\\\cimv2\": { \"Win32_PnPEntity\": { \"instances\": [ { \"DeviceID\": \"USB\\\\VID_17EF&PID_1234\\\\5&1A2B\", \"HardwareID\": [ \"USB\\\\VID_17EF&PID_1234&REV_5010\" ] } ] } } }");
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", wmi);
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            LogTool.Tool.GetType("LogToolForDock_NoUI.App").GetProperty("DockType").SetValue(null, "40AV");
+
+            var versions = (Dictionary<string, string>)LogTool.Call("GetDockFWVersions", "40AV", LogTool.FreshDir(), LogTool.FreshDir());
+
+            Assert.Equal("5010", versions["USB hub version"]);
+            Assert.Equal("0.2.15", versions["Audio FW version"]);
         }
     }
 }

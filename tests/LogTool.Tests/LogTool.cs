@@ -11,7 +11,7 @@ namespace LogTool.Tests
     // which lives for the whole process as in one run of the tool.
     static class LogTool
     {
-        static readonly Assembly Tool = Assembly.Load("LogToolForDock_NoUI");
+        public static readonly Assembly Tool = Assembly.Load("LogToolForDock_NoUI");
         static readonly Type Program = Tool.GetType("LogToolForDock_NoUI.Program");
 
         public static object Call(string method, params object[] args) =>

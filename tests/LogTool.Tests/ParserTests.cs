@@ -9,13 +9,13 @@ namespace LogTool.Tests
     public class ParserTests
     {
         const string DisplayLinkDump =
-            "Monitor 1\nName: ThinkVision T24i-20\nManufacturer: LEN\nProductCode: 61F5\nSerial: V90A1234\nBuilt: 2021\n" +
+            "Monitor 1\nName: E24 Monitor\nManufacturer: LEN\nProductCode: 61F5\nSerial: V90A1234\nBuilt: 2021\n" +
             "Monitor 2\nName: DELL U2720Q\nManufacturer: DEL\nProductCode: A12F\nSerial: CN0ABCD1\nBuilt: 2020\n" +
             "Monitor 3\nName: No Serial\nManufacturer: ABC\nProductCode: 0001\nBuilt: 2019\n";
         const string VmmDump =
-            "Display 1\n  Product name: ThinkVision T24i-20, Product ID: LEN61F5\n  Serial No: V90A1234, Built: 2021\n" +
+            "Display 1\n  Product name: E24 Monitor, Product ID: LEN61F5\n  Serial No: V90A1234, Built: 2021\n" +
             "Display 2\n  Product name: Non-PnP, Product ID: SYN 3000\n  Serial No: , Built:\n" +
-            "Display 3\n  Product name: ThinkVision T24i-20, Product ID: LEN61F5\n  Serial No: V90A1234, Built: 2021\n" +
+            "Display 3\n  Product name: E24 Monitor, Product ID: LEN61F5\n  Serial No: V90A1234, Built: 2021\n" +
             "Display 4\n  Product name: DELL U2720Q, Product ID: DELA12F\n  Serial No: CN0ABCD1, Built: 2020\n";
 
         // The DisplayLink listing (40AF) needs every field of a block; the VMM dump skips the
@@ -34,7 +34,7 @@ namespace LogTool.Tests
 
             var monitors = JArray.Parse(File.ReadAllText(Path.Combine(LogTool.TempPath, "MonitorInfo.txt")))
                 .Select(m => $"{m["Brand"]}|{m["Model"]}|{m["ProductCode"]}|{m["SerialNumber"]}");
-            Assert.Equal(new[] { "Evritra|ThinkVision T24i-20|61F5|V90A1234", "DEL|DELL U2720Q|A12F|CN0ABCD1" }, monitors);
+            Assert.Equal(new[] { "Evritra|E24 Monitor|61F5|V90A1234", "DEL|DELL U2720Q|A12F|CN0ABCD1" }, monitors);
         }
 
         [Theory]

@@ -86,7 +86,7 @@ namespace Service.Tests
             var info = JArray.Parse(File.ReadAllText(DockManagerProvider.DockInfo.FULL_PATH.Replace('\\', '/'))).Single(d => (string)d["DockId"] == DockId);
             Assert.Equal("40B0", (string)info["MachineType"]);
             Assert.Equal("VID_058F", (string)info["USBDevices"].Single()["USB_VID"]);
-            Assert.Equal(new[] { "DELL U2720Q", "ThinkVision T24i-20" }, info["DisplayDevices"].Select(d => (string)d["MonitorModelName"]).OrderBy(n => n));
+            Assert.Equal(new[] { "DELL U2720Q", "E24 Monitor" }, info["DisplayDevices"].Select(d => (string)d["MonitorModelName"]).OrderBy(n => n));
             Assert.Contains(CDockIdentifierHelper.GetDocks(), d => d.DockIdentifier == DockId && d.FirmwareVersion == "1.0.15");
             Machine.WaitUntil(() => channel.Any(m => m.code == (int)MemoryMappedFileHelper.ServiceCommand.DOCK_REFRESHED && m.message.Contains(DockId)));
         }

@@ -499,6 +499,7 @@ namespace DockManager.Dock
 
                     // Report Dock Data To Web
                     Dock_NetConfig_SDKAPI.ReportDockDataToWeb(DockDetection.ActiveDockDevice.dockDevice.SerialNumber, DockManagerApplication.AppVersion, DockDetection.ActiveDockDevice.dockDevice.MachineType, true);
+                    RefreshProvisioningStatus();
                 }
                 else if (result == -70)
                 {
