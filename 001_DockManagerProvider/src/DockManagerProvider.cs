@@ -377,9 +377,9 @@ namespace DockManagerProvider
                     listOfUSB = DockInfo.ActiveDockInfoInstances[dock_key].USBDevices.Where(usb => usb.DockId == dock_key).ToList();
                 }
 
-                // A key that is already present is skipped. Because the device is persisted only
-                // inside this branch, it is never appended to the DockInfo array twice in one
-                // session.
+                // A key that is already present is skipped. After a restart the live map is empty
+                // while DockInfo still lists the device, so it is republished but its VID and PID
+                // are not appended again.
                 if (!ActiveUSBInstances.ContainsKey(usb_key))
                 {
                     ActiveUSBInstances.Add(usb_key, newInstance);
@@ -388,7 +388,8 @@ namespace DockManagerProvider
                     Instrumentation.Publish(ActiveUSBInstances[usb_key]);
 
                     // write to DockInfo the additional parameters
-                    DockInfo.AddUSBInstances(dock_key, newInstance);
+                    if (!listOfUSB.Any(usb => usb.USB_VID == newInstance.USB_VID && usb.USB_PID == newInstance.USB_PID))
+                        DockInfo.AddUSBInstances(dock_key, newInstance);
                 } 
             }
             else

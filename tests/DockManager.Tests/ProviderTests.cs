@@ -65,6 +65,16 @@ namespace DockManager.Tests
             Assert.Equal(true, info["LatestFirmwareFlag"]);
             Assert.Equal("PID_30B4", ((ManagementBaseObject[])info["USBDevices"]).Single()["USB_PID"]);
             Assert.Equal(@"DISPLAY\MON1234\5&1", ((ManagementBaseObject[])info["DisplayDevices"]).Single()["DeviceID"]);
+
+            // The next run reports the same devices again: DockInfo keeps one of each.
+            DockDeviceUSB.ClearAllUSBInstance();
+            DockDeviceDisplayPort.ClearAllDisplayPortInstance();
+            AddDock();
+            DockDeviceUSB.AddUSBInstance("usb-1", new DockDeviceUSB("VID_17EF", "PID_30B4", "Evritra", "HIDClass", "SN40B0", Mac, Dock));
+            DockDeviceDisplayPort.AddDisplayPortInstance(new DockDeviceDisplayPort("Monitor", "Maker", @"DISPLAY\MON1234\5&1", "0,255", "SN40B0", Mac, Dock));
+            var stored = JArray.Parse(File.ReadAllText(DockInfo.FULL_PATH)).Single();
+            Assert.Single(stored["USBDevices"]);
+            Assert.Single(stored["DisplayDevices"]);
         }
 
         [Fact]
