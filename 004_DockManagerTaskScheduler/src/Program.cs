@@ -113,7 +113,6 @@ namespace DockManager___Task_Scheduler
                     }
                 }
             }
-            Console.Read();
         }
 
         /// <summary>
@@ -150,7 +149,7 @@ namespace DockManager___Task_Scheduler
         {
             try
             {
-                var svcController = new ServiceController(SERVICE_NAME);
+                using var svcController = new ServiceController(SERVICE_NAME);
                 svcController.Refresh();
                 if (svcController.Status == ServiceControllerStatus.Running)
                 {
@@ -170,9 +169,9 @@ namespace DockManager___Task_Scheduler
         /// </summary>
         public static void UpdateSchedulePolicy()
         {
-            var effectivePolicy = Registry.LocalMachine.OpenSubKey(RegistryGroupPolicyScheduler1);
-            var groupPolicy = Registry.LocalMachine.OpenSubKey(RegistryGroupPolicyScheduler);
-            var preferences = Registry.LocalMachine.OpenSubKey(RegistryUserSettingsScheduler);
+            using var effectivePolicy = Registry.LocalMachine.OpenSubKey(RegistryGroupPolicyScheduler1);
+            using var groupPolicy = Registry.LocalMachine.OpenSubKey(RegistryGroupPolicyScheduler);
+            using var preferences = Registry.LocalMachine.OpenSubKey(RegistryUserSettingsScheduler);
             if (effectivePolicy != null)
             {
                 ProcessTask(effectivePolicy);

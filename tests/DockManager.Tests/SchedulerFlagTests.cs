@@ -28,9 +28,9 @@ namespace DockManager.Tests
                 };
                 start.EnvironmentVariables["WMI_REPOSITORY"] = Machine.Use(plugged);
                 start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                // Its input stays open: the run must end without waiting for a key.
                 using (var run = Process.Start(start))
                 {
-                    run.StandardInput.Close();
                     var output = run.StandardOutput.ReadToEndAsync();
                     var errors = run.StandardError.ReadToEndAsync();
                     Assert.True(run.WaitForExit(60000));
