@@ -125,6 +125,24 @@ namespace Service.Tests
             Assert.Empty(DockDetection.lstCurrentDocks);
         }
 
+        /// <summary>A detection that fails (a dock network adapter whose HardwareID is one string, which EnumerateUSBLAN's first pass casts to a list) does not stop later ones.</summary>
+        [Fact]
+        public void FailedDetectionDoesNotStopTheNext()
+        {
+            EditMachine(_ => false, JObject.FromObject(new
+            {
+                Name = "Evritra USB-C Dock Ethernet",
+                ClassGuid = "{4d36e972-e325-11ce-bfc1-08002be10318}",
+                DeviceID = @"USB\VID_17EF&PID_A354\301A40AF5C21",
+                HardwareID = @"USB\VID_17EF&PID_A354&REV_3100",
+            }));
+            DockDetection.DetectDock();
+            Assert.Null(DockDetection.ActiveDockDevice);
+            EditMachine(device => device.ToString().Contains("PID_A354"));
+
+            DetectAndRefresh();
+        }
+
         /// <summary>
         /// The billboard's answers as the service keeps them: the firmware word printed "X.X.XX"
         /// (four hex digits, leading zeros kept), and a product string "Name - 40XX" split into the

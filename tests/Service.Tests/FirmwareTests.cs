@@ -140,7 +140,7 @@ namespace Service.Tests
         [InlineData("custom", true, "1.0.22|update", true)]
         [InlineData("badsha", true, "", false)]     // the installer's SHA-256 is not the package's: rejected, deleted
         [InlineData("unsigned", false, "", false)]  // package XML without signature: refused before its files
-        [InlineData("untrusted", false, "", false)] // installer signed under an untrusted root: deleted
+        [InlineData("untrusted", false, "", false)] // package XML and installer signed under an untrusted root: refused before its files
         [InlineData("http://127.0.0.1:9/download.evritra.com/catalog/", false, "", false)] // unreachable
         public void RepositoryFormsAreDownloadedAndVerified(string repository, bool downloaded, string check, bool installerKept)
         {
@@ -176,6 +176,24 @@ namespace Service.Tests
             string xml = Path.Combine(Www, "untrusted", "download.evritra.com", "dock", "40B0_fw_1022", "40B0_fw_1022.xml");
 
             Assert.Equal("", FWCheck.ExecuteFirmwareVersionTool(ReadXML.GetFirmwareXMLData(xml, Type), Type, xml, 1, "1.0.15", true));
+        }
+
+        /// <summary>The package XML's certificate counts only when it chains to a trusted root.</summary>
+        [Theory]
+        [InlineData("good", true)]
+        [InlineData("untrusted", false)]
+        public void PackageCertificateMustChainToATrustedRoot(string form, bool valid)
+        {
+            var xml = new System.Xml.XmlDocument();
+            xml.Load(Path.Combine(Www, form, "download.evritra.com", "dock", "40B0_fw_1022", "40B0_fw_1022.xml"));
+
+            Assert.Equal(valid, DockManager.Certificate.CertificateStruct.CheckFrimwareXMLIsValid(xml.GetElementsByTagName("X509Certificate")[0].InnerText));
+        }
+
+        [Fact]
+        public void NetworkCheckReportsAReachableRepository()
+        {
+            Assert.True(CheckNetwork.BrowseNetwork(string.Format(Online, "good") + Type + "_Win11.xml"));
         }
 
         [Theory]

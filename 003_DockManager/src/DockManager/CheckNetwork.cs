@@ -7,7 +7,7 @@ namespace DockManager
     public static class CheckNetwork
     {
         /// <summary>
-        /// The request is only started, never waited on, so this always returns false.
+        /// True when the repository address answers within the short timeout.
         /// </summary>
         public static bool BrowseNetwork(string repoLoc)
         {
@@ -23,8 +23,10 @@ namespace DockManager
                     // These settings are process-wide and apply to every later request.
                     ServicePointManager.Expect100Continue = true;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                    // Disposing the client right after starting the async read may cancel it.
-                    wc.OpenReadAsync(new Uri(repoLoc));
+                    using (wc.OpenRead(new Uri(repoLoc)))
+                    {
+                        isConnected = true;
+                    }
                 }
             }
             catch

@@ -18,7 +18,7 @@ namespace DockManager.Certificate
                 {
                     foreach (string subject in subJectName.Split(','))
                     {
-                        if (subject.Contains("CN=Evritra"))
+                        if (subject.Trim().StartsWith("CN=Evritra"))
                         {
                             isValid = true;
                             break;
@@ -50,7 +50,9 @@ namespace DockManager.Certificate
             try
             {
                 System.Security.Cryptography.X509Certificates.X509Certificate2 cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(certValue));
-                subjectStr = cert.Subject.ToString();
+                System.Security.Cryptography.X509Certificates.X509Chain chain = new System.Security.Cryptography.X509Certificates.X509Chain();
+                chain.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
+                subjectStr = chain.Build(cert) ? cert.Subject.ToString() : string.Empty;
             }
             catch (Exception err)
             {

@@ -1559,15 +1559,14 @@ namespace DockManager.Dock
                             OnDockNotFound();
                         }
 
-                        // This reset is skipped if anything inside the lock throws, which would
-                        // leave isDetecting true and make every later DetectDock return without
-                        // detecting.
+                        // If anything inside the lock throws, the catch below resets it.
                         isDetecting = false;
                     }
                 }
             }
             catch (Exception ex)
             {
+                isDetecting = false;
                 Logger.ErrorLogs(nameof(DetectDock) + "()", ex.Message);
             }
         }
@@ -2114,7 +2113,8 @@ namespace DockManager.Dock
                             if (string.Compare("40AF", ActiveDockDevice.dockDevice.MachineType, StringComparison.OrdinalIgnoreCase) == 0)
                             {
                                 ManagementObjectCollection collection;
-                                //because of time consuming enumerate when there's network card attached, need to keep checking until card attached
+                                int tryCount = 0;
+                                //because of time consuming enumerate when there's network card attached, need to keep checking until card attached, up to seven times as GetVersionFromFWTool does
                                 do
                                 {
                                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_PnPEntity WHERE DeviceID LIKE '%VID_17EF&PID_A354%' OR DeviceID LIKE '%VID_17EF&PID_30F8%'"))
@@ -2123,7 +2123,15 @@ namespace DockManager.Dock
                                     }
 
                                     if (collection.Count == 0)
+                                    {
+                                        if (++tryCount >= 7)
+                                        {
+                                            Logger.ErrorLogs(nameof(FirmwareUpdateCheck) + "()", "Cannot find billboard device for 40AF dock!");
+                                            return;
+                                        }
+
                                         Thread.Sleep(10000);
+                                    }
                                 }
                                 while (collection.Count == 0);
                             }

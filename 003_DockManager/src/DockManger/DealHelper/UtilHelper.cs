@@ -156,8 +156,9 @@ namespace DockManger.DealHelper
                         }
                         else
                         {
-                            // A missing input file stops early and leaves a partial plain zip at
-                            // configPath.
+                            // A missing input file stops early; the partial plain zip is removed.
+                            zipArchive.Dispose();
+                            File.Delete(configPath);
                             return false;
                         }
                     }
