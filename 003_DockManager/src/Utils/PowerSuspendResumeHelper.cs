@@ -36,16 +36,19 @@ namespace Utils
             recipient.Context = (IntPtr)0;
 
             // This unmanaged copy of the recipient is never read by the registration call below,
-            // which marshals the ref struct itself.
+            // which marshals the ref struct itself, so it is freed right after that call.
             pRecipient = Marshal.AllocHGlobal(Marshal.SizeOf(recipient));
             Marshal.StructureToPtr(recipient, pRecipient, false);
 
             // A nonzero return is a Win32 error code; on failure the handlers stay attached but
             // are never called.
-            if (PowerRegisterSuspendResumeNotification(DEVICE_NOTIFY_CALLBACK, ref recipient, ref registrationHandle) != 0)
+            uint result = PowerRegisterSuspendResumeNotification(DEVICE_NOTIFY_CALLBACK, ref recipient, ref registrationHandle);
+            Marshal.FreeHGlobal(pRecipient);
+            pRecipient = IntPtr.Zero;
+            if (result != 0)
             {
                 Logger.InfoLogs("WatcherPowerStatusChange()", "Error registering for power notifications: " +
-                Marshal.GetLastWin32Error().ToString());
+                result.ToString());
                 return;
             }
 

@@ -317,16 +317,16 @@ namespace DockManager.Dock
 
                         DisableMacAddressClone(source, target);
                     }
-                }
-                else
-                {
-                    // Without "Source" and "Target" in the config, the clone is undone by running
-                    // uninstall.bat, but only if that script exists.
-                    string batFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uninstall.bat");
-                    if (File.Exists(batFilePath))
+                    else
                     {
-                        bool ret = DisableMacAddressClone();
-                        Logger.ProcessLogs("OnStop()", $"DockDetection.DisableMacAddressClone() returned status: {ret}");
+                        // Without "Source" and "Target" in the config, the clone is undone by running
+                        // uninstall.bat, but only if that script exists.
+                        string batFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uninstall.bat");
+                        if (File.Exists(batFilePath))
+                        {
+                            bool ret = DisableMacAddressClone();
+                            Logger.ProcessLogs("OnStop()", $"DockDetection.DisableMacAddressClone() returned status: {ret}");
+                        }
                     }
                 }
             }
@@ -869,33 +869,38 @@ namespace DockManager.Dock
                     // must never report a count above five; the read loop below trusts count as
                     // returned and walks that many records from this buffer.
                     IntPtr pDockDevice = Marshal.AllocHGlobal(Marshal.SizeOf<DockDeviceInDLL>() * 5);
-                    if (pDockDevice != IntPtr.Zero)
+                    try
                     {
-                        FindDevices(filter, pDockDevice, ref count);
-                    }
-
-                    for (int i = 0; i < count; i++)
-                    {
-                        // Each record is read at base + SizeOf(DockDeviceInDLL) * i, which relies
-                        // on the sequential Unicode layout declared on the struct matching the
-                        // native record exactly; for example the third record, i = 2, begins two
-                        // struct sizes past the buffer start.
-                        DockDeviceInDLL dev = (DockDeviceInDLL)Marshal.PtrToStructure(pDockDevice + (Marshal.SizeOf(typeof(DockDeviceInDLL)) * i), typeof(DockDeviceInDLL));
-                        lst.Add(dev);
-                    }
-
-                    //release all unmanaged memory
-                    Marshal.FreeHGlobal(pDockDevice);
-
-                    if (bNeedRestore)
-                    {
-                        try
+                        if (pDockDevice != IntPtr.Zero)
                         {
-                            ChangePowerManagement(vidPid, true, out iPower);
+                            FindDevices(filter, pDockDevice, ref count);
                         }
-                        catch (Exception ex)
+
+                        for (int i = 0; i < count; i++)
                         {
-                            Logger.ErrorLogs(strLogHead, ex.Message);
+                            // Each record is read at base + SizeOf(DockDeviceInDLL) * i, which relies
+                            // on the sequential Unicode layout declared on the struct matching the
+                            // native record exactly; for example the third record, i = 2, begins two
+                            // struct sizes past the buffer start.
+                            DockDeviceInDLL dev = (DockDeviceInDLL)Marshal.PtrToStructure(pDockDevice + (Marshal.SizeOf(typeof(DockDeviceInDLL)) * i), typeof(DockDeviceInDLL));
+                            lst.Add(dev);
+                        }
+                    }
+                    finally
+                    {
+                        //release all unmanaged memory
+                        Marshal.FreeHGlobal(pDockDevice);
+
+                        if (bNeedRestore)
+                        {
+                            try
+                            {
+                                ChangePowerManagement(vidPid, true, out iPower);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.ErrorLogs(strLogHead, ex.Message);
+                            }
                         }
                     }
                 }
@@ -1194,9 +1199,9 @@ namespace DockManager.Dock
                         if (task1 is not null && !task1.IsCompleted)
                             task1.Wait();
 
-                        // ActiveDockDevice is read before its null check, so a dock removed in the
-                        // meantime makes this task throw.
-                        string tmpDockVersion = GetVersionFromFWTool(ActiveDockDevice.dockDevice.MachineType).Result;
+                        // The refreshed dock's type is used; for a dock removed in the meantime
+                        // the tool query returns an empty version and nothing is recorded.
+                        string tmpDockVersion = GetVersionFromFWTool(dock.dockDevice.MachineType).Result;
 
                         if (ActiveDockDevice != null)
                         {
@@ -2231,7 +2236,8 @@ namespace DockManager.Dock
             // "TYPE:v1,v2;TYPE2:v3", and full-width separators are accepted too.
             bool inWhitelist = true;
 
-            object whitelist = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Policies\\Evritra\\Dock Manager\\User Settings\\General", false)?.GetValue("FWWhitelist");
+            using RegistryKey policyKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Policies\\Evritra\\Dock Manager\\User Settings\\General", false);
+            object whitelist = policyKey?.GetValue("FWWhitelist");
             if (whitelist == null)
             {
                 return inWhitelist;

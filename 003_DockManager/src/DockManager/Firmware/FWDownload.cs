@@ -342,9 +342,9 @@ namespace DockManager.Firmware
                         // set user header because some FW may not be downloaded from browser without user agent
                         webClient.Headers.Add("User-Agent: BrowseAndDownload");
 
-                        // The registration lives on the shared static token and is never disposed.
-                        // Cancelling that token aborts every WebClient that registered on it.
-                        cancel_token.Token.Register(webClient.CancelAsync);
+                        // The registration on the shared static token is released with this
+                        // WebClient. Cancelling that token aborts every download in progress.
+                        using CancellationTokenRegistration cancelRegistration = cancel_token.Token.Register(webClient.CancelAsync);
 
                         ServicePointManager.Expect100Continue = true;
                         // ServicePointManager settings are process-wide, so this forces TLS 1.2
@@ -543,9 +543,8 @@ namespace DockManager.Firmware
                             return false;
                         }
 
-                        // This compares the parent element's full inner text with "Readme", not
-                        // its element name.
-                        if (string.Compare("Readme", node.ParentNode.InnerText, true) == 0)
+                        // A file listed under the Readme element is the package's readme.
+                        if (string.Compare("Readme", node.ParentNode.Name, true) == 0)
                         {
                             LocalReadmeFile = localFile;
                         }
@@ -1289,6 +1288,7 @@ namespace DockManager.Firmware
                                 if (t.Contains("version") && t.Contains("check"))
                                 {
                                     bReadmeParsed = false;
+                                    bRcTableFlag = false;
                                     if (readmeLines.Count > 0)
                                     {
                                         readmeLines.Clear();

@@ -196,13 +196,12 @@ namespace DockManager.Firmware
 
                         //find firmware name
                         int firstBlankIndex = arrayCMD[0].IndexOf(' ');
-                        // IndexOf returns -1 when the first command field has no space, so
-                        // Substring(0, -1) throws and the outer catch reports result "5" with an
-                        // "Exception;" status.
-                        firstPath = arrayCMD[0].Substring(0, firstBlankIndex);
+                        // A first command field with no space is the updater path alone, run
+                        // without arguments.
+                        firstPath = firstBlankIndex < 0 ? arrayCMD[0] : arrayCMD[0].Substring(0, firstBlankIndex);
                         // cmdLine is a static field, so it is shared by every FWUpdate instance
                         // and is overwritten by each call and each row.
-                        cmdLine = arrayCMD[0].Substring(firstBlankIndex + 1);
+                        cmdLine = firstBlankIndex < 0 ? "" : arrayCMD[0].Substring(firstBlankIndex + 1);
 
                         if (Dock.DockDetection.ActiveDockDevice.query_way == 1 && FileHandlerRegistry.FileHandlerRegistry.IsUpdateWithoutDisconnect(macType))
                         {
@@ -366,7 +365,7 @@ namespace DockManager.Firmware
                 // Generate error code description based on return code from process execution
                 if (FWDownload.DicReturnCodeDesc.ContainsKey(exitCode.ToString().Trim()))
                 {
-                    updInfo.error_code = updInfo.error_code + " (" + FWDownload.DicReturnCodeDesc[exitCode.ToString()] + ")";
+                    updInfo.error_code = updInfo.error_code + " (" + FWDownload.DicReturnCodeDesc[exitCode.ToString().Trim()] + ")";
                 }
                 else if (string.Compare("0", exitCode.ToString().Trim(), true) == 0)
                 {

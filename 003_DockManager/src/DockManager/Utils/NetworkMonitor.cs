@@ -23,10 +23,11 @@ namespace DockManager.Utils
 
         public void StartMonitoring()
         {
-            // isRuning is set only inside the task, so two quick calls can both pass this check
-            // and start two loops.
+            // isRuning is set before the task starts, so a second call made before the loop runs
+            // does not start another loop.
             if (!isRuning)
             {
+                isRuning = true;
                 Logger.InfoLogs("NetworkMonitor.StartMonitoring", "Start detecting network status");
                 _cancellationTokenSource = new CancellationTokenSource();
                 Task.Run(() => MonitorNetworkAsync(_cancellationTokenSource.Token));

@@ -181,8 +181,9 @@ namespace DockManager.WMI
         private string GetInstance(string instanceID)
         {
             ObjectQuery objQuery = new ObjectQuery("Select * From Win32_PnPEntity Where PnPClass='Monitor'");
-            ManagementObjectSearcher objMOS = new ManagementObjectSearcher(objQuery);
-            foreach (ManagementObject objMO in objMOS.Get())
+            using ManagementObjectSearcher objMOS = new ManagementObjectSearcher(objQuery);
+            using ManagementObjectCollection objMOC = objMOS.Get();
+            foreach (ManagementObject objMO in objMOC)
             {
                 if (objMO.GetPropertyValue("PNPDeviceID").ToString().Contains(instanceID))
                 {

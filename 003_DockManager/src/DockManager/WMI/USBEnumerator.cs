@@ -192,13 +192,14 @@ namespace DockManager.WMI
             string escapedVidPid = vidPid?.Replace("\\", "\\\\").Replace("'", "\\'");
             string queryString = $@"SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE 'USB\\{escapedVidPid}%'";
             Logger.ProcessLogs($"IsDockExist()", "WMI Query " + queryString);
-            ManagementObjectSearcher objectSearch = new ManagementObjectSearcher(queryString);
-            ManagementObjectCollection collection = objectSearch.Get();
+            using ManagementObjectSearcher objectSearch = new ManagementObjectSearcher(queryString);
+            using ManagementObjectCollection collection = objectSearch.Get();
             foreach (ManagementObject result in collection)
             {
                 // Characters 4 to 20 follow the "USB\" prefix; the last match wins, and a DeviceID
                 // shorter than 21 characters throws.
-                dockName = result.GetPropertyValue("DeviceID").ToString().Substring(4, 17);
+                using (result)
+                    dockName = result.GetPropertyValue("DeviceID").ToString().Substring(4, 17);
             }
             var isDockExist = (collection.Count > 0);
             return isDockExist;

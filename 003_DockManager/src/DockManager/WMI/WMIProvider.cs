@@ -89,9 +89,10 @@ namespace DockManager.WMI
                 scope.Connect();
 
                 var select = new ObjectQuery("SELECT * FROM DockDevice");
-                var search = new ManagementObjectSearcher(scope, select);
+                using var search = new ManagementObjectSearcher(scope, select);
+                using var instances = search.Get();
 
-                foreach (ManagementObject instance in search.Get())
+                foreach (ManagementObject instance in instances)
                 {
                     if (instance.ToString().Contains("DockDevice"))
                     {
@@ -146,9 +147,10 @@ namespace DockManager.WMI
                 scope.Connect();
 
                 var select = new ObjectQuery("SELECT * FROM DockDevice");
-                var search = new ManagementObjectSearcher(scope, select);
+                using var search = new ManagementObjectSearcher(scope, select);
+                using var instances = search.Get();
 
-                foreach (ManagementObject instance in search.Get())
+                foreach (ManagementObject instance in instances)
                 {
                     if ((instance.ToString().Contains("MachineType")) && (instance["MachineType"].ToString() == machineType))
                     {

@@ -203,10 +203,6 @@ namespace DockManger.DealHelper
                 }
                 try
                 {
-                    // The target folder is wiped before decryption, so a failed decrypt still
-                    // loses the old contents.
-                    if(Directory.Exists(div))
-                    Directory.Delete(div,true);
                     byte[] CrostringByte = Encoding.UTF8.GetBytes(Crostring);
                     string decryptedText = CryptoHelper.Decrypt(File.ReadAllText(configPath), CrostringByte);
                     byte[] cipherBytes = Convert.FromBase64String(decryptedText);
@@ -219,7 +215,10 @@ namespace DockManger.DealHelper
                         using (ZipArchive archive = ZipFileModify.OpenStream(memoryStream, ZipArchiveMode.Update))
                         {
                             // Extraction fails if an entry would overwrite a file already in the
-                            // folder.
+                            // folder, so the folder is wiped first, once the file has decrypted and
+                            // opened as a zip.
+                            if(Directory.Exists(div))
+                            Directory.Delete(div,true);
                             archive.ExtractToDirectory(div);
                         }
                     }
