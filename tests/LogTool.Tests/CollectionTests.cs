@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
+using DockManager;
+using DockManager.Dock;
+using DockManager.Firmware;
 using Xunit;
 
 namespace LogTool.Tests
@@ -47,6 +51,43 @@ namespace LogTool.Tests
 
             Assert.Equal("5010", versions["USB hub version"]);
             Assert.Equal("0.2.15", versions["Audio FW version"]);
+        }
+
+        // A tool that writes more than a pipe holds before it ends.
+        [Fact]
+        public void ProccessFirmware_returns_a_long_output_in_full()
+        {
+            var run = Task.Run(() => GetProcessInfo.ProccessFirmware("/usr/bin/seq", "20000", 60000, "GenerateDockDevice()"));
+
+            Assert.True(run.Wait(20000));
+            Assert.EndsWith("\n20000\n", run.Result);
+        }
+
+        // The installer's download ends through its completed event, which ends the progress.
+        [Fact]
+        public async Task DownloadFileAsync_raises_the_completed_event_of_the_installer()
+        {
+            var dir = LogTool.FreshDir();
+            File.WriteAllText(Path.Combine(dir, "fw.exe"), "installer");
+            FWDownload.enableDownloadProgress = true;
+
+            Assert.True(await FWDownload.DownloadFileAsync(new Uri(Path.Combine(dir, "fw.exe")).AbsoluteUri, Path.Combine(dir, "copy", "fw.exe")));
+            Assert.False(FWDownload.enableDownloadProgress);
+        }
+
+        // A pass that fails on WMI does not keep the next from finding a USB LAN dock (40AF).
+        [Fact]
+        public void DetectDock_detects_again_after_a_failed_pass()
+        {
+            var wmi = Path.Combine(LogTool.FreshDir(), "repository.json");
+            File.WriteAllText(wmi, "not json");
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", wmi);
+            DockDetection.DetectDock();
+            File.WriteAllText(wmi, "{ \"root\\\\cimv2\": { \"Win32_PnPEntity\": { \"instances\": [ { \"Name\": \"LAN\", \"ClassGuid\": \"{4d36e972-e325-11ce-bfc1-08002be10318}\", \"DeviceID\": \"USB\\\\VID_17EF&PID_A354\\\\1\", \"HardwareID\": [ \"USB\\\\VID_17EF&PID_A354&REV_0100\" ] } ] } } }");
+
+            DockDetection.DetectDock();
+
+            Assert.Equal("40AF", DockDetection.ActiveDockDevice?.dockDevice.MachineType);
         }
     }
 }

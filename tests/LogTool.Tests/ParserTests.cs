@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -88,6 +89,18 @@ namespace LogTool.Tests
             LogTool.Call("LocalFWExist", args);
 
             Assert.Equal(Path.Combine(dir, package, package + ".xml"), args[3]);
+        }
+
+        // A package's certificate counts only when it chains to a trusted root: the repository's
+        // signer, not a self-signed certificate of the same name.
+        [Theory]
+        [InlineData("trusted.cer", true)]
+        [InlineData("untrusted-root.cer", false)]
+        public void CheckFrimwareXMLIsValid_takes_only_a_trusted_certificate(string file, bool valid)
+        {
+            var cer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "FirmwareRepository", "bin", "work", file);
+
+            Assert.Equal(valid, DockManager.Certificate.CertificateStruct.CheckFrimwareXMLIsValid(Convert.ToBase64String(File.ReadAllBytes(cer))));
         }
 
         [Fact]

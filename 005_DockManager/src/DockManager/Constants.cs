@@ -86,10 +86,10 @@ namespace DockManager
         public const string NODE_ATTRIBUTE_ISERIALNUMBER = "ISerialNumber";
         public const string NODE_ATTRIBUTE_IPRODUCT = "IProduct";
         /// <summary>
-        /// The spelling "CdDevice" must match the attribute name in the descriptor XML exactly.
+        /// The spelling "BcdDevice" must match the attribute name in the descriptor XML exactly.
         /// XPath attribute lookups are case-sensitive.
         /// </summary>
-        public const string NODE_ATTRIBUTE_BCDDEVICE = "CdDevice";
+        public const string NODE_ATTRIBUTE_BCDDEVICE = "BcdDevice";
         /// <summary>
         /// Ends with a backslash so a file name such as HWINFO.txt can be appended directly.
         /// FILEPACKAGE_PATH has no trailing backslash and needs a separator added.

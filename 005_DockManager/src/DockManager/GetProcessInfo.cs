@@ -27,13 +27,14 @@ namespace DockManager
             }
             catch (Exception) { }
             
+            System.IO.StringReader output = new System.IO.StringReader(process.StandardOutput.ReadToEnd()); //read before waiting, so a full pipe does not block the process
             process.WaitForExit();
 
             if (proceessFunction == "GenerateDockDevice()")
             {
-                while (!process.StandardOutput.EndOfStream)
+                while (output.Peek() != -1)
                 {
-                    string line = process.StandardOutput.ReadLine();
+                    string line = output.ReadLine();
                     returnValue += line + "\n";
                 }
             }

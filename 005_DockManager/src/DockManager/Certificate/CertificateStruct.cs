@@ -18,7 +18,7 @@ namespace DockManager.Certificate
                     string[] str = certXML.Split(',');
                     foreach (string s in str)
                     {
-                        if (s.Contains("CN=Evritra"))
+                        if (s.Trim().StartsWith("CN=Evritra"))
                         {
                             isValid = true;
                             break;
@@ -43,7 +43,9 @@ namespace DockManager.Certificate
             try
             {
                 X509Certificate2 xmlCertificate = new X509Certificate2(Convert.FromBase64String(certValue));
-                certXML = xmlCertificate.Subject.ToString();
+                X509Chain chain = new X509Chain();
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                certXML = chain.Build(xmlCertificate) ? xmlCertificate.Subject.ToString() : string.Empty;
             }
             catch (Exception)
             {

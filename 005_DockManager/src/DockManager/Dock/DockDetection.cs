@@ -205,17 +205,18 @@ namespace DockManager.Dock
             {
                 if (_dicSupportedDocks == null)
                 {
-                    _dicSupportedDocks = new Dictionary<string, DockMachineType>();
+                    Dictionary<string, DockMachineType> dicDocks = new Dictionary<string, DockMachineType>();
                     // When the JSON lists a machine_type more than once, the first entry wins and
                     // later ones are dropped.
                     List<DockMachineType> lstSupportedDocks = JsonConvert.DeserializeObject<List<DockMachineType>>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\dm-supported-docks.json"));
                     foreach (var dock in lstSupportedDocks)
                     {
-                        if (!_dicSupportedDocks.ContainsKey(dock.machine_type))
+                        if (!dicDocks.ContainsKey(dock.machine_type))
                         {
-                            _dicSupportedDocks.Add(dock.machine_type, dock);
+                            dicDocks.Add(dock.machine_type, dock);
                         }
                     }
+                    _dicSupportedDocks = dicDocks;
                 }
                 return _dicSupportedDocks;
             }
@@ -226,7 +227,7 @@ namespace DockManager.Dock
             {
                 if (_lstSupportedDocks == null)
                 {
-                    _lstSupportedDocks = new List<string>();
+                    List<string> lstDocks = new List<string>();
                     List<DockMachineType> dic = JsonConvert.DeserializeObject<List<DockMachineType>>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\dm-supported-docks.json"));
 
                     foreach (var dock in dic)
@@ -235,11 +236,12 @@ namespace DockManager.Dock
                         // VID/PID taken from hardware ids. An entry may hold several ids joined by
                         // '/'.
                         string dockIdentifier = dock.dock_identifier.ToUpper();
-                        if (!_lstSupportedDocks.Contains(dockIdentifier))
+                        if (!lstDocks.Contains(dockIdentifier))
                         {
-                            _lstSupportedDocks.Add(dockIdentifier);
+                            lstDocks.Add(dockIdentifier);
                         }
                     }
+                    _lstSupportedDocks = lstDocks;
                 }
                 return _lstSupportedDocks;
             }
@@ -274,8 +276,7 @@ namespace DockManager.Dock
             try
             {
                 // A caller that arrives while detection is running returns immediately instead of
-                // waiting on the lock. The flag is left set if an exception escapes inside the
-                // lock.
+                // waiting on the lock. The flag is cleared again if an exception escapes the lock.
                 if (!isDetecting)
                 {
                     lock (detect_lock)
@@ -310,6 +311,7 @@ namespace DockManager.Dock
             catch (Exception e)
             {
                 App.log.Error(e.Message);
+                isDetecting = false;
             }
         }
         static void EnumerateUSBLAN()
@@ -477,8 +479,8 @@ namespace DockManager.Dock
                                 if (audioIn40AN == false && audioIn40AV == false)
                                 {
                                     // The audio check is retried once after one second. If neither
-                                    // device appears, the whole method returns, and any adapters
-                                    // not yet examined are skipped.
+                                    // device appears, this adapter is skipped and the next one is
+                                    // examined.
                                     Thread.Sleep(1000);
                                     audioIn40AV = CheckSoundDevice(dicSupportedDocks["40AV"].audio_identifier, ref audioDeviceID40AV);
                                     audioIn40AN = CheckSoundDevice(dicSupportedDocks["40AN"].audio_identifier, ref audioDeviceID40AN);
@@ -494,7 +496,7 @@ namespace DockManager.Dock
                                     }
                                     if (audioIn40AN == false && audioIn40AV == false)
                                     {
-                                        return;
+                                        continue;
                                     }
                                 }
 

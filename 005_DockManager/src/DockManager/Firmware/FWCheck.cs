@@ -119,9 +119,9 @@ namespace DockManager.Firmware
             string fileFullPath = GetDirectoryName(local_Path) + "\\" + fileName;
             if (!File.Exists(fileFullPath))
                 return false;
-            if (Process.GetProcessesByName(fileName).Length > 0)
+            if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(fileName)).Length > 0)
                 return false;
-            SHA256 sha256 = SHA256.Create();
+            using SHA256 sha256 = SHA256.Create();
             string fileHashValue = "";
             using (FileStream stream = File.OpenRead(fileFullPath))
             {

@@ -167,7 +167,7 @@ namespace DockManager.Firmware
                     }
                 }
                 var extractTargetDirectory = Path.Combine(localXmlDirectory, installerName.Substring(0, installerName.IndexOf('.')).Trim());
-                if (!bInstallerDownloaded && Directory.GetFiles(extractTargetDirectory, "*.exe", SearchOption.TopDirectoryOnly).Count() > 0)
+                if (!bInstallerDownloaded && Directory.Exists(extractTargetDirectory) && Directory.GetFiles(extractTargetDirectory, "*.exe", SearchOption.TopDirectoryOnly).Count() > 0)
                 {
                     return new Tuple<int, string, string>(iResult, localFWURL, installerName);
                 }
@@ -240,7 +240,7 @@ namespace DockManager.Firmware
                             wClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
                         }
                         wClient.Headers.Add("User-Agent: BrowseAndDownload");
-                        cancel_token.Token.Register(() => wClient.CancelAsync());
+                        using var registration = cancel_token.Token.Register(() => wClient.CancelAsync());
 
                         ServicePointManager.Expect100Continue = true;
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -250,7 +250,7 @@ namespace DockManager.Firmware
                         {
                             Directory.CreateDirectory(localDirectory);
                         }
-                        wClient.DownloadFile(new Uri(repo_loc), localPath);     //download the actual file here via url
+                        await wClient.DownloadFileTaskAsync(new Uri(repo_loc), localPath);     //download the actual file here via url
                     }
                     bDownload = true;
                 }
@@ -424,7 +424,7 @@ namespace DockManager.Firmware
                         return;
                     }
                     DockManager.GetProcessInfo.ProccessFirmware(FWExeDir, arguments, 120000, "ExtractFWPackage()");
-                    Process.Start("taskkill", "/F /IM \"" + sFileName.Replace("\"", "") + "\"");
+                    Process.Start("taskkill", "/F /IM \"" + sFileName.Replace("\"", "") + "\"")?.Dispose();
                 }
                
             }

@@ -82,7 +82,7 @@ namespace DockManager.Firmware
                 {
                     xmlDocument.Load(local_path);
                 }
-                if (xmlDocument.ChildNodes.Count == 0 || xmlDocument.ChildNodes.Count == 1)
+                if (xmlDocument.DocumentElement == null)
                 {
                     return dsFirmware;
                 }
@@ -100,7 +100,7 @@ namespace DockManager.Firmware
                 {
                     DataRow dr = dtFirmware.NewRow();
                     string FileType = item.Name;
-                    XmlNode dummynote = NodePoint.SelectSingleNode(FileType);
+                    XmlNode dummynote = item;
                     XmlNode subNode = item.SelectSingleNode("File");
                    
 
@@ -177,7 +177,7 @@ namespace DockManager.Firmware
             {
                 xmlDocument.Load(local_Path);
             }
-            if (xmlDocument.ChildNodes.Count == 0 || xmlDocument.ChildNodes.Count == 1)
+            if (xmlDocument.DocumentElement == null)
             {
                 return cmdSwitch;
             }
@@ -231,7 +231,7 @@ namespace DockManager.Firmware
                 xmlDocument.Load(filePath);
             }
            
-            if (xmlDocument.ChildNodes.Count == 0 || xmlDocument.ChildNodes.Count == 1)
+            if (xmlDocument.DocumentElement == null)
             {
                 return "";
             }
@@ -292,7 +292,7 @@ namespace DockManager.Firmware
                 xmlDocument.Load(filePath);
             }
           
-            if (xmlDocument.ChildNodes.Count == 0 || xmlDocument.ChildNodes.Count == 1)
+            if (xmlDocument.DocumentElement == null)
             {
                 return cmdSwitch;
             }
