@@ -36,6 +36,23 @@ namespace LogTool.Tests
             }
         }
 
+        // The DisplayLink tool's monitor listing (40AF) reaches its dump file while the tool runs,
+        // also when it is longer than the pipe holds.
+        [Fact]
+        public void GetDumpFile_takes_a_long_40AF_monitor_listing()
+        {
+            var displays = Path.Combine(LogTool.FreshDir(), "displays.txt");
+            File.WriteAllLines(displays, Enumerable.Range(1, 1000).Select(i => $"E24 Monitor|LEN61F5|V90A{i:D4}|2021"));
+            Environment.SetEnvironmentVariable("DOCK_DISPLAYS_FILE", displays);
+
+            var run = Task.Run(() => LogTool.Call("GetDumpFile", "40AF", AppDomain.CurrentDomain.BaseDirectory));
+
+            var done = run.Wait(TimeSpan.FromMinutes(2));
+            Environment.SetEnvironmentVariable("DOCK_DISPLAYS_FILE", null);
+            Assert.True(done);
+            Assert.Contains("Serial: V90A1000", File.ReadAllText(Path.Combine(LogTool.TempPath, "40AF_dumpFile.txt")));
+        }
+
         // A dock read through its hub (40AV, no local package): the hub's revision from WMI and its audio
         // codec's version from GetUSBAudioFWVersion.exe, which the tool runs from its working folder.
         [Fact]

@@ -20,7 +20,8 @@ namespace LogTool.Tests
             "Display 4\n  Product name: DELL U2720Q, Product ID: DELA12F\n  Serial No: CN0ABCD1, Built: 2020\n";
 
         // The DisplayLink listing (40AF) needs every field of a block; the VMM dump skips the
-        // Non-PnP entry and a monitor listed twice; both report the "LEN" code as the brand.
+        // Non-PnP entry and a monitor listed twice; both report the "LEN" code as the brand. The
+        // displays' WMI entries, the first without a firmware version, add versions and ports.
         [Theory]
         [InlineData("40AF_dumpFile.txt", DisplayLinkDump)]
         [InlineData("40B0_dumpFile.txt", VmmDump)]
@@ -30,12 +31,17 @@ namespace LogTool.Tests
                 File.Delete(old);
             File.WriteAllText(Path.Combine(LogTool.TempPath, fileName), dump);
             LogTool.ClearMonitors();
+            var wmi = Path.Combine(LogTool.FreshDir(), "repository.json");
+            File.WriteAllText(wmi, "{ \"root\\\\Evritra\\\\Evritra_Display_l\": { \"DisplayDevice\": { \"instances\": [ " +
+                "{ \"ModelName\": \"DELL U2720Q\", \"MachineType\": \"A12F\", \"SerialNumber\": \"CN0ABCD1\", \"CurrentPortUsing\": \"HDMI\", \"FirmwareVersion\": null }, " +
+                "{ \"ModelName\": \"E24 Monitor\", \"MachineType\": \"61F5\", \"SerialNumber\": \"V90A1234\", \"CurrentPortUsing\": \"DP\", \"FirmwareVersion\": \"1.2\" } ] } } }");
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", wmi);
 
             LogTool.Call("GetMonitorInfo");
 
             var monitors = JArray.Parse(File.ReadAllText(Path.Combine(LogTool.TempPath, "MonitorInfo.txt")))
-                .Select(m => $"{m["Brand"]}|{m["Model"]}|{m["ProductCode"]}|{m["SerialNumber"]}");
-            Assert.Equal(new[] { "Evritra|E24 Monitor|61F5|V90A1234", "DEL|DELL U2720Q|A12F|CN0ABCD1" }, monitors);
+                .Select(m => $"{m["Brand"]}|{m["Model"]}|{m["ProductCode"]}|{m["SerialNumber"]}|{m["FWVersion"]}|{m["ConnectionType"]}");
+            Assert.Equal(new[] { "Evritra|E24 Monitor|61F5|V90A1234|1.2|DP", "DEL|DELL U2720Q|A12F|CN0ABCD1||HDMI" }, monitors);
         }
 
         [Theory]
@@ -111,6 +117,24 @@ namespace LogTool.Tests
 
             Assert.False((bool)LogTool.Call("LocalFWExist", args));
             Assert.Equal("", args[4]);
+        }
+
+        // An unsigned package XML counts as no package: its tools are not run and the dock's hub
+        // is read instead.
+        [Fact]
+        public void GetDockFWVersions_reads_the_hub_past_an_unsigned_package()
+        {
+            var dir = DockFolder(false);
+            Directory.CreateDirectory(Path.Combine(dir, "40B0_db"));
+            File.Copy(Path.Combine(dir, "40B0_fw_2", "40B0_fw_2.xml"), Path.Combine(dir, "40B0_db", "40B0_db.xml"));
+            var wmi = Path.Combine(LogTool.FreshDir(), "repository.json");
+            File.WriteAllText(wmi, "{ \"root\\\\cimv2\": { \"Win32_PnPEntity\": { \"instances\": [ { \"DeviceID\": \"USB\\\\VID_17EF&PID_30B3\\\\US2M\", \"HardwareID\": [ \"USB\\\\VID_17EF&PID_30B3&REV_5010\" ] } ] } } }");
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", wmi);
+            LogTool.Tool.GetType("LogToolForDock_NoUI.App").GetProperty("DockType").SetValue(null, "40B0");
+
+            var versions = (Dictionary<string, string>)LogTool.Call("GetDockFWVersions", "40B0", Path.GetDirectoryName(dir), LogTool.FreshDir());
+
+            Assert.Equal("5010", versions["USB hub version"]);
         }
     }
 }

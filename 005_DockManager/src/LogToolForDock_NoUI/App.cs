@@ -113,12 +113,13 @@ namespace LogToolForDock_NoUI
                         prc.StartInfo.RedirectStandardOutput = true;
                     }
                     prc.Start();
-                    // The wait is capped at 30 minutes (30×60×1000 = 1,800,000 ms). Output is read
-                    // only after that wait.
+                    // Output is read while the tool runs, so a full pipe cannot stall it. The wait is
+                    // capped at 30 minutes (30×60×1000 = 1,800,000 ms).
+                    var stdout = string.IsNullOrEmpty(redirectOutputFile) ? null : prc.StandardOutput.ReadToEndAsync();
                     prc.WaitForExit(30 * 60 * 1000);
                     if (!string.IsNullOrEmpty(redirectOutputFile))
                     {
-                        File.WriteAllText(redirectOutputFile, prc.StandardOutput.ReadToEnd());
+                        File.WriteAllText(redirectOutputFile, stdout.Result);
                     }
                     // A nonzero exit code is only logged, and the method still returns true. It
                     // returns false only when an exception is thrown.

@@ -7,7 +7,7 @@ namespace LogToolForDock_NoUI
     /// One attached display's details; every setter raises PropertyChanged on each assignment, even
     /// when the new value equals the old one.
     /// </summary>
-    internal class MonitorInfo
+    internal class MonitorInfo : INotifyPropertyChanged
     {
         #region Public 变量
         /// <summary>

@@ -42,6 +42,11 @@ namespace LogToolForDock_NoUI
                 // collected again.
                 if (Directory.Exists(App.TempPath))
                 {
+                    // An earlier run marked the event log copy and the msinfo32 report read-only.
+                    foreach (var file in Directory.GetFiles(App.TempPath, "*", SearchOption.AllDirectories))
+                    {
+                        File.SetAttributes(file, FileAttributes.Normal);
+                    }
                     Directory.Delete(App.TempPath, true);
                 }
 
@@ -310,11 +315,11 @@ namespace LogToolForDock_NoUI
                 foreach (ManagementObject QueryObj in CollObj)
                 {
                     //获取数据
-                    string modelName = QueryObj.GetPropertyValue("ModelName").ToString();
-                    string machineType = QueryObj.GetPropertyValue("MachineType").ToString();
-                    string serialNumber = QueryObj.GetPropertyValue("SerialNumber").ToString();
-                    string connectionType = QueryObj.GetPropertyValue("CurrentPortUsing").ToString();
-                    string fwVersion = QueryObj.GetPropertyValue("FirmwareVersion").ToString();
+                    string modelName = QueryObj.GetPropertyValue("ModelName")?.ToString();
+                    string machineType = QueryObj.GetPropertyValue("MachineType")?.ToString();
+                    string serialNumber = QueryObj.GetPropertyValue("SerialNumber")?.ToString();
+                    string connectionType = QueryObj.GetPropertyValue("CurrentPortUsing")?.ToString();
+                    string fwVersion = QueryObj.GetPropertyValue("FirmwareVersion")?.ToString();
                     // A WMI entry is merged only if it carries a port or a firmware version. A
                     // monitor matches only when both its product code and its serial number equal
                     // the WMI machine type and serial number, compared without case.
@@ -615,7 +620,7 @@ namespace LogToolForDock_NoUI
             bool localFWStatus = LocalFWExist(fwToolDir, dockType, FWDownload.OperatingSystem, ref fwXMLPath, ref installerFile);
             #endregion
 
-            if (File.Exists(fwXMLPath))
+            if (localFWStatus)
             {
                 var xdoc = App.LoadXMLFile(fwXMLPath);
 
@@ -719,9 +724,8 @@ namespace LogToolForDock_NoUI
                             string strAudioFWVer = File.ReadAllText(audioLogFile);
 
                             // Each codec overwrites the same key, so only the last codec's version
-                            // remains. When "FW_VERSION = " is missing, IndexOf returns -1 and the
-                            // result starts 12 characters into the text.
-                            dicDockFWVersions["Audio FW version"] = string.IsNullOrWhiteSpace(strAudioFWVer) ? "" : strAudioFWVer.Substring(strAudioFWVer.IndexOf("FW_VERSION = ") + "FW_VERSION = ".Length);
+                            // remains. Without "FW_VERSION = " the version is empty.
+                            dicDockFWVersions["Audio FW version"] = !strAudioFWVer.Contains("FW_VERSION = ") ? "" : strAudioFWVer.Substring(strAudioFWVer.IndexOf("FW_VERSION = ") + "FW_VERSION = ".Length);
                         }
                     }
                 }
@@ -854,7 +858,6 @@ namespace LogToolForDock_NoUI
                     installerFile = nodeFileName != null ? nodeFileName.InnerText : "";
                     var crcValue = nodeCRC != null ? nodeCRC.InnerText : "";
                     // Only a package whose installer matches the CRC in the XML counts as present.
-                    // The caller still uses fwXMLPath when this returns false.
                     if (FWCheck.CheckSumValue(fwXMLPath, installerFile, crcValue))
                     {
                         status = true;
