@@ -12,7 +12,9 @@ namespace Evritra.CertificateValidation
         {
             if (!File.Exists(path))
                 return TrustStatus.FileNotFound;
-            var deformatter = new AuthenticodeDeformatter(path);
+            // From the file's bytes: given the path, the deformatter leaves a file it cannot read as
+            // a signed program open, so that it cannot be written again (a new download over it).
+            var deformatter = new AuthenticodeDeformatter(File.ReadAllBytes(path));
             if (deformatter.SigningCertificate == null)
                 return TrustStatus.NotSigned;
             // IsTrusted() chains the signer to the store's roots; Reason 2 is a hash that no

@@ -141,6 +141,26 @@ namespace Window.Tests
             File.Delete(file);
         }
 
+        // A failure the service reports for the window's 231 ends the window's attempt, so Cancel sends no 232.
+        [Theory]
+        [InlineData("5 1 -48")]
+        [InlineData("5 3 1")]
+        public void ServiceFailure_EndsTheWindowsAttempt(string message)
+        {
+            var flag = typeof(DockProvisioningHelper).GetField("_isProvisioning", BindingFlags.NonPublic | BindingFlags.Static);
+            flag.SetValue(null, true);
+
+            typeof(DockProvisioningHelper).GetMethod("ServiceCommandHandler", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { null, new MemoryMappedFileHelper.ServiceCommandEventArgs { code = 115, message = message } });
+            for (int i = 0; i < 50 && DockProvisioningHelper.GetProvisioningState(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            bool active = DockProvisioningHelper.GetProvisioningState();
+            flag.SetValue(null, false);
+            Assert.False(active);
+        }
+
         // The dock's provisioningStatus as the service names it (its ProvisioningStatus) to the page's state.
         [Theory]
         [InlineData("NONE", PROVISIONINGSTATUS.NOT_PROVISIONED)]

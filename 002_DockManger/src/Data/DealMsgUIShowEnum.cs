@@ -120,7 +120,7 @@ namespace DockManger.Data
         /// <summary>
         /// 静默配网失败的提醒
         /// </summary>
-        Network_Configuration_Failed_Slient_D = 31,
+        Network_Configuration_Failed_Slient_D = 32,
         #endregion
 
         #region Update software history.

@@ -295,6 +295,7 @@ namespace DockManger.DealHelper
                                 string errMsg = string.Format("{0} error code:{1}", LanguageHelper.GetLanguage().Lb_Provisioning_Failed, e.message);
                                 Messenger.Default.Send(errMsg, MsgToken.SLIENT_PROVISIONING_TOKEN);
                             }));
+                            CancelDockProvisioningWithOutCommand();
                             Messenger.Default.Send("RestoreHistoryProvisionState", MsgToken.PROVISIONING_STATUS_TOKEN);
                             return;
                         }
@@ -355,10 +356,9 @@ namespace DockManger.DealHelper
 
                                 LoggerController.Write("", "Cancel Provisioning Success", logTypeEnum.NORMAL_OPERATION);
                                 Messenger.Default.Send("RestoreHistoryProvisionState", MsgToken.PROVISIONING_STATUS_TOKEN);
-                                // The service has confirmed the cancel. If the flag is still set,
-                                // this sends CANCEL_PROVISIONING_UI to the registry before
-                                // clearing it. If the flag was already clear, nothing is sent.
-                                CancelDockProvisioning();
+                                // The service has confirmed the cancel: the flag is cleared and
+                                // no further cancel command is sent.
+                                CancelDockProvisioningWithOutCommand();
 
                                 break;
                             // The flag is left as it is, so a later CancelDockProvisioning still
@@ -565,8 +565,8 @@ namespace DockManger.DealHelper
                         break;
                     // Silent flow. Here the Wi-Fi, internet-access, cloud-server,
                     // registration-rejected and success codes leave the provisioning flag
-                    // unchanged. Only the cases that call CancelDockProvisioningWithOutCommand or
-                    // CancelDockProvisioning clear it.
+                    // unchanged. Only the cases that call CancelDockProvisioningWithOutCommand
+                    // clear it.
                     case MemoryMappedFileHelper.ServiceCommand.IOT_DOCK_SLIENT_PROVISIONING:
                         if (e.message.StartsWith("5 1 "))
                         {
@@ -641,7 +641,7 @@ namespace DockManger.DealHelper
 
                                 LoggerController.Write("", "Cancel Provisioning Success", logTypeEnum.NORMAL_OPERATION);
                                 Messenger.Default.Send("RestoreHistoryProvisionState", MsgToken.PROVISIONING_STATUS_TOKEN);
-                                CancelDockProvisioning();
+                                CancelDockProvisioningWithOutCommand();
 
                                 break;
                             case "3 1"://cancel provisioning fail

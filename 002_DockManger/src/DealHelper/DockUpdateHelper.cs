@@ -122,7 +122,7 @@ namespace DockManger.DealHelper
                         LoggerController.Write("ServiceCommandHandler()", string.Format(@"{0}: Thread ID is {1}, refreshDockInfoTask not Completed", uirefreshTime, Thread.CurrentThread.ManagedThreadId),
                             logTypeEnum.NORMAL_OPERATION);
 
-                        GlobalData.RefreshDockInfoTask.ContinueWith((task) =>
+                        GlobalData.RefreshDockInfoTask = GlobalData.RefreshDockInfoTask.ContinueWith((task) =>
                         {
                             GlobalData.DockDetectionStateBool = true;
                             DockDeviceInDockDetection dockDeviceInDockDetection = GlobalData.GetDockInfoData(msg);
@@ -173,6 +173,12 @@ namespace DockManger.DealHelper
                     {
                         try
                         {
+                            var trust = Evritra.CertificateValidation.FileValidator.GetTrustStatus(e.message);
+                            if (trust != Evritra.CertificateValidation.TrustStatus.Trusted)
+                            {
+                                LoggerController.Write("ServiceCommandHandler()", e.message + ": " + trust, logTypeEnum.NORMAL_OPERATION);
+                                return;
+                            }
                             string ifUpdateQuietly = UpdateSoftWareTypeBase.GetDockManagerSetting();
                             string argument = "";
                             if (ifUpdateQuietly == "YES")
@@ -201,9 +207,9 @@ namespace DockManger.DealHelper
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception error)
                         {
-
+                            LoggerController.Write("ServiceCommandHandler()", error.ToString(), logTypeEnum.NORMAL_OPERATION);
                         }
                     });
                     break;

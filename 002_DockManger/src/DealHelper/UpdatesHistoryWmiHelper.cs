@@ -43,22 +43,21 @@ namespace DockManger.DealHelper
                     
                     using (ManagementObjectSearcher moSearcher = new ManagementObjectSearcher(managementScope, objectQuery))
                     {
-                        ManagementObjectCollection moRegedCollection = moSearcher.Get();
+                        using ManagementObjectCollection moRegedCollection = moSearcher.Get();
                         //If the query to the relevant information is not empty, please construct updateHistoryDetails class and prepare information display
                         if (moRegedCollection != null && moRegedCollection.Count != 0)
                         {
                             foreach (ManagementBaseObject managementBaseObject in moRegedCollection)
                             {
                                 UpdateHistoryDetails updateHistoryDetails = new UpdateHistoryDetails();
-                                // ToString on a null property value throws, which drops this
-                                // record and all later ones to the catch below.
-                                updateHistoryDetails.OldVersion = managementBaseObject.GetPropertyValue("OldVersion").ToString();
-                                updateHistoryDetails.UpdatedVersion = managementBaseObject.GetPropertyValue("NewVersion").ToString();
-                                updateHistoryDetails.Status = managementBaseObject.GetPropertyValue("UpdateStatus").ToString();
-                                updateHistoryDetails.DeviceModel = managementBaseObject.GetPropertyValue("MachineType").ToString();
-                                updateHistoryDetails.ErrorCode = managementBaseObject.GetPropertyValue("ErrorCode").ToString();
-                                updateHistoryDetails.DateUpdated = managementBaseObject.GetPropertyValue("FWUpdateDate").ToString();
-                                updateHistoryDetails.SerialNumber = managementBaseObject.GetPropertyValue("SerialNumber").ToString();
+                                // A property without a value (e.g. no error code) is read as null.
+                                updateHistoryDetails.OldVersion = managementBaseObject.GetPropertyValue("OldVersion")?.ToString();
+                                updateHistoryDetails.UpdatedVersion = managementBaseObject.GetPropertyValue("NewVersion")?.ToString();
+                                updateHistoryDetails.Status = managementBaseObject.GetPropertyValue("UpdateStatus")?.ToString();
+                                updateHistoryDetails.DeviceModel = managementBaseObject.GetPropertyValue("MachineType")?.ToString();
+                                updateHistoryDetails.ErrorCode = managementBaseObject.GetPropertyValue("ErrorCode")?.ToString();
+                                updateHistoryDetails.DateUpdated = managementBaseObject.GetPropertyValue("FWUpdateDate")?.ToString();
+                                updateHistoryDetails.SerialNumber = managementBaseObject.GetPropertyValue("SerialNumber")?.ToString();
 
                                 updateHistoryDetailsList.Add(updateHistoryDetails);
                             }

@@ -265,6 +265,10 @@ again.", Cancel = "Cancel",
 
             this.FetchLatestVersionInfoFromFileAsync()?.ContinueWith((task) =>
             {
+                if (task.IsFaulted)
+                {
+                    LoggerController.Write("FetchLatestVersionInfoFromFileAsync()", task.Exception.ToString(), logTypeEnum.NORMAL_OPERATION);
+                }
             });
           
         }
@@ -459,7 +463,7 @@ again.", Cancel = "Cancel",
         {
             if (updateSoftWareManagment == null)
             {
-                updateSoftWareManagment = new UpdateSoftWareManagment(new AboutPageViewModel());
+                updateSoftWareManagment = new UpdateSoftWareManagment(this);
             }
             updateSoftWareManagment.UpdateSoftwareStart();
         }

@@ -82,6 +82,7 @@ namespace DockManger.ViewModel
                         {
                             break;
                         }
+                        index++;
                     }
                     // 移除原来的黑白主题，那规定高对比度主题用到的，不是在应用Merged中
 				

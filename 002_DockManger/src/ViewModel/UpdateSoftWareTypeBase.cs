@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Windows;
 using DockManger.Data;
+using Evritra.CertificateValidation;
 using Microsoft.Win32;
 
 namespace DockManger.ViewModel
@@ -69,20 +70,24 @@ namespace DockManger.ViewModel
             string fileName = Path.GetFileName(URl);
             string savePath = Path.Combine(Path.GetTempPath(), fileName);
 
-            if (!File.Exists(savePath))
+            // A file left in temp (an earlier partial download, or one put there) is run only when
+            // its signature is trusted; otherwise the installer is downloaded again over it.
+            if (!File.Exists(savePath) || FileValidator.GetTrustStatus(savePath) != TrustStatus.Trusted)
             {
                 using (WebClient client = new WebClient())
                 {
                     client.DownloadProgressChanged += (s, args) =>
                     {
-
-
+                        if (IsCancel)
+                        {
+                            ((WebClient)s).CancelAsync();
+                        }
                     };
 
                     client.DownloadFileCompleted += (s, args) =>
                     {
 
-                        if (args.Error == null)
+                        if (args.Error == null && !IsCancel && FileValidator.GetTrustStatus(savePath) == TrustStatus.Trusted)
                         {
                             try
                             {

@@ -5,6 +5,7 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
 using DockManger.Data;
+using Evritra.CertificateValidation;
 
 namespace DockManger.ViewModel
 {
@@ -35,7 +36,7 @@ namespace DockManger.ViewModel
                 client.DownloadFileCompleted += (s, args) =>
                 {
 
-                    if (args.Error == null)
+                    if (args.Error == null && FileValidator.GetTrustStatus(savePath) == TrustStatus.Trusted)
                     {
                         try
                         {
@@ -105,7 +106,8 @@ namespace DockManger.ViewModel
 
             Task.Factory.StartNew(() =>
             {
-                UpdateSoftWareWithoutStepByStep updateSoftWare = new UpdateSoftWareWithoutStepByStep();
+                // This instance, whose IsCancel UpdateSoftwareCancel sets.
+                UpdateSoftWareWithoutStepByStep updateSoftWare = this;
 
                 updateSoftWare.Download_Click(AboutPageViewModel.downloadUrl);
             });
