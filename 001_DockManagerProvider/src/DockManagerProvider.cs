@@ -49,16 +49,12 @@ namespace DockManagerProvider
                 ActiveDockInstance.Add(dock_key, newInstance);
 
                 // write additional information into DockInfo object
-                var mac_Address = newInstance.MACAddress;
-                var serial_Number = newInstance.SerialNumber;
                 // The creation time is kept as a UTC string in the "u" pattern, for example
                 // 2020-03-05 14:07:09Z.
                 var date = DateTime.Now.ToUniversalTime().ToString("u");
-                var machine_Type = newInstance.MachineType;
-                var fw_Version = newInstance.FWVersion;
 
                 // write to the JSON when inserting new DockDevice instance and create new DockInfo instance
-                DockInfo info = new DockInfo(newInstance.DockId, mac_Address, serial_Number, date, machine_Type, fw_Version, null, false, newInstance.AvailableFWVersion);
+                DockInfo info = new DockInfo(newInstance.DockId, newInstance.MACAddress, newInstance.SerialNumber, date, newInstance.MachineType, newInstance.FWVersion, null, false, newInstance.AvailableFWVersion);
 
                 // The dock is published before its DockInfo is added. DockInfo.AddDockInfo skips a
                 // DockId it already holds, so a record loaded from the JSON file keeps its stored
@@ -327,7 +323,6 @@ namespace DockManagerProvider
             // CreateText truncates the file, so each save rewrites the whole list rather than
             // appending to it.
             using (StreamWriter sw = File.CreateText(FULL_PATH))
-            using (JsonTextWriter writer = new JsonTextWriter(sw))
             {
                 Serializer.Serialize(sw, ActiveDockManagerInstances);
             }
@@ -458,7 +453,7 @@ namespace DockManagerProvider
         [IgnoreMember]
         public static void AddDisplayPortInstance(DockDeviceDisplayPort newInstance)
         {
-            string usb_key = newInstance.DeviceID;
+            string port_key = newInstance.DeviceID;
 
             string dock_key = newInstance.DockId;
 
@@ -474,18 +469,18 @@ namespace DockManagerProvider
                 // Publishing and persisting are checked separately. After a restart the live map
                 // is empty while DockInfo still lists the port, so the port is republished but not
                 // appended again.
-                if (!ActiveDisplayPortInstances.ContainsKey(usb_key))
+                if (!ActiveDisplayPortInstances.ContainsKey(port_key))
                 {
-                    ActiveDisplayPortInstances.Add(usb_key, newInstance);
+                    ActiveDisplayPortInstances.Add(port_key, newInstance);
 
                     // Do instrumentation writes to CIM repository
-                    Instrumentation.Publish(ActiveDisplayPortInstances[usb_key]);
+                    Instrumentation.Publish(ActiveDisplayPortInstances[port_key]);
 
                 }
 
                 // The persisted check looks only at this dock's stored ports with the same
                 // DeviceID.
-                if (!listOfPort.Any(port => port.DeviceID == usb_key))
+                if (!listOfPort.Any(port => port.DeviceID == port_key))
                 {
                     // write to DockInfo the additional parameters
                     DockInfo.AddPortInstance(dock_key, newInstance);
@@ -640,7 +635,7 @@ namespace DockManagerProvider
             {
                 if (lastUpdateOn != null)
                 {
-                    ActiveDockInfoInstances[dock_key].LastUpdateOn = lastUpdateOn != null ? lastUpdateOn.ToString() : null;
+                    ActiveDockInfoInstances[dock_key].LastUpdateOn = lastUpdateOn;
                 }
 
                 if (latestFirmwareFlag != null)
@@ -689,7 +684,7 @@ namespace DockManagerProvider
                 //cannot change keys
                 if (new_date != null)
                 {
-                    ActiveDockInfoInstances[dock_key].Date = new_date != null ? new_date.ToString() : null;
+                    ActiveDockInfoInstances[dock_key].Date = new_date;
                 }
 
                 // write to the JSON after updating new date
@@ -735,10 +730,8 @@ namespace DockManagerProvider
         /// docks.
         /// </summary>
         [IgnoreMember]
-        public static void ClearAllUSBInfoOfDock(string dock_macAddress)
+        public static void ClearAllUSBInfoOfDock(string dock_key)
         {
-            string dock_key = dock_macAddress;
-
             if (ActiveDockInfoInstances.ContainsKey(dock_key))
             {
                 ActiveDockInfoInstances[dock_key].USBDevices = null;
@@ -756,10 +749,8 @@ namespace DockManagerProvider
         /// all docks.
         /// </summary>
         [IgnoreMember]
-        public static void ClearAllDisplayPortInfoOfDock(string dock_macAddress)
+        public static void ClearAllDisplayPortInfoOfDock(string dock_key)
         {
-            string dock_key = dock_macAddress;
-
             if (ActiveDockInfoInstances.ContainsKey(dock_key))
             {
                 ActiveDockInfoInstances[dock_key].DisplayDevices = null;
@@ -779,7 +770,6 @@ namespace DockManagerProvider
             lock(DockInfoLock)
             {
                 using (StreamWriter sw = File.CreateText(FULL_PATH))
-                using (JsonTextWriter writer = new JsonTextWriter(sw))
                 {
                     // Only the values are written, as a JSON array. On load, the keys are rebuilt
                     // from each DockId.
