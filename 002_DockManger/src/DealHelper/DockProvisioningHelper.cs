@@ -207,7 +207,6 @@ namespace DockManger.DealHelper
             {
                 return false;
             }
-            var path = GlobalData.GetFilePath();
             File.WriteAllText(configfile, configResult);
             return true;
         }

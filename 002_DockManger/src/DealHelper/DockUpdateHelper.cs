@@ -24,9 +24,8 @@ namespace DockManger.DealHelper
         private static UpdateFirmWareTypeBase _updateFirmWareType;
         public static void InitialDockChannel()
         {
-            MemoryMappedFileHelper.Instance.ServiceMessageArrivedEvent +=
-               new MemoryMappedFileHelper.ServiceCommandEventHandler(ServiceCommandHandler);
-            MemoryMappedFileHelper.Instance.ServiceStartEvent = new MemoryMappedFileHelper.ServiceCommandEventHandler(ServiceStartHandler);
+            MemoryMappedFileHelper.Instance.ServiceMessageArrivedEvent += ServiceCommandHandler;
+            MemoryMappedFileHelper.Instance.ServiceStartEvent = ServiceStartHandler;
 
             Task.Factory.StartNew(
                    () =>

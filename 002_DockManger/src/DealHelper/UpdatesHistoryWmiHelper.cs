@@ -72,7 +72,7 @@ namespace DockManger.DealHelper
                 {
                     // Logged under the history page controller's name, not this class, so log
                     // entries point there.
-                    LoggerController.Write(nameof(UpdatesHistoryPageController) + "." + nameof(UpdatesHistoryPageController.CheckIfUpdatesHistoryNotEmpty), ex.Message.ToString() + "Operation:Error", logTypeEnum.NORMAL_OPERATION);
+                    LoggerController.Write(nameof(UpdatesHistoryPageController) + "." + nameof(UpdatesHistoryPageController.CheckIfUpdatesHistoryNotEmpty), ex.Message + "Operation:Error", logTypeEnum.NORMAL_OPERATION);
                 }
             }
 

@@ -123,7 +123,7 @@ namespace DockManger.ViewModel
         {
             DealMsg = (DealMsgUIShowEnum)(object)msg;
 
-            if (DealShowMsgInfo1ModelList.TryGetValue(DealMsg, out var value) == false)
+            if (DealShowMsgInfoModelList.TryGetValue(DealMsg, out var value) == false)
             {
                 throw new System.NotImplementedException();
             }
@@ -185,7 +185,7 @@ namespace DockManger.ViewModel
             }
 
             // 加载消息弹出框模型
-            if (DealShowMsgInfo1ModelList.Count == 0)
+            if (DealShowMsgInfoModelList.Count == 0)
             {
                 MsgInfoBase msgInfoBase;
                 msgInfoBase = new MsgInfoBase()
@@ -213,7 +213,7 @@ Would you like to update now?" : "Failed to get update information. Please check
                     OKVisibility = Visibility.Visible
                 };
 
-                DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Software_Update_Normal, new MsgInfoModel(DealMsgUIShowEnum.Software_Update_Normal, "MsgInfoIcon", "MsgInfoBrush", msgInfoBase,350));
+                DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Software_Update_Normal, new MsgInfoModel(DealMsgUIShowEnum.Software_Update_Normal, "MsgInfoIcon", "MsgInfoBrush", msgInfoBase,350));
 
                 msgInfoBase = new MsgInfoBase()
                 {
@@ -223,7 +223,7 @@ Would you like to update now?" : "Failed to get update information. Please check
                     CancelVisibility = Visibility.Visible,
                     OKVisibility = Visibility.Collapsed
                 };
-                DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Software_Update_Ongoing, new MsgInfoModel(DealMsgUIShowEnum.Software_Update_Ongoing, "MsgInfoIcon", "MsgInfoBrush", msgInfoBase, 310));
+                DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Software_Update_Ongoing, new MsgInfoModel(DealMsgUIShowEnum.Software_Update_Ongoing, "MsgInfoIcon", "MsgInfoBrush", msgInfoBase, 310));
 
                 msgInfoBase = new MsgInfoBase()
                 {
@@ -234,7 +234,7 @@ You may need to restart the PC so that the dock can function properly.", OK = "O
                     CancelVisibility = Visibility.Collapsed,
                     OKVisibility = Visibility.Visible
                 };
-                DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Software_Update_Successfully, new MsgInfoModel(DealMsgUIShowEnum.Software_Update_Normal, "MsgOKIcon", "MsgOKBrush", msgInfoBase, 288));
+                DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Software_Update_Successfully, new MsgInfoModel(DealMsgUIShowEnum.Software_Update_Normal, "MsgOKIcon", "MsgOKBrush", msgInfoBase, 288));
 
                 msgInfoBase = new MsgInfoBase()
                 {
@@ -245,7 +245,7 @@ again.", Cancel = "Cancel",
                     CancelVisibility = Visibility.Visible,
                     OKVisibility = Visibility.Visible
                 };
-                DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Software_Update_Failed, new MsgInfoModel(DealMsgUIShowEnum.Software_Update_Normal, "MsgErrIcon", "MsgErrBrush", msgInfoBase, 288));
+                DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Software_Update_Failed, new MsgInfoModel(DealMsgUIShowEnum.Software_Update_Normal, "MsgErrIcon", "MsgErrBrush", msgInfoBase, 288));
 
             }
 
@@ -295,8 +295,7 @@ again.", Cancel = "Cancel",
 
                 using (WebClient webClient = new WebClient())
                 {
-                    string uri = UpdateUrl;
-                    string updateFileContent = webClient.DownloadString(uri);
+                    string updateFileContent = webClient.DownloadString(UpdateUrl);
                     ParseUpdateInfo(updateFileContent);
                     taskCompletionSource.SetResult(updateFileContent);
                 }
@@ -369,9 +368,9 @@ again.", Cancel = "Cancel",
         {
             var v1Parts = version1.Split('.');
             var v2Parts = version2.Split('.');
-            int minLength = Math.Max(v1Parts.Length, v2Parts.Length);
+            int maxLength = Math.Max(v1Parts.Length, v2Parts.Length);
 
-            for (int i = 0; i < minLength; i++)
+            for (int i = 0; i < maxLength; i++)
             {
                 int v1 = i < v1Parts.Length ? int.Parse(v1Parts[i]) : 0;
                 int v2 = i < v2Parts.Length ? int.Parse(v2Parts[i]) : 0;
@@ -396,8 +395,7 @@ again.", Cancel = "Cancel",
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 using (WebClient webClient = new WebClient())
                 {
-                    string uri = UpdateUrl;
-                    string updateFileContent = webClient.DownloadString(uri);
+                    string updateFileContent = webClient.DownloadString(UpdateUrl);
 					UpdateInfo updateInfo = ParseUpdateInfo(updateFileContent);
 					updateInfo.Version = System.Configuration.ConfigurationManager.AppSettings["Version"];
 					softwareVersionModel.DownloadUrl = updateInfo.DownloadLink;

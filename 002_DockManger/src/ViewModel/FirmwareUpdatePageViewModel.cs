@@ -41,16 +41,16 @@ namespace DockManger.ViewModel
             available.MsgInfo.OK = "Yes";
             available.MsgInfo.Cancel = "Cancel";
             available.MsgInfo.CancelVisibility = Visibility.Visible;
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Update_Available, available);
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_No_Need_Update, Box(DealMsgUIShowEnum.Firmware_No_Need_Update,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Firmware_Update_Available, available);
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Firmware_No_Need_Update, Box(DealMsgUIShowEnum.Firmware_No_Need_Update,
                 "MsgInfoIcon", "MsgInfoBrush", "No Firmware Update Needed", "The dock's firmware is up to date."));
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Update_Failed, Box(DealMsgUIShowEnum.Firmware_Update_Failed,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Firmware_Update_Failed, Box(DealMsgUIShowEnum.Firmware_Update_Failed,
                 "MsgErrIcon", "MsgErrBrush", "Firmware Update Failed", "The firmware update has failed. Please retry later or contact the support team."));
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Update_Failed_Battery_Less, Box(DealMsgUIShowEnum.Firmware_Update_Failed_Battery_Less,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Firmware_Update_Failed_Battery_Less, Box(DealMsgUIShowEnum.Firmware_Update_Failed_Battery_Less,
                 "MsgErrIcon", "MsgErrBrush", "Firmware Update Failed", "The battery level is too low to update the firmware. Please charge and retry."));
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Updated_Successfully, Box(DealMsgUIShowEnum.Firmware_Updated_Successfully,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Firmware_Updated_Successfully, Box(DealMsgUIShowEnum.Firmware_Updated_Successfully,
                 "MsgOKIcon", "MsgOKBrush", "Firmware Updated Successfully", "The firmware update has been completed."));
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Firmware_Updated_Successfully_Reboot, Box(DealMsgUIShowEnum.Firmware_Updated_Successfully_Reboot,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Firmware_Updated_Successfully_Reboot, Box(DealMsgUIShowEnum.Firmware_Updated_Successfully_Reboot,
                 "MsgOKIcon", "MsgOKBrush", "Firmware Updated Successfully", "The firmware update has been completed. Please reboot the dock."));
         }
 

@@ -25,7 +25,7 @@ namespace DockManger.ViewModel
         /// <summary>
         /// The page's message boxes by message.
         /// </summary>
-        protected Dictionary<DealMsgUIShowEnum, MsgInfoModel> DealShowMsgInfo1ModelList = new Dictionary<DealMsgUIShowEnum, MsgInfoModel>();
+        protected Dictionary<DealMsgUIShowEnum, MsgInfoModel> DealShowMsgInfoModelList = new Dictionary<DealMsgUIShowEnum, MsgInfoModel>();
 
         /// <summary>
         /// A message box with its OK button.
@@ -111,7 +111,7 @@ namespace DockManger.ViewModel
         protected void ShowMessage(DealMsgUIShowEnum msg)
         {
             DealMsg = msg;
-            if (DealShowMsgInfo1ModelList.TryGetValue(msg, out var value))
+            if (DealShowMsgInfoModelList.TryGetValue(msg, out var value))
             {
                 ShowMsgInfoModel = value;
                 Messenger.Default.Send(value.MsgKey, MessengerKeyEnum.SHOW_MSG_INFO);

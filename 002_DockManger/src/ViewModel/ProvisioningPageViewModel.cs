@@ -64,13 +64,13 @@ namespace DockManger.ViewModel
 
         protected override void LoadBaseData()
         {
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Configuration_File_Generated_Successfully, Box(DealMsgUIShowEnum.Configuration_File_Generated_Successfully,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Configuration_File_Generated_Successfully, Box(DealMsgUIShowEnum.Configuration_File_Generated_Successfully,
                 "MsgOKIcon", "MsgOKBrush", "Configuration File Generated Successfully", "The config file has been saved."));
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Configuration_File_Generation_Failed, Box(DealMsgUIShowEnum.Configuration_File_Generation_Failed,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Configuration_File_Generation_Failed, Box(DealMsgUIShowEnum.Configuration_File_Generation_Failed,
                 "MsgErrIcon", "MsgErrBrush", "Configuration File Generation Failed", "The config file could not be saved."));
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Cancel_Provision_Failed, Box(DealMsgUIShowEnum.Cancel_Provision_Failed,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Cancel_Provision_Failed, Box(DealMsgUIShowEnum.Cancel_Provision_Failed,
                 "MsgErrIcon", "MsgErrBrush", "Cancel Provisioning Failed", "The dock could not cancel its provisioning."));
-            DealShowMsgInfo1ModelList.Add(DealMsgUIShowEnum.Network_Configuration_Failed_Slient, Box(DealMsgUIShowEnum.Network_Configuration_Failed_Slient,
+            DealShowMsgInfoModelList.Add(DealMsgUIShowEnum.Network_Configuration_Failed_Slient, Box(DealMsgUIShowEnum.Network_Configuration_Failed_Slient,
                 "MsgErrIcon", "MsgErrBrush", "Network Configuration Failed", "The dock's automatic provisioning failed."));
         }
 

@@ -28,9 +28,9 @@ namespace DockManger.ViewModel
             }
             var v1Parts = updateInfo.Version.Split('.');
             var v2Parts = updateInfo.NewVision.Split('.');
-            int minLength = Math.Max(v1Parts.Length, v2Parts.Length);
+            int maxLength = Math.Max(v1Parts.Length, v2Parts.Length);
 
-            for (int i = 0; i < minLength; i++)
+            for (int i = 0; i < maxLength; i++)
             {
                 int v1 = i < v1Parts.Length ? int.Parse(v1Parts[i]) : 0;
                 int v2 = i < v2Parts.Length ? int.Parse(v2Parts[i]) : 0;
@@ -50,21 +50,18 @@ namespace DockManger.ViewModel
 
         public void UpdateSoftwareStart()
         {
-            DealMsgUIShowEnum temp = updateSoftWareTypeBase.UpdateSoftwareStart();
-            Messenger.Default.Send(temp, MessengerKeyEnum.SOFTWARE_UPDATE_MSG);
+            Messenger.Default.Send(updateSoftWareTypeBase.UpdateSoftwareStart(), MessengerKeyEnum.SOFTWARE_UPDATE_MSG);
         }
 
         public void UpdateSoftwareStatusCheck()
         {
             if (updateSoftWareTypeBase.SoftWareUpdateStatus == SOFTWAREUPDATESTATUS.UPDATE_START)//进入到升级状态
             {
-                DealMsgUIShowEnum temp = updateSoftWareTypeBase.UpdateSoftwareing();
-                Messenger.Default.Send(temp, MessengerKeyEnum.SOFTWARE_UPDATE_MSG);
+                Messenger.Default.Send(updateSoftWareTypeBase.UpdateSoftwareing(), MessengerKeyEnum.SOFTWARE_UPDATE_MSG);
             }
             else if (updateSoftWareTypeBase.SoftWareUpdateStatus > SOFTWAREUPDATESTATUS.UPDATE_ING)
             {
-                DealMsgUIShowEnum temp = updateSoftWareTypeBase.UpdateSoftwareEnd();
-                Messenger.Default.Send(temp, MessengerKeyEnum.SOFTWARE_UPDATE_MSG);
+                Messenger.Default.Send(updateSoftWareTypeBase.UpdateSoftwareEnd(), MessengerKeyEnum.SOFTWARE_UPDATE_MSG);
             }
         }
 

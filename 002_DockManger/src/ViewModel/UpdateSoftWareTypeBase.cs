@@ -66,8 +66,7 @@ namespace DockManger.ViewModel
         // 下载，并且自动触发运行
         public bool Download_Click(string downloadUrl)
         {
-            string URl = downloadUrl;
-            string fileName = Path.GetFileName(URl);
+            string fileName = Path.GetFileName(downloadUrl);
             string savePath = Path.Combine(Path.GetTempPath(), fileName);
 
             // A file left in temp (an earlier partial download, or one put there) is run only when
@@ -137,7 +136,7 @@ namespace DockManger.ViewModel
 
                     try
                     {
-                        client.DownloadFileAsync(new Uri(URl), savePath);
+                        client.DownloadFileAsync(new Uri(downloadUrl), savePath);
                         return true;
                     }
 

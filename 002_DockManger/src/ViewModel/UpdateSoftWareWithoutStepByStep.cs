@@ -23,7 +23,6 @@ namespace DockManger.ViewModel
 
         public  void Download_Click(object sender, string URl, RoutedEventArgs e)
         {
-            string downloadUrl = URl;
             string savePath = URl.Split('/').Last();
 
 
@@ -85,7 +84,7 @@ namespace DockManger.ViewModel
                 };
                 try
                 {
-                    client.DownloadFileAsync(new Uri(downloadUrl), savePath);
+                    client.DownloadFileAsync(new Uri(URl), savePath);
                 }
 
                 catch (Exception)
@@ -106,10 +105,7 @@ namespace DockManger.ViewModel
 
             Task.Factory.StartNew(() =>
             {
-                // This instance, whose IsCancel UpdateSoftwareCancel sets.
-                UpdateSoftWareWithoutStepByStep updateSoftWare = this;
-
-                updateSoftWare.Download_Click(AboutPageViewModel.downloadUrl);
+                Download_Click(AboutPageViewModel.downloadUrl);
             });
 
             return DealMsgUIShowEnum.Software_Update_Ongoing;
