@@ -90,11 +90,11 @@ namespace DockManger.ViewModel
 					Application.Current.Resources.MergedDictionaries.RemoveAt(index);
                     if (SystemParameters.HighContrast==true)
                     {
-                        Application.Current.Resources.MergedDictionaries.Insert(index, new ResourceDictionary() { Source = new Uri("pack://application:,,,/dockmgr;component/src/View/Resource/HighContratDictionaryColors.xaml") });
+                        Application.Current.Resources.MergedDictionaries.Insert(index, new ResourceDictionary() { Source = new Uri("pack://application:,,,/dockmgr;component/View/Resource/HighContratDictionaryColors.xaml") });
                     }
                     else
                     {
-                        Application.Current.Resources.MergedDictionaries.Insert(index, new ResourceDictionary() { Source = new Uri("pack://application:,,,/dockmgr;component/src/View/Resource/DictionaryColors.xaml") });
+                        Application.Current.Resources.MergedDictionaries.Insert(index, new ResourceDictionary() { Source = new Uri("pack://application:,,,/dockmgr;component/View/Resource/DictionaryColors.xaml") });
                     }
 
                     Application.Current.Resources.EndInit();
