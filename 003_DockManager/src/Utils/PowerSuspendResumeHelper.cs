@@ -33,7 +33,7 @@ namespace Utils
             // The delegate is held in a static field so the collector keeps it alive while Windows
             // can still call it.
             recipient.Callback = DeviceNotifyCallback;
-            recipient.Context = (IntPtr)0;
+            recipient.Context = IntPtr.Zero;
 
             // This unmanaged copy of the recipient is never read by the registration call below,
             // which marshals the ref struct itself, so it is freed right after that call.

@@ -676,23 +676,23 @@ namespace DockManager.Dock
 
             try
             {
-                string relaroot_bat = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uninstall.bat");
-                if (File.Exists(relaroot_bat))
+                string batFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uninstall.bat");
+                if (File.Exists(batFilePath))
                 {
                     Process process = new Process();
-                    process.StartInfo.FileName = relaroot_bat;
+                    process.StartInfo.FileName = batFilePath;
                     process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     process.Start();
                     process.WaitForExit();
                     Logger.InfoLogs(nameof(DisableMacAddressClone) + "()", $"Exit uninstall.bat with {process.ExitCode}");
 
-                    File.Delete(relaroot_bat);
+                    File.Delete(batFilePath);
                     if (process.ExitCode == 0)
                         ret = true;
                 }
                 else
                 {
-                    Logger.InfoLogs(nameof(DisableMacAddressClone) + "()", $"{relaroot_bat} not found!");
+                    Logger.InfoLogs(nameof(DisableMacAddressClone) + "()", $"{batFilePath} not found!");
                 }
 
                 try
@@ -1467,7 +1467,7 @@ namespace DockManager.Dock
 
                         // The tool's output is parsed for "Dock version", then for "Dock FW
                         // version" when the first label is absent.
-                        string output = GetProcessInfo.ProccessFirmware(toolPath, "/ShowVer", 60000, "GenerateDockDevice()");
+                        string output = GetProcessInfo.ProccessFirmware(toolPath, "/ShowVer", Constants.WaitingTime1Minute, "GenerateDockDevice()");
                         dockVersion = DockManager.Firmware.FWCheck.ReadFWInfo(output, "Dock version").Trim();
                         if (string.IsNullOrEmpty(dockVersion))
                         {
@@ -2731,12 +2731,12 @@ namespace DockManager.Dock
 
             // Only docks read through the billboard (query_way 1) and 40B5 are included, and 40BE
             // is excluded.
-            var dockAttitudesFilter = from entry in DockManagerApplication.dicSupportedDocks
-                                      where (entry.Value.query_way == 1 || entry.Value.machine_type == "40B5") && entry.Value.machine_type != "40BE"//Hybrid Ultra Dock and TBT4_Ultra dock dont work on CP2201 Chip.
-                                      select entry.Value.dock_identifier;
+            var dockIdentifiers = from entry in DockManagerApplication.dicSupportedDocks
+                                  where (entry.Value.query_way == 1 || entry.Value.machine_type == "40B5") && entry.Value.machine_type != "40BE"//Hybrid Ultra Dock and TBT4_Ultra dock dont work on CP2201 Chip.
+                                  select entry.Value.dock_identifier;
 
             List<string> DockVidPids = new List<string>();
-            foreach (var str in from devices in dockAttitudesFilter from device in devices.Split(new char[] { '/' }) where !DockVidPids.Contains(device) select device)
+            foreach (var str in from devices in dockIdentifiers from device in devices.Split(new char[] { '/' }) where !DockVidPids.Contains(device) select device)
             {
                 DockVidPids.Add(str);
             }

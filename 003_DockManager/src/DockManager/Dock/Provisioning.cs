@@ -114,7 +114,7 @@ namespace DockManager.Dock
                  status.State_Param3);
             Logger.InfoLogs("ConfigureNetStatusHandler()", code);
 
-            MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, code.Length, code);
+            MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, code.Length, code);
 
             // Once cancellation is requested, any further status event clears the native netconfig
             // data and skips the timer logic.
@@ -138,8 +138,8 @@ namespace DockManager.Dock
                 else
                 {
                     Logger.ErrorLogs("ConfigureNetStatusHandler()", timer == null ? "timer is null!" : string.Format("timer.Enabled = {0}", timer.Enabled));
-                    // timer.Enabled throws if timer is null. The null check on line 117 does not
-                    // guard this line.
+                    // timer.Enabled throws if timer is null. The null check above does not guard
+                    // this line.
                     if (timer.Enabled)
                     {
                         timer.Stop();
@@ -156,7 +156,7 @@ namespace DockManager.Dock
                 AutoProvisioning = bAutoProvisioning;
                 // Every message to the UI during this run is tagged with 116 for auto or 115 for
                 // manual.
-                ProvisioningCommand = (bAutoProvisioning ? 116 : 115);
+                ProvisioningCommand = (bAutoProvisioning ? (int)MemoryMappedFileHelper.ServiceCommand.IOT_DOCK_SLIENT_PROVISIONING : (int)MemoryMappedFileHelper.ServiceCommand.IOT_DOCK_PROVISIONING);
 
                 // Stops a timer left running from an earlier run so that it cannot fire during
                 // this one.
@@ -208,7 +208,7 @@ namespace DockManager.Dock
                         }
                     }
 
-                    // Explicit parameters always need a ProvisionToken. The lookup at line 283
+                    // Explicit parameters always need a ProvisionToken. The ProvisionToken lookup below
                     // depends on this check having passed whenever strParameters is not blank.
                     if (!provisioningParameters.Keys.Contains("ProvisionToken"))
                     {
@@ -229,13 +229,13 @@ namespace DockManager.Dock
                     if (!bAutoProvisioning)
                     {
                         Logger.ErrorLogs("Provision()", "Not enable auto provisioning, parameters are needed!");
-                        MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "6 1");
+                        MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "6 1");
                         return;
                     }
                     if (!File.Exists(ConfigFilePath))
                     {
                         Logger.ErrorLogs("Provision()", "Default network config file not found!");
-                        MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "6 3");
+                        MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "6 3");
                         return;
                     }
                 }
@@ -269,13 +269,13 @@ namespace DockManager.Dock
                     // overwrite an existing provisioning.
                     if (bAutoProvisioning && provisionStatus.Provision_Status == 1)
                     {
-                        MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "1 0");
+                        MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "1 0");
                         Logger.ErrorLogs("Provision()", "Provisioning not needed!");
                         return;
                     }
                     else
                     {
-                        MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "1 1");
+                        MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "1 1");
                     }
                     RefreshProvisioningStatus(provisionStatus);
                 }
@@ -283,9 +283,9 @@ namespace DockManager.Dock
                 {
                     Logger.ErrorLogs("Provision()", ex.Message);
                     var strMsg = ex.Message;
-                    MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, strMsg.Length, strMsg);
+                    MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, strMsg.Length, strMsg);
 
-                    MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "1 4");
+                    MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "1 4");
                 }
 
                 if (DockManagerApplication.cancelTokenSource.IsCancellationRequested)
@@ -314,7 +314,7 @@ namespace DockManager.Dock
                     return;
                 }
                 Logger.InfoLogs("Provision()", "Start to provisioning...");
-                MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "2 0");
+                MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "2 0");
                 // The encryption flag is read again from appSettings right before each run, so
                 // changing the config file takes effect without restarting the service.
                 Dock_NetConfig_SDKAPI.SetProvisionIsEncryption(EnableEncription);
@@ -326,7 +326,7 @@ namespace DockManager.Dock
                 try
                 {
                     // The handler is added on every run and removed in the finally block and on
-                    // the early return at line 325. Every exit from this try has to remove it, or
+                    // the early return below. Every exit from this try has to remove it, or
                     // a later timeout would run Timer_Elapsed more than once.
                     timer.Elapsed += Timer_Elapsed;
                     // The timer is not started here. ConfigureNetStatusHandler starts it when the
@@ -378,7 +378,7 @@ namespace DockManager.Dock
                         {
                             Logger.ErrorLogs("Provision()", ConfigFilePath + " not found!");
                             var strTemp = "5 3 1";
-                            MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, strTemp.Length, strTemp);
+                            MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, strTemp.Length, strTemp);
                             Logger.ErrorLogs("Provision()", strTemp + "\r\nauto provisioning failed!");  //provisioning parameter error.
 
                             RefreshProvisioningStatus();
@@ -473,8 +473,8 @@ namespace DockManager.Dock
                     Logger.ErrorLogs("Provision()", ex.Message);
 
                     var strMsg = ex.Message;
-                    MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, strMsg.Length, strMsg);
-                    MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "5 4");
+                    MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, strMsg.Length, strMsg);
+                    MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "5 4");
                     return;
                 }
                 finally
@@ -494,7 +494,7 @@ namespace DockManager.Dock
                 // value is reported as "5 1 <result>".
                 if (result == 0)
                 {
-                    MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "5 0");
+                    MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "5 0");
                     Logger.InfoLogs("Provision()", "provisioning succeed!");  //pvisioning successfully
 
                     // Report Dock Data To Web
@@ -509,7 +509,7 @@ namespace DockManager.Dock
                     if ((ClearDockNetconfigDataReason == ClearDockNetconfigDataReasonEnum.CANCEL_UI || ClearDockNetconfigDataReason == ClearDockNetconfigDataReasonEnum.CANCEL_CLI))
                     {
                         _isCanceledProvision = true;
-                        MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "3 0");
+                        MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "3 0");
                         System.Threading.Thread.Sleep(100);
                         // Tries the refresh up to 2 times, with 1 second between tries. It stops
                         // early as soon as one try succeeds.
@@ -540,7 +540,7 @@ namespace DockManager.Dock
                     // "5 2".
                     if (provisionStatus.errCode == 0 && provisionStatus.Provision_Status == 1 && provisionStatus.Internet_Status == 1 && provisionStatus.Cloud_Register_State == 1)
                     {
-                        MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "5 0");
+                        MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "5 0");
                         Logger.InfoLogs("Timer_Elapsed()", "provisioning succeed!");  //pvisioning successfully
 
                         // Report Dock Data To Web
@@ -548,7 +548,7 @@ namespace DockManager.Dock
                     }
                     else
                     {
-                        MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "5 2");
+                        MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "5 2");
 
                         Logger.InfoLogs("Provision()", "provisioning timeout!");
                     }
@@ -557,7 +557,7 @@ namespace DockManager.Dock
                 else
                 {
                     var strTemp = string.Format("5 1 {0}", result);
-                    MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, strTemp.Length, strTemp);
+                    MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, strTemp.Length, strTemp);
                     Logger.ErrorLogs("Provision()", strTemp + "\r\nprovisioning failed!");
                     RefreshProvisioningStatus();
                 }
@@ -566,8 +566,8 @@ namespace DockManager.Dock
             {
                 Logger.ErrorLogs("Provision()", ex.Message);
                 var strMsg = ex.Message;
-                MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, strMsg.Length, strMsg);
-                MemoryMappedFileHelper.Instance.SendData((int)ProvisioningCommand, 3, "5 4");
+                MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, strMsg.Length, strMsg);
+                MemoryMappedFileHelper.Instance.SendData(ProvisioningCommand, 3, "5 4");
             }
         }
 
@@ -615,7 +615,7 @@ namespace DockManager.Dock
                 {
                     string value = JsonConvert.SerializeObject(DockDetection.ActiveDockDevice);
                     // value.Length is a count of UTF-16 characters, not bytes.
-                    MemoryMappedFileHelper.Instance.SendData(101, value.Length, value);
+                    MemoryMappedFileHelper.Instance.SendData((int)MemoryMappedFileHelper.COMMAND_CODE.CMD_DisplayState, value.Length, value);
                     DockDetection.SaveDockDeviceToWMI(DockDetection.ActiveDockDevice.dockDevice, false, true);
                     bRefreshResult = true;
                 }

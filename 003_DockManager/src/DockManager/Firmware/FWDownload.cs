@@ -173,7 +173,7 @@ namespace DockManager.Firmware
                     {
                         Logger.InfoLogs("ExtractFWPackage()", "GetProcessInfo.ProccessFirmware");
                         // The installer is given a timeout of 120000 ms, which is two minutes.
-                        GetProcessInfo.ProccessFirmware(packageInstallerPath, extractCommandLine, 120000, "ExtractFWPackage()");
+                        GetProcessInfo.ProccessFirmware(packageInstallerPath, extractCommandLine, Constants.WaitingTime2Minutes, "ExtractFWPackage()");
                         string ProcessName = Path.GetFileNameWithoutExtension(packageInstallerPath) + ".tmp";
                         Logger.InfoLogs("ExtractFWPackage()", @"taskkill：/F /IM " + ProcessName);
                         // The ".tmp" process with the installer's base name is force-killed after
@@ -405,11 +405,11 @@ namespace DockManager.Firmware
                         {
                             // WebRequest.DefaultWebProxy is process-wide, so the configured proxy
                             // also applies to later downloads.
-                            WebRequest.DefaultWebProxy = new WebProxy(proxyDetails[0], int.Parse(proxyDetails[1])); ;
+                            WebRequest.DefaultWebProxy = new WebProxy(proxyDetails[0], int.Parse(proxyDetails[1]));
                         }
                         else if (proxyDetails.Length == 3)
                         {
-                            WebRequest.DefaultWebProxy = new WebProxy(proxyDetails[0], int.Parse(proxyDetails[1])); ;
+                            WebRequest.DefaultWebProxy = new WebProxy(proxyDetails[0], int.Parse(proxyDetails[1]));
                             WebRequest.DefaultWebProxy.Credentials = new NetworkCredential(proxyDetails[2], secureString);
                         }
                     }
@@ -1085,14 +1085,14 @@ namespace DockManager.Firmware
                     // Makes up to three reachability attempts, sleeping 20000 ms (20 s) after each
                     // failure, including the last one.
                     int rctryCnt = 3;
-                    int threeSeconds = 20000;
+                    int twentySeconds = 20000;
                     do
                     {
                         // Check if network is available
                         if (BrowseNetwork(repo_path))
                             break;
                         --rctryCnt;
-                        Thread.Sleep(threeSeconds);
+                        Thread.Sleep(twentySeconds);
                     } while (rctryCnt > 0);
 
                     if (rctryCnt <= 0)
@@ -1203,10 +1203,9 @@ namespace DockManager.Firmware
                             string password = IniFileHelper.ReadIniData("Proxy Setting", "Password", "", iniPath);
                             if (!string.IsNullOrWhiteSpace(password))
                             {
-                                String pass = password.ToString();
-                                for (int x = 0; x < pass.Length; x++)
+                                for (int x = 0; x < password.Length; x++)
                                 {
-                                    char c = pass[x];
+                                    char c = password[x];
                                     secureString.AppendChar(c);
                                 }
                                 bproxySettingsExist = true;

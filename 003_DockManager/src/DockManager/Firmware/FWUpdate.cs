@@ -97,8 +97,7 @@ namespace DockManager.Firmware
                         // update is needed.
                         if ((updateInfo.Contains("|update") || updateInfo.Contains("|noupdate")))
                         {
-                            string _tempcmd = ReadXML.GetCMDArguements(localPath);
-                            string[] ar = _tempcmd.Split(';');
+                            string[] ar = ReadXML.GetCMDArguements(localPath).Split(';');
                             string cmd = ar[0];
                             // The executable path is the text before the first space, so a path
                             // containing spaces is cut short and the existence check fails.
@@ -125,14 +124,13 @@ namespace DockManager.Firmware
         /// <summary>
         /// Firmware update procedure to update the dock firmware
         /// </summary>
-        /// <param name="macType">Machine Type</param>
+        /// <param name="machineType">Machine Type</param>
         /// <param name="oldFWVersion">Current FW version</param>
         /// <param name="macAddress">MAC address</param>
         /// <returns>Update status</returns>
-        public string FirmwareUpdate(string macType, string oldFWVersion, string macAddress)
+        public string FirmwareUpdate(string machineType, string oldFWVersion, string macAddress)
         {
             
-            string machineType = macType;
             UpdateInfo updInfo = new UpdateInfo();
             string updateStatus = string.Empty;
             bool subpkg = false;
@@ -142,7 +140,7 @@ namespace DockManager.Firmware
 
             string exitCode = string.Empty;
             string errorCode = string.Empty;
-            string downloadCode = string.Empty;
+            string returnCode = string.Empty;
             string paramCode = string.Empty;
             string actionCode = string.Empty;
             string resourcePath = string.Empty;
@@ -203,7 +201,7 @@ namespace DockManager.Firmware
                         // and is overwritten by each call and each row.
                         cmdLine = firstBlankIndex < 0 ? "" : arrayCMD[0].Substring(firstBlankIndex + 1);
 
-                        if (Dock.DockDetection.ActiveDockDevice.query_way == 1 && FileHandlerRegistry.FileHandlerRegistry.IsUpdateWithoutDisconnect(macType))
+                        if (Dock.DockDetection.ActiveDockDevice.query_way == 1 && FileHandlerRegistry.FileHandlerRegistry.IsUpdateWithoutDisconnect(machineType))
                         {
                             // The " /r" switch is appended only for query_way 1 docks that the
                             // registry marks as updatable without disconnecting.
@@ -279,16 +277,16 @@ namespace DockManager.Firmware
                             // The updater is given 2400000 ms (40 minutes) to finish. Its result
                             // is compared as a string with the expected exit code taken from the
                             // package.
-                            downloadCode = GetProcessInfo.ProccessFirmware(localPath, cmdLine, 2400000, "FirmwareUpdate()");
+                            returnCode = GetProcessInfo.ProccessFirmware(localPath, cmdLine, Constants.WaitingTime40Minutes, "FirmwareUpdate()");
 
                             // Success means an exact string match, so "0" and " 0" are treated as
                             // different codes.
-                            if (downloadCode == exitCode)
+                            if (returnCode == exitCode)
                             {
                                 // Status format is "Pass|Fail|Exception;code;errorCode". The
                                 // caller splits on ';', so these fields must contain no ';'.
-                                updateStatus = "Pass;" + downloadCode.ToString() + ";" + errorCode;
-                                Logger.ProcessLogs("FirmwareUpdate()", "Return Code: " + downloadCode.ToString());
+                                updateStatus = "Pass;" + returnCode.ToString() + ";" + errorCode;
+                                Logger.ProcessLogs("FirmwareUpdate()", "Return Code: " + returnCode.ToString());
 
                                 if (string.Compare("40AN", machineType, true) == 0)
                                 {
@@ -298,8 +296,8 @@ namespace DockManager.Firmware
                             }
                             else
                             {
-                                updateStatus = "Fail;" + downloadCode.ToString() + ";" + errorCode;
-                                Logger.ErrorLogs("FirmwareUpdate()", "Return Code: " + downloadCode.ToString());
+                                updateStatus = "Fail;" + returnCode.ToString() + ";" + errorCode;
+                                Logger.ErrorLogs("FirmwareUpdate()", "Return Code: " + returnCode.ToString());
                             }
 
                         }
@@ -320,9 +318,9 @@ namespace DockManager.Firmware
                
                     MemoryMappedFileHelper.Instance.SendData((int)MemoryMappedFileHelper.DataType.FW_UPDATE_RESULT, "5".Length, "5");
                 Logger.ErrorLogs("FirmwareUpdate()", "Failed to update Firmware.\nException: " + e.ToString());
-                // downloadCode is still empty if the exception happened before the updater ran,
+                // returnCode is still empty if the exception happened before the updater ran,
                 // giving "Exception;;errorCode".
-                updateStatus = "Exception;" + downloadCode + ";" + errorCode;
+                updateStatus = "Exception;" + returnCode + ";" + errorCode;
                 return updateStatus;
             }
 
@@ -348,11 +346,11 @@ namespace DockManager.Firmware
 
                 string fw_UpdateDate;
 
-                DateTime xlTime = DateTime.Now;
-                xlTime = xlTime.ToUniversalTime();
+                DateTime updateTime = DateTime.Now;
+                updateTime = updateTime.ToUniversalTime();
                 // The "u" format gives a sortable UTC time such as "2000-01-02 03:04:05Z", which
                 // is why the local time is converted to UTC first.
-                fw_UpdateDate = xlTime.ToString("u");
+                fw_UpdateDate = updateTime.ToString("u");
 
                 updInfo.fw_update_date = fw_UpdateDate;
                 updInfo.old_version = oldFWVersion;

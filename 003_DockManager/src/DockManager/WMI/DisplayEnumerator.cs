@@ -7,6 +7,7 @@ using System.Management;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using DockManagerProvider;
+using static DockManager.WMI.DeviceManagerHelperClass;
 
 namespace DockManager.WMI
 {
@@ -94,21 +95,19 @@ namespace DockManager.WMI
         // Iterate through dock-identifier and compare with node instance id, returning the node's containerid.
         private DockInfo CheckContainerID(DeviceManagerHelperClass.DeviceTree deviceTree)
         {
-            string configPath;
             string configFilePath = AppDomain.CurrentDomain.BaseDirectory;
             configFilePath += "\\dm-supported-docks.json";
-            configPath = configFilePath;
-            dockTypeInfoList = ReadFile(configPath, null);
+            dockTypeInfoList = ReadFile(configFilePath, null);
 
             foreach (SupportedDisplayDock supportedDockInfo in dockTypeInfoList)
             {
                 foreach (DeviceManagerHelperClass.DeviceNode deviceNode in deviceTree.DeviceNodes)
                 {
-                    if (deviceNode.DeviceProperties[2].Contains(supportedDockInfo.dock_identifier))
+                    if (deviceNode.DeviceProperties[DeviceNode.INSTANCE].Contains(supportedDockInfo.dock_identifier))
                     {
                         return (new DockInfo
                         {
-                            containerID = deviceNode.DeviceProperties[37].ToString(),
+                            containerID = deviceNode.DeviceProperties[DeviceNode.CONTAINERID].ToString(),
                             dock_identifier = supportedDockInfo.dock_identifier,
                             machine_type = supportedDockInfo.machine_type
                         });
@@ -124,9 +123,9 @@ namespace DockManager.WMI
             List<DeviceManagerHelperClass.DeviceNode> _deviceNodeList = new List<DeviceManagerHelperClass.DeviceNode>();
             // Only nodes whose container ID equals the dock's, and whose description is exactly
             // "DisplayLink USB Device", are kept.
-            foreach (DeviceManagerHelperClass.DeviceNode deviceNode in deviceTree.DeviceNodes.Where(d => d.DeviceProperties[37].ToString() == containerID))
+            foreach (DeviceManagerHelperClass.DeviceNode deviceNode in deviceTree.DeviceNodes.Where(d => d.DeviceProperties[DeviceNode.CONTAINERID].ToString() == containerID))
             {
-                if (deviceNode.DeviceProperties[37].ToString().Contains(containerID) && deviceNode.Description == "DisplayLink USB Device")
+                if (deviceNode.DeviceProperties[DeviceNode.CONTAINERID].ToString().Contains(containerID) && deviceNode.Description == "DisplayLink USB Device")
                 {
                     _deviceNodeList.Add(deviceNode);
                 }
@@ -151,14 +150,14 @@ namespace DockManager.WMI
                             // lookups, e.g. "A\B\C" gives "B". A value without a backslash throws
                             // here. The catch below then stops the remaining monitors, but those
                             // already recorded stay in the inventory.
-                            string[] InstanceID = (deviceNode.Children[i].DeviceProperties[2]).Split('\\');
+                            string[] InstanceID = (deviceNode.Children[i].DeviceProperties[DeviceNode.INSTANCE]).Split('\\');
                             string PNPDeviceID = GetInstance(InstanceID[1]);
                             string EDIDProperties = GetEDIDProperties(InstanceID[1]);
 
                             WMIProvider.DisplayPort displayPort = new WMIProvider.DisplayPort();
                             displayPort.DockType = dockDevice.machine_type;
                             displayPort.MonitorModelName = deviceNode.Children[i].Description;
-                            displayPort.MonitorMFGName = deviceNode.Children[i].DeviceProperties[12];
+                            displayPort.MonitorMFGName = deviceNode.Children[i].DeviceProperties[DeviceNode.MANUFACTURER];
                             displayPort.DeviceID = PNPDeviceID;
                             displayPort.MonitorEDID = EDIDProperties;
                             wmip.Dock_Manager_Inventory_Display(displayPort);
@@ -216,7 +215,7 @@ namespace DockManager.WMI
                         displayPort.MonitorModelName = (string)objMO.GetPropertyValue("Description");
                         displayPort.MonitorMFGName = (string)objMO.GetPropertyValue("Manufacturer");
                         displayPort.DeviceID = PNPDeviceID;
-                        displayPort.MonitorEDID = (string)EDIDProperties;
+                        displayPort.MonitorEDID = EDIDProperties;
                         wmip.Dock_Manager_Inventory_Display(displayPort);
                         monitorCount++;
                     }

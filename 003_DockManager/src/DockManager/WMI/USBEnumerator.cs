@@ -35,16 +35,16 @@ namespace DockManager.WMI
             {
                 // Property slot 2 holds the device instance path; First throws if no node contains
                 // the matched vid/pid text.
-                var dock = deviceTree.DeviceNodes.First(device => device.DeviceProperties[2].Contains(vidPid));
+                var dock = deviceTree.DeviceNodes.First(device => device.DeviceProperties[DeviceNode.INSTANCE].Contains(vidPid));
                 Logger.ProcessLogs($"EnumerateUsbInstances", "Selected device: " + dock.FriendlyName);
-                Logger.ProcessLogs($"EnumerateUsbInstances", "Selected device base container id: " + dock.DeviceProperties[37]);
+                Logger.ProcessLogs($"EnumerateUsbInstances", "Selected device base container id: " + dock.DeviceProperties[DeviceNode.CONTAINERID]);
 
                 // Only USB 3 root hubs are walked, so devices reachable only through other hub
                 // types are never listed.
                 var rootHubs = new List<DeviceNode>();
                 foreach (DeviceNode device in deviceTree.DeviceNodes)
                 {
-                    if (device.DeviceProperties[2].Contains("ROOT_HUB30"))
+                    if (device.DeviceProperties[DeviceNode.INSTANCE].Contains("ROOT_HUB30"))
                         rootHubs.Add(device);
                 }
 
@@ -63,7 +63,7 @@ namespace DockManager.WMI
 
                 // Property slot 37 is compared as the container id; devices are kept only when an
                 // ancestor shares the dock's container id.
-                if (GetUSBDevices(rootHubChildren, dock.DeviceProperties[37], out List<DeviceNode> usbDevices))
+                if (GetUSBDevices(rootHubChildren, dock.DeviceProperties[DeviceNode.CONTAINERID], out List<DeviceNode> usbDevices))
                 {
                     Logger.ProcessLogs($"EnumerateUsbInstances", "Number of same container id with ethernet devices: {0}" + usbDevices.Count().ToString());
 
@@ -72,7 +72,7 @@ namespace DockManager.WMI
                         DeviceNode workingDevice = usb;
                         // Interface nodes without VID_ and PID_ in their path report through their
                         // parent, which carries the hardware ids.
-                        if (!(usb.DeviceProperties[2].Contains("VID_") && usb.DeviceProperties[2].Contains("PID_")))
+                        if (!(usb.DeviceProperties[DeviceNode.INSTANCE].Contains("VID_") && usb.DeviceProperties[DeviceNode.INSTANCE].Contains("PID_")))
                         {
                             workingDevice = usb.ParentDevice;
                         }
@@ -81,26 +81,26 @@ namespace DockManager.WMI
                         // manufacturer name; the last non-empty one wins.
                         var matchingDevices = deviceTree.DeviceNodes
                             .Where(node => node.ClassGuid.ToString().ToUpper() == "eec5ad98-8080-425f-922a-dabf3de3f69a".ToString().ToUpper())
-                            .Where(node => node.DeviceProperties[37].ToString() == usb.DeviceProperties[37].ToString())
+                            .Where(node => node.DeviceProperties[DeviceNode.CONTAINERID].ToString() == usb.DeviceProperties[DeviceNode.CONTAINERID].ToString())
                             .ToList();
 
-                        string mfgName = workingDevice.DeviceProperties[12];
+                        string mfgName = workingDevice.DeviceProperties[DeviceNode.MANUFACTURER];
                         if (matchingDevices.Count > 0)
                         {
                             matchingDevices.ForEach(node =>
                             {
-                                if (node.DeviceProperties[12].Length > 0)
+                                if (node.DeviceProperties[DeviceNode.MANUFACTURER].Length > 0)
                                 {
-                                    mfgName = node.DeviceProperties[12];
+                                    mfgName = node.DeviceProperties[DeviceNode.MANUFACTURER];
                                 }
                             });
                         }
                         // Takes "VID_" plus four characters, e.g. "VID_17EF" from a path
                         // containing "VID_17EF&PID_3082"; a path too short after the marker
                         // throws.
-                        string vid = workingDevice.DeviceProperties[2].Substring(workingDevice.DeviceProperties[2].IndexOf("VID_"), 8);
-                        string pid = workingDevice.DeviceProperties[2].Substring(workingDevice.DeviceProperties[2].IndexOf("PID_"), 8);
-                        string devType = workingDevice.DeviceProperties[8];
+                        string vid = workingDevice.DeviceProperties[DeviceNode.INSTANCE].Substring(workingDevice.DeviceProperties[DeviceNode.INSTANCE].IndexOf("VID_"), 8);
+                        string pid = workingDevice.DeviceProperties[DeviceNode.INSTANCE].Substring(workingDevice.DeviceProperties[DeviceNode.INSTANCE].IndexOf("PID_"), 8);
+                        string devType = workingDevice.DeviceProperties[DeviceNode.CLASS];
                         WMIProvider.USBPort port = new WMIProvider.USBPort
                         {
                             USB_VID = vid,
@@ -110,7 +110,7 @@ namespace DockManager.WMI
                         };
                         // Slot 15 is used as the record key, so two devices with the same value
                         // end up with the same key.
-                        var usbKey = workingDevice.DeviceProperties[15].ToString();
+                        var usbKey = workingDevice.DeviceProperties[DeviceNode.KEY].ToString();
                         Logger.ProcessLogs($"EnumerateUsbInstances", $"DETECTED USB: " + port.USB_VID + "&" + port.USB_PID);
                         WMIProvider.Dock_Manager_Inventory_USB(usbKey, port);
                     }
@@ -157,7 +157,7 @@ namespace DockManager.WMI
             {
                 foreach (DeviceNode device in DeviceManagerHelperClass.DeviceNode.UsbDevices)
                 {
-                    bool isFounded = device.GetParents().Any(parent => parent.DeviceProperties[37].Contains(dockBaseContainerID));
+                    bool isFounded = device.GetParents().Any(parent => parent.DeviceProperties[DeviceNode.CONTAINERID].Contains(dockBaseContainerID));
                     bool foundedFilteredDevice = device.ClassGuid.ToString().ToUpper().Equals("745A17A0-74D3-11D0-B6FE-00A0C90F57DA".ToUpper());
                     bool foundedFilteredDevice1 = device.ClassGuid.ToString().ToUpper().Equals("36fc9e60-c465-11cf-8056-444553540000".ToUpper());
                     bool foundedFilteredDevice2 = device.ClassGuid.ToString().ToUpper().Equals("4D36E972-E325-11CE-BFC1-08002BE10318".ToUpper());
@@ -180,12 +180,12 @@ namespace DockManager.WMI
         }
 
         /// <summary>
-        /// Despite the parameter name, the first argument is the dock identifier and the out value
-        /// is a 17-character slice of the matched DeviceID.
+        /// The first argument is the dock identifier; the out value is the 17-character VID/PID
+        /// slice of the matched DeviceID.
         /// </summary>
-        private static bool IsDockExist(string vidPid, out string dockName)
+        private static bool IsDockExist(string vidPid, out string deviceVidPid)
         {
-            dockName = string.Empty;
+            deviceVidPid = string.Empty;
 
             // Backslashes and quotes are escaped so the identifier cannot break out of the WQL
             // string literal.
@@ -199,10 +199,9 @@ namespace DockManager.WMI
                 // Characters 4 to 20 follow the "USB\" prefix; the last match wins, and a DeviceID
                 // shorter than 21 characters throws.
                 using (result)
-                    dockName = result.GetPropertyValue("DeviceID").ToString().Substring(4, 17);
+                    deviceVidPid = result.GetPropertyValue("DeviceID").ToString().Substring(4, 17);
             }
-            var isDockExist = (collection.Count > 0);
-            return isDockExist;
+            return collection.Count > 0;
         }
 
     }

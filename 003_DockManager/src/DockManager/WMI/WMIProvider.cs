@@ -31,10 +31,10 @@ namespace DockManager.WMI
             /// </summary>
             public override bool Equals(object obj)
             {
-                return obj is DockDevice DockId &&
+                return obj is DockDevice other &&
                        !string.IsNullOrWhiteSpace(this.DockId) &&
-                       !string.IsNullOrWhiteSpace(DockId.DockId) &&
-                       string.Compare(this.DockId, DockId.DockId, true) == 0;
+                       !string.IsNullOrWhiteSpace(other.DockId) &&
+                       string.Compare(this.DockId, other.DockId, true) == 0;
             }
         }
         #endregion
