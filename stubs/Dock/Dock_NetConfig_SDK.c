@@ -12,7 +12,7 @@
 #include <unistd.h>
 #include "devicefile.h"
 
-/* The records as 003 declares them (Dock_Register_Provision_State, ProvisionStatus, NetworkConfigStruct). */
+/* The records as dockmgr.svc declares them (Dock_Register_Provision_State, ProvisionStatus, NetworkConfigStruct). */
 typedef struct { uint8_t State_Code, State_Param1, State_Param2, State_Param3; } ProvisionState;
 typedef struct { int32_t Provision_Status, Internet_Status, Cloud_Register_State, errCode; } ProvisionStatus;
 typedef struct {
@@ -21,7 +21,7 @@ typedef struct {
 } NetworkConfigStruct;
 typedef void (*StatusCallback)(ProvisionState *state);
 
-/* INTERFACE_ERR values from 003 DockProvisionManager.cs */
+/* INTERFACE_ERR values from dockmgr.svc DockProvisionManager.cs */
 enum { OK = 0, CMD_FAILURE = -3, DEVICE_OFF = -10, TOKEN_FILE_UNFINDED = -22, TOKEN_INFO_ERR = -23, CONFIG_FILE_UNFINDED = -24,
        UN_CONNECT_INTERNET = -31, NOT_FIND_SSID = -47, WIFI_CONNECT_FAIL = -48, ROOT_CA_PATH_ERR = -53, ROOT_CA_VALUE_ERR = -54,
        CLIENT_CA_PATH_ERR = -55, CLIENT_CA_VALUE_ERR = -56, CLIENT_KEY_PATH_ERR = -57, CLIENT_KEY_VALUE_ERR = -58,

@@ -11,7 +11,7 @@
 
 #define MAX_DOCKS 5
 
-/* The record as 003 DockDetection.DockDeviceInDLL declares it: sequential, Unicode ByValTStr. */
+/* The record as dockmgr.svc DockDetection.DockDeviceInDLL declares it: sequential, Unicode ByValTStr. */
 typedef struct {
     uint16_t MachineType[100];
     uint16_t SerialNumber[25];

@@ -3,8 +3,8 @@ using Newtonsoft.Json;
 namespace DockManager.Dock
 {
     /// <summary>
-    /// The window's part of the service's GlobalData (003 Dock/GlobalData.cs, linked): the dock the
-    /// service last reported.
+    /// The window's part of the service's GlobalData (dockmgr.svc DockManager/Dock/GlobalData.cs,
+    /// linked): the dock the service last reported.
     /// </summary>
     internal static partial class GlobalData
     {
