@@ -18,11 +18,11 @@ namespace DockManager___Task_Scheduler
     {
         public const string DM_SUPPORTED_DOCKS = "dm-supported-docks.json";
         private const string SERVICE_NAME = "dockmgr.svc.exe"; //filename
-        private const int FWUPDATE_CODE = 203;
+        private const int FWCHECK_CODE = 203;
         private const string FILE_NAME = "dockmgr.schd.exe";
         private const string AUTHOR = "NT AUTHORITY\\SYSTEM";
         private const string RegistryUserSettingsScheduler = @"SOFTWARE\WOW6432Node\Evritra\Dock Manager\User Settings\Scheduler";
-        private const string RegistryGroupPolicyScheduler1 = @"SOFTWARE\Policies\Evritra\Dock Manager\User Settings\Scheduler";
+        private const string RegistryEffectivePolicyScheduler = @"SOFTWARE\Policies\Evritra\Dock Manager\User Settings\Scheduler";
         private const string RegistryGroupPolicyScheduler = @"SOFTWARE\WOW6432Node\Policies\Evritra\Dock Manager\User Settings\Scheduler";
         public const string TASKPATH = "Evritra\\DockManager\\DockManager - Task Scheduler";
         private const string FREQUENCY = "Frequency";
@@ -153,7 +153,7 @@ namespace DockManager___Task_Scheduler
                 svcController.Refresh();
                 if (svcController.Status == ServiceControllerStatus.Running)
                 {
-                    svcController.ExecuteCommand(FWUPDATE_CODE);
+                    svcController.ExecuteCommand(FWCHECK_CODE);
                 }
             }
             catch(Exception)
@@ -169,7 +169,7 @@ namespace DockManager___Task_Scheduler
         /// </summary>
         public static void UpdateSchedulePolicy()
         {
-            using var effectivePolicy = Registry.LocalMachine.OpenSubKey(RegistryGroupPolicyScheduler1);
+            using var effectivePolicy = Registry.LocalMachine.OpenSubKey(RegistryEffectivePolicyScheduler);
             using var groupPolicy = Registry.LocalMachine.OpenSubKey(RegistryGroupPolicyScheduler);
             using var preferences = Registry.LocalMachine.OpenSubKey(RegistryUserSettingsScheduler);
             if (effectivePolicy != null)

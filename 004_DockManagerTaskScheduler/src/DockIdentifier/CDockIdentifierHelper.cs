@@ -96,7 +96,6 @@ namespace DockManager___Task_Scheduler.DockIdentifier
                     }
                 }
                 using (StreamWriter sw = File.CreateText(FULL_PATH))
-                using (JsonTextWriter writer = new JsonTextWriter(sw))
                 {
                     serializer.Serialize(sw, dockCatalogue.Values);
                 }
@@ -114,7 +113,6 @@ namespace DockManager___Task_Scheduler.DockIdentifier
                 {
                     dockCatalogue[dock].UpdateFlag = new_flag;
                     using (StreamWriter sw = File.CreateText(FULL_PATH))
-                    using (JsonTextWriter writer = new JsonTextWriter(sw))
                     {
                         serializer.Serialize(sw, dockCatalogue.Values);
                     }
@@ -137,7 +135,6 @@ namespace DockManager___Task_Scheduler.DockIdentifier
                 {
                     dockCatalogue[dockID].UpdateFlag = new_flag;
                     using (StreamWriter sw = File.CreateText(FULL_PATH))
-                    using (JsonTextWriter writer = new JsonTextWriter(sw))
                     {
                         serializer.Serialize(sw, dockCatalogue.Values);
                         Console.WriteLine("Editing successful!");
@@ -154,7 +151,6 @@ namespace DockManager___Task_Scheduler.DockIdentifier
                 {
                     dockCatalogue.Remove(dock);
                     using (StreamWriter sw = File.CreateText(FULL_PATH))
-                    using (JsonTextWriter writer = new JsonTextWriter(sw))
                     {
                         serializer.Serialize(sw, dockCatalogue.Values);
                     }
