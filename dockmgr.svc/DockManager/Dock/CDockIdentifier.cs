@@ -100,11 +100,8 @@ namespace DockManager.Dock
                 // made so far.
                 using (StreamWriter stream = File.CreateText(FULL_PATH))
                 {
-                    using (JsonTextWriter writer = new JsonTextWriter(stream))
-                    {
-                        serializer.Serialize(stream, dockCatalogue.Values);
-                    }
-                };
+                    serializer.Serialize(stream, dockCatalogue.Values);
+                }
             }
         }
 
@@ -120,11 +117,8 @@ namespace DockManager.Dock
                     dockCatalogue[paramDock].UpdateFlag = new_flag;
                     using (StreamWriter stream = File.CreateText(FULL_PATH))
                     {
-                        using (JsonTextWriter writer = new JsonTextWriter(stream))
-                        {
-                            serializer.Serialize(stream, dockCatalogue.Values);
-                        }
-                    };
+                        serializer.Serialize(stream, dockCatalogue.Values);
+                    }
                 }
             }
         }
@@ -141,11 +135,8 @@ namespace DockManager.Dock
                     dockCatalogue[paramIdentifier].UpdateFlag = new_flag;
                     using (StreamWriter stream = File.CreateText(FULL_PATH))
                     {
-                        using (JsonTextWriter writer = new JsonTextWriter(stream))
-                        {
-                            serializer.Serialize(stream, dockCatalogue.Values);
-                        }
-                    };
+                        serializer.Serialize(stream, dockCatalogue.Values);
+                    }
                 }
             }
             
@@ -164,11 +155,8 @@ namespace DockManager.Dock
                     dockCatalogue.Remove(paramDock);
                     using (StreamWriter stream = File.CreateText(FULL_PATH))
                     {
-                        using (JsonTextWriter writer = new JsonTextWriter(stream))
-                        {
-                            serializer.Serialize(stream, dockCatalogue.Values);
-                        }
-                    };
+                        serializer.Serialize(stream, dockCatalogue.Values);
+                    }
                 }
             }
         }
