@@ -1,4 +1,4 @@
-// Stand-in for the Task Scheduler enumerations 004 uses (values as in the Task Scheduler API).
+// Stand-in for the Task Scheduler enumerations dockmgr.schd uses (values as in the Task Scheduler API).
 using System;
 
 namespace Microsoft.Win32.TaskScheduler

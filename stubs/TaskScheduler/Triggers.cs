@@ -1,4 +1,4 @@
-// Stand-in for the Task Scheduler's calendar triggers 004 builds; each writes itself as the
+// Stand-in for the Task Scheduler's calendar triggers dockmgr.schd builds; each writes itself as the
 // <CalendarTrigger> element of the Task Scheduler's task XML.
 using System;
 using System.Linq;
