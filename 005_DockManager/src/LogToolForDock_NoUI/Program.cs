@@ -125,21 +125,21 @@ namespace LogToolForDock_NoUI
             {
                 if (string.Compare("USB4", dockType, true) == 0)
                 {
-                    var lblg5 = Path.Combine(exePath, "Tools", "VmmTool", "VmmHIDTool.exe");
+                    var vmmHidTool = Path.Combine(exePath, "Tools", "VmmTool", "VmmHIDTool.exe");
                     var outputPath = Path.Combine(App.TempPath, $"{dockType}_dumpFile.txt");
 
                     // The same tool is run three times with different switches. Each call
                     // overwrites ret, so only the last call's result is returned.
                     var relogArgs = $"-d\"{outputPath}\" -s2";
-                    ret = App.CallCommandLineTool(lblg5, relogArgs, "", "");
+                    ret = App.CallCommandLineTool(vmmHidTool, relogArgs, "", "");
 
                     var ioTimingPath = Path.Combine(App.TempPath, $"{dockType}_IOtiming.txt");
                     var iotimingArgs = $"-i\"{ioTimingPath}\" -s2";
-                    ret = App.CallCommandLineTool(lblg5, iotimingArgs, "", "");
+                    ret = App.CallCommandLineTool(vmmHidTool, iotimingArgs, "", "");
 
                     var embeddedezPath = Path.Combine(App.TempPath, $"{dockType}_embeddedezAux.bin");
                     var embeddedezArgs = $"-m0\"{embeddedezPath}\" -s2";
-                    ret = App.CallCommandLineTool(lblg5, embeddedezArgs, "", "");
+                    ret = App.CallCommandLineTool(vmmHidTool, embeddedezArgs, "", "");
                 }
                 else if (string.Compare("40AF", dockType, true) == 0)
                 {
@@ -486,7 +486,7 @@ namespace LogToolForDock_NoUI
                 var dockFWPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\DockManager\Packages");
                 if (!string.IsNullOrWhiteSpace(App.DockType))
                 {
-                    var fwVersions = GetDockFWVersions(App.DockType, dockFWPath, App.TempPath);
+                    GetDockFWVersions(App.DockType, dockFWPath, App.TempPath);
                 }
                 else
                 {
@@ -720,7 +720,7 @@ namespace LogToolForDock_NoUI
                         {
                             vid = strCodecInfo.Substring("VID_".Length, 4);
                             pid = strCodecInfo.Substring(strCodecInfo.IndexOf("PID_") + "PID_".Length);
-                            var resultAudioTool = App.CallCommandLineTool("GetUSBAudioFWVersion.exe", vid + " " + pid + " " + audioLogFile, "", "");
+                            App.CallCommandLineTool("GetUSBAudioFWVersion.exe", vid + " " + pid + " " + audioLogFile, "", "");
                             string strAudioFWVer = File.ReadAllText(audioLogFile);
 
                             // Each codec overwrites the same key, so only the last codec's version

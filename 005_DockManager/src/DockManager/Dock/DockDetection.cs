@@ -228,9 +228,9 @@ namespace DockManager.Dock
                 if (_lstSupportedDocks == null)
                 {
                     List<string> lstDocks = new List<string>();
-                    List<DockMachineType> dic = JsonConvert.DeserializeObject<List<DockMachineType>>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\dm-supported-docks.json"));
+                    List<DockMachineType> supportedDocks = JsonConvert.DeserializeObject<List<DockMachineType>>(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "\\dm-supported-docks.json"));
 
-                    foreach (var dock in dic)
+                    foreach (var dock in supportedDocks)
                     {
                         // Identifiers are uppercased so they can be matched against the uppercased
                         // VID/PID taken from hardware ids. An entry may hold several ids joined by

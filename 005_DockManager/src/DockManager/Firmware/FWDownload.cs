@@ -423,7 +423,7 @@ namespace DockManager.Firmware
                     {
                         return;
                     }
-                    DockManager.GetProcessInfo.ProccessFirmware(FWExeDir, arguments, 120000, "ExtractFWPackage()");
+                    DockManager.GetProcessInfo.ProccessFirmware(FWExeDir, arguments, Constants.WaitingTime2Minutes, "ExtractFWPackage()");
                     Process.Start("taskkill", "/F /IM \"" + sFileName.Replace("\"", "") + "\"")?.Dispose();
                 }
                

@@ -100,15 +100,14 @@ namespace DockManager.Firmware
                 {
                     DataRow dr = dtFirmware.NewRow();
                     string FileType = item.Name;
-                    XmlNode dummynote = item;
                     XmlNode subNode = item.SelectSingleNode("File");
                    
 
-                    if (dummynote != null)
+                    if (item != null)
                     {
-                        if (dummynote.ChildNodes.Count > 1)
+                        if (item.ChildNodes.Count > 1)
                         {
-                            foreach (XmlNode fileNode in dummynote.ChildNodes)
+                            foreach (XmlNode fileNode in item.ChildNodes)
                             { 
                                 dr = dtFirmware.NewRow();
                                 fileName = fileNode.SelectSingleNode("Name").InnerText;
