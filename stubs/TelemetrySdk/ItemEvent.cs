@@ -1,4 +1,4 @@
-// Stand-in for the telemetry SDK's item event record (only the fields 006 sets).
+// Stand-in for the telemetry SDK's item event record (only the fields TelemetrySDKDLL sets).
 using System;
 using System.Collections.Generic;
 
