@@ -18,7 +18,7 @@ namespace TelemetrySDKDLL
         static MyTelemetrySDK()
         {
             // 订阅 AppDomain 的 AssemblyResolve 事件
-            AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
+            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
         }
 
         // 处理 AssemblyResolve 事件

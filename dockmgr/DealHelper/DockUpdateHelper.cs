@@ -24,8 +24,9 @@ namespace DockManger.DealHelper
         private static UpdateFirmWareTypeBase _updateFirmWareType;
         public static void InitialDockChannel()
         {
-            MemoryMappedFileHelper.Instance.ServiceMessageArrivedEvent += ServiceCommandHandler;
-            MemoryMappedFileHelper.Instance.ServiceStartEvent = ServiceStartHandler;
+            MemoryMappedFileHelper.Instance.ServiceMessageArrivedEvent +=
+               new MemoryMappedFileHelper.ServiceCommandEventHandler(ServiceCommandHandler);
+            MemoryMappedFileHelper.Instance.ServiceStartEvent = new MemoryMappedFileHelper.ServiceCommandEventHandler(ServiceStartHandler);
 
             Task.Factory.StartNew(
                    () =>
